@@ -343,6 +343,21 @@ public class AppDbContext : DbContext
         }
     }
 
+    /// <summary>
+    /// Brings the tenant database to the latest migration, then fills the KVED and profession
+    /// classifiers while their tables are empty.
+    /// </summary>
+    public async Task InitializeDatabaseAsync()
+    {
+        await Database.MigrateAsync();
+
+        if (!await Kveds.AnyAsync())
+            await SeedKvedsAsync();
+
+        if (!await Professions.AnyAsync())
+            await SeedProfessionsAsync();
+    }
+
     private async Task SeedKvedsAsync()
     {
         try

@@ -21,6 +21,6 @@ namespace ElbeDor.Domain
         /// Defaults to not deductible, so a new category adds nothing to deductible expenses until
         /// set.
         /// </summary>
-        public ElbeDor.Domain.Enums.GeneralTaxExpenseCategory GeneralTaxCategory { get; set; } = ElbeDor.Domain.Enums.GeneralTaxExpenseCategory.NotDeductible;
+        public ElbeDor.Domain.Enums.GeneralTaxExpenseCategory GeneralTaxCategory { get; set; } = ElbeDor.Domain.Enums.GeneralTaxExpenseCategory.NotApplicable;
     }
 }

@@ -36,7 +36,7 @@ namespace ElbeDor.Domain
         public string? Email { get; set; }
         public string? TaxOffice { get; set; }
         public bool HasVat { get; set; } = false;
-        public CashRoundingType CashRounding { get; set; } = CashRoundingType.None;
+        public CashRoundingType CashRounding { get; set; } = CashRoundingType.RoundTo1Hryvnia;
         /// <summary>
         /// Date up to which the period counts as locked; null means no lock.
         /// </summary>

@@ -9,7 +9,7 @@ namespace ElbeDor.Domain
         public int Id { get; set; }
         public int CompanyId { get; set; }
         public Company? Company { get; set; }
-        public int ProfessionId { get; set; }
+        public int? ProfessionId { get; set; }
         public Profession? Profession { get; set; }
 
         public string? Position { get; set; }
