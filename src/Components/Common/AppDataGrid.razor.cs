@@ -9,9 +9,9 @@ namespace ElbeDor.Components.Common
     /// size, and an unsort option. Callers pass columns as ChildContent and optional aggregate
     /// rows.
     /// </summary>
-    public class AppDataGrid<TItem> : ComponentBase
+    public class AppDataGrid<TValue> : ComponentBase
     {
-        [Parameter] public IEnumerable<TItem> DataSource { get; set; } = Enumerable.Empty<TItem>();
+        [Parameter] public IEnumerable<TValue> DataSource { get; set; } = Enumerable.Empty<TValue>();
         [Parameter] public RenderFragment? ChildContent { get; set; }
         [Parameter] public RenderFragment? Aggregates { get; set; }
         [Parameter] public bool AllowSorting { get; set; } = true;
@@ -29,11 +29,11 @@ namespace ElbeDor.Components.Common
                 if (!AllowPaging || DataSource == null) return true;
 
                 // Якщо ми можемо швидко порахувати елементи без повного проходу (наприклад, у List<T>)
-                if (DataSource is IReadOnlyCollection<TItem> collection)
+                if (DataSource is IReadOnlyCollection<TValue> collection)
                 {
                     return collection.Count <= PageSize;
                 }
-                if (DataSource is ICollection<TItem> iCollection)
+                if (DataSource is ICollection<TValue> iCollection)
                 {
                     return iCollection.Count <= PageSize;
                 }
@@ -56,7 +56,7 @@ namespace ElbeDor.Components.Common
             // stays inside SfGrid.
             builder.AddAttribute(1, "class", "custom-sf-grid-wrapper " + (IsPagerHidden ? "sf-hide-pager" : ""));
 
-            builder.OpenComponent<SfGrid<TItem>>(2);
+            builder.OpenComponent<SfGrid<TValue>>(2);
             builder.AddComponentParameter(3, "DataSource", DataSource);
             builder.AddComponentParameter(4, "AllowSorting", AllowSorting);
             builder.AddComponentParameter(5, "AllowSelection", AllowSelection);

@@ -57,7 +57,7 @@ namespace ElbeDor.Components.Layout
                 builder.AddAttribute(8, "onmousedown", EventCallback.Factory.Create<MouseEventArgs>(this, e => HandleMouseDown(e, index, tab)));
                 builder.AddAttribute(9, "onpointerenter", EventCallback.Factory.Create<PointerEventArgs>(this, () => OnPointerEnter(index)));
                 builder.AddAttribute(10, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnNavigate.InvokeAsync(tab.Url)));
-                builder.AddAttribute(11, "@onauxclick:preventDefault", "true");
+                builder.AddEventPreventDefaultAttribute(11, "onauxclick", true);
                 // Keying by Id keeps each tab's element tied to its tab while the list is
                 // reordered. Ids must be unique within Tabs.
                 builder.SetKey(tab.Id);

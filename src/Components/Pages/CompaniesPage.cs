@@ -394,7 +394,7 @@ namespace ElbeDor.Components.Pages
             {
                 // Archived companies are loaded too, so both tab counters and both tab lists come
                 // from one query and switching tabs needs no extra request.
-                allCompanies = await CompanyService.GetCompaniesAsync(withoutUser: false, includeArchived: true);
+                allCompanies = await CompanyService.GetCompaniesAsync(includeArchived: true);
                 var active = allCompanies.Where(c => !c.IsArchived).ToList();
 
                 activeCompaniesCount = active.Count;

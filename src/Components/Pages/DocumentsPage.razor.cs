@@ -1087,10 +1087,10 @@ namespace ElbeDor.Components.Pages
                     // invoices, falls back to the invoice template.
                     string excelPath = fullDoc.DocType switch
                     {
-                        "Акт виконаних робіт" => await PdfTemplates.ActExcelService.GenerateAsync(fullDoc),
-                        "Видаткова накладна" => await PdfTemplates.WaybillExcelService.GenerateAsync(fullDoc),
-                        "Акт інвентаризації" => await PdfTemplates.InventoryActExcelService.GenerateAsync(fullDoc),
-                        _ => await PdfTemplates.InvoiceExcelService.GenerateAsync(fullDoc)
+                        "Акт виконаних робіт" => await Services.PdfTemplates.ActExcelService.GenerateAsync(fullDoc),
+                        "Видаткова накладна" => await Services.PdfTemplates.WaybillExcelService.GenerateAsync(fullDoc),
+                        "Акт інвентаризації" => await Services.PdfTemplates.InventoryActExcelService.GenerateAsync(fullDoc),
+                        _ => await Services.PdfTemplates.InvoiceExcelService.GenerateAsync(fullDoc)
                     };
 
                     // Excel is always generated first; for PDF that workbook is converted and the

@@ -506,7 +506,7 @@ public class EmployeesPage : ComponentBase, IDisposable
             PaymentType = SalaryPaymentType.Cash,
             Person = new Person
             {
-                PassportType = (PassportType?)ElbeDor.Domain.Enums.PassportType.IdCard
+                PassportType = ElbeDor.Domain.Enums.PassportType.IdCard
             }
         };
 
@@ -523,7 +523,7 @@ public class EmployeesPage : ComponentBase, IDisposable
         // The form expects a Person, so one with the ID-card default is attached when the record
         // has none.
         if (currentEmployee.Person == null)
-            currentEmployee.Person = new Person { PassportType = (PassportType?)ElbeDor.Domain.Enums.PassportType.IdCard };
+            currentEmployee.Person = new Person { PassportType = ElbeDor.Domain.Enums.PassportType.IdCard };
 
         isFormVisible = true;
     }

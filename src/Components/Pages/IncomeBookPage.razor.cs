@@ -366,7 +366,7 @@ namespace ElbeDor.Components.Pages
                     currentLimit = TaxService.GetIncomeLimit(comp.TaxSystem, selectedYear);
                     // Only these two tax systems keep expenses. The flag switches the page title
                     // and subtitle and sets ShowExpenses on both tables.
-                    isExpenseRequired = comp.TaxSystem == TaxSystemType.SimplifiedGeneral || comp.TaxSystem == TaxSystemType.SingleTaxGroup3_3Pct;
+                    isExpenseRequired = comp.TaxSystem == TaxSystemType.General || comp.TaxSystem == TaxSystemType.SingleTaxGroup3_3Pct;
                     currentTaxTitle = TaxSystemHelper.GetDisplayName(comp.TaxSystem);
                 }
 

@@ -588,7 +588,7 @@ namespace ElbeDor.Components.Features.Companies
             Company.DocumentPrefix = Company.DocumentPrefix.Trim().ToUpper();
 
             // Локальна перевірка унікальності префікса
-            var allCompanies = await CompanyService.GetCompaniesAsync(includeArchived: false, includeVirtual: true);
+            var allCompanies = await CompanyService.GetCompaniesAsync(includeArchived: false);
             // The current record is excluded by Id, so an existing company can be saved again with
             // its own prefix. A new company has Id 0, and any saved company with the same prefix
             // blocks it.
@@ -726,7 +726,7 @@ namespace ElbeDor.Components.Features.Companies
                 await CompanyService.SaveCompanyAsync(Company, CompanyKveds, taxTransitionDate, taxTransitionReason);
                 
                 // Після збереження оновлюємо список підприємств, щоб нові/змінені підприємства з'явилися в Top-Bar фільтрі
-                var refreshed = await CompanyService.GetCompaniesAsync(includeArchived: false, includeVirtual: false);
+                var refreshed = await CompanyService.GetCompaniesAsync(includeArchived: false);
                 CompanyContext.RefreshList(refreshed);
 
                 Toast.ShowSuccess("Дані підприємства успішно збережено!", "Успішно");

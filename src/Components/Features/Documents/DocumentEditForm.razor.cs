@@ -5,6 +5,7 @@ using ElbeDor.Domain;
 using System.Collections.Generic;
 
 namespace ElbeDor.Components.Features.Documents;
+using Nomenclature = ElbeDor.Domain.Nomenclature;
 
 /// <summary>
 /// Hand-written render tree for the document edit screen. It only displays state and raises

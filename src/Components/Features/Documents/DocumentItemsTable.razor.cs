@@ -11,6 +11,7 @@ using ElbeDor.Domain.Enums;
 using ElbeDor.Services;
 
 namespace ElbeDor.Components.Features.Documents;
+using Nomenclature = ElbeDor.Domain.Nomenclature;
 
 public class DocumentItemsTable : ComponentBase
 {
@@ -93,7 +94,7 @@ public class DocumentItemsTable : ComponentBase
 
     protected override async Task OnInitializedAsync()
     {
-        activeUnits = await UnitService.GetAllAsync(onlyActive: true);
+        activeUnits = await UnitService.GetAllAsync(activeOnly: true);
     }
 
     /// <summary>

@@ -403,7 +403,7 @@ public class NomenclatureForm : ComponentBase
     protected override async Task OnInitializedAsync()
     {
         // Завантажуємо ВСІ активні одиниці
-        allActiveUnits = await UnitService.GetAllAsync(onlyActive: true);
+        allActiveUnits = await UnitService.GetAllAsync(activeOnly: true);
 
         await ReloadCategories();
 

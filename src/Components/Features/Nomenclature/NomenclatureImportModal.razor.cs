@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
-using ElbeDor.Domain.Entities;
 using ElbeDor.Domain.Enums;
 using ElbeDor.Services;
 using ElbeDor.Services.BankParsers;

@@ -843,8 +843,8 @@ public class PayrollSalarySection : ComponentBase, IDisposable
                     selectedMonth,
                     selectedYear,
                     isAdvance: false,
-                    documentNumberOverride: $"Р-{emp.Id}",
-                    customDate: exitDate,
+                    statementNumber: $"Р-{emp.Id}",
+                    paymentDate: exitDate,
                     openAsPdf: true,
                     converter: DocConverter),
                 "Платіжна відомість розрахунку при звільненні");

@@ -622,10 +622,10 @@ namespace ElbeDor.Components.Features.Settings
                     FromDate: filterFromDate,
                     ToDate: filterToDate,
                     UserEmail: selectedUserEmail,
-                    EntityType: selectedEntity,
+                    EntityName: selectedEntity,
                     Action: selectedAction,
                     SearchQuery: searchQuery,
-                    Page: currentPage,
+                    PageNumber: currentPage,
                     PageSize: PageSize
                 );
 

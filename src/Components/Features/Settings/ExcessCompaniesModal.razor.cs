@@ -44,7 +44,7 @@ namespace ElbeDor.Components.Features.Settings
             {
                 await CompanyService.ArchiveCompaniesBatchAsync(selectedForArchive);
                 
-                var list = await CompanyService.GetCompaniesAsync(showArchived: false);
+                var list = await CompanyService.GetCompaniesAsync(isArchived: false);
                 // Reloads only non-archived companies so the shared list drops the ones just
                 // archived.
                 CompanyContext.RefreshList(list);

@@ -392,7 +392,7 @@ namespace ElbeDor.Components.Features.Settings
             // Only active units are fetched. A unit switched off in the table or saved with
             // IsActive false drops out of the list on the next load, and can't be switched back on
             // from this tab.
-            unitsList = await UnitService.GetAllAsync(showInactive: false);
+            unitsList = await UnitService.GetAllAsync(activeOnly: true);
         }
 
         private async Task ToggleActive(int id)

@@ -4,6 +4,7 @@ using ElbeDor.Services;
 using Microsoft.AspNetCore.Components;
 
 namespace ElbeDor.Components.Features.Warehouse;
+using Nomenclature = ElbeDor.Domain.Nomenclature;
 
 public partial class StockAdjustmentModal
 {
@@ -66,7 +67,7 @@ public partial class StockAdjustmentModal
         {
             var results = await NomenclatureService.GetNomenclatureAsync(
                 companyId: CompanyId,
-                type: NomenclatureType.Product
+                typeFilter: NomenclatureType.Product
             );
             nomenclatureItems = results ?? new();
         }
@@ -156,10 +157,10 @@ public partial class StockAdjustmentModal
             await StockService.CreateManualAdjustmentAsync(
                 companyId: CompanyId,
                 nomenclatureId: selectedNomenclatureId,
-                quantity: finalQty,
+                quantityAdjust: finalQty,
                 unitCost: unitCost,
-                movementType: operationType,
-                docDate: movementDate,
+                type: operationType,
+                movementDate: movementDate,
                 comment: string.IsNullOrWhiteSpace(comment) ? null : comment.Trim()
             );
 
