@@ -350,7 +350,7 @@ public static class EnumDisplayExtensions
         return CompanyType.Fop;
     }
 
-    public static LegalEntityForm ParseLegalEntityForm(string raw)
+    public static LegalEntityForm ParseLegalEntityForm(this string raw)
     {
         if (string.IsNullOrWhiteSpace(raw)) return LegalEntityForm.Tov;
         // The first matching form wins in this order: ПП, ФГ, АТ, ГО, БО. If none match, the

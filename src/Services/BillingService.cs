@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using ElbeDor.Domain.Entities;
 using ElbeDor.Domain.Enums;
 
 namespace ElbeDor.Services;

@@ -364,9 +364,9 @@ public class CompanyService
         string cleanTaxId = suggestedTaxId?.Trim() ?? "";
 
         string cleanName = string.IsNullOrWhiteSpace(suggestedName) ? "Підприємство " + cleanTaxId : suggestedName.Trim();
-        // A tax id of exactly 8 characters is treated as Fop; any other length, including empty,
-        // is treated as Tov.
-        CompanyType compType = cleanTaxId.Length == 8 ? CompanyType.Fop : CompanyType.Tov;
+        // A tax id of exactly 8 characters is treated as a legal entity; any other length,
+        // including empty, is treated as Fop.
+        CompanyType compType = cleanTaxId.Length == 8 ? CompanyType.LegalEntity : CompanyType.Fop;
 
         // Legal-form words and quote marks are removed as plain substrings anywhere in the name,
         // not only as whole words.

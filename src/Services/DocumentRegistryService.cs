@@ -163,6 +163,7 @@ public class DocumentRegistryService
         existingDoc.SnapshotLastName = emp.Person?.LastName ?? "";
         existingDoc.SnapshotFirstName = emp.Person?.FirstName ?? "";
         existingDoc.SnapshotPatronymic = emp.Person?.Patronymic ?? "";
+        existingDoc.SnapshotFullName = emp.Person?.FullName ?? "";
         existingDoc.SnapshotTaxId = emp.Person?.TaxId ?? "";
         // A null Person falls back to the fixed gender text, while the passport line below is
         // still built and gets only blanks and the separator.

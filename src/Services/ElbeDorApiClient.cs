@@ -219,7 +219,7 @@ public class ElbeDorApiClient
                     RequireEmailVerification: true,
                     Email: apiResponse.Email ?? email,
                     Message: apiResponse.Message,
-                    AuthResponse: null
+                    AuthData: null
                 );
             }
 
@@ -233,7 +233,7 @@ public class ElbeDorApiClient
                     RequireEmailVerification: false,
                     Email: authResult.Email,
                     Message: null,
-                    AuthResponse: authResult
+                    AuthData: authResult
                 );
             }
         }
@@ -244,7 +244,7 @@ public class ElbeDorApiClient
             RequireEmailVerification: true,
             Email: email,
             Message: "Код надіслано на вашу пошту.",
-            AuthResponse: null
+            AuthData: null
         );
     }
 

@@ -628,7 +628,7 @@ namespace ElbeDor.Services;
         /// </summary>
         private static GeneralTaxExpenseCategory ResolveExpenseCategory(BankTransaction exp)
         {
-            if (exp.CashFlowCategory != null && exp.CashFlowCategory.GeneralTaxCategory != GeneralTaxExpenseCategory.None)
+            if (exp.CashFlowCategory != null && exp.CashFlowCategory.GeneralTaxCategory != GeneralTaxExpenseCategory.NotApplicable)
             {
                 return exp.CashFlowCategory.GeneralTaxCategory;
             }

@@ -1,5 +1,6 @@
 using ElbeDor.Data;
 using ElbeDor.Domain;
+using ElbeDor.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 
 namespace ElbeDor.Services
@@ -56,7 +57,7 @@ namespace ElbeDor.Services
 
             // 3. Незакрытые документы за текущие периоды до targetDate
             report.UnpaidDocumentsCount = await db.PrimaryDocuments.AsNoTracking()
-                .Where(d => d.CompanyId == companyId && d.DocDate <= dateUtc && (int)d.Status != 3 && (int)d.Status != 4)
+                .Where(d => d.CompanyId == companyId && d.DocDate <= dateUtc && d.Status != PrimaryDocStatus.Paid && d.Status != PrimaryDocStatus.Posted && d.Status != PrimaryDocStatus.Cancelled)
                 .CountAsync();
 
             // 4. Ведомости зарплат с нулевой суммой или без табеля

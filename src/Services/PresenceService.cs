@@ -1,4 +1,3 @@
-using ElbeDor.ApiClient;
 using Microsoft.AspNetCore.SignalR.Client;
 using System;
 using System.Collections.Generic;

@@ -34,7 +34,7 @@ namespace ElbeDor.Services
         /// </summary>
         public async Task<List<MonthlyPayroll>> GetPayrollsForPeriodAsync(int companyId, int month, int year)
         {
-            return await _db.Payrolls
+            return await _db.MonthlyPayrolls
                 .Include(x => x.Employee)
                 .Where(x => x.CompanyId == companyId && x.Month == month && x.Year == year)
                 .OrderBy(x => x.Employee != null ? x.Employee.FullName : "")

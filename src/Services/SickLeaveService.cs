@@ -1,5 +1,6 @@
 using ElbeDor.Data;
 using ElbeDor.Domain;
+using ElbeDor.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 
 namespace ElbeDor.Services
@@ -222,11 +223,9 @@ namespace ElbeDor.Services
                         var prevVacations = await db.VacationSchedules
                             .AsNoTracking()
                             .Where(v => v.EmployeeId == employeeId &&
-                                        v.Status != VacationStatus.Вiдмiнено &&
-                                        (v.LeaveType == LeaveType.Щорiчна ||
-                                         v.LeaveType == LeaveType.Навчальна ||
-                                         v.LeaveType == LeaveType.Додаткова ||
-                                         v.LeaveType == LeaveType.Соцiальна) &&
+                                        v.Status != VacationStatus.Cancelled &&
+                                        (v.LeaveType == LeaveType.AnnualPaid ||
+                                         v.LeaveType == LeaveType.AnnualAdditional) &&
                                         v.StartDate <= monthEnd && v.EndDate >= monthStart)
                             .ToListAsync();
                         foreach (var v in prevVacations)

@@ -258,7 +258,7 @@ public class StockService
                 var diffItems = items.Where(i => i.Difference != 0).ToList();
                 foreach (var diff in diffItems)
                 {
-                    var mType = diff.Difference > 0 ? StockMovementType.Receipt : StockMovementType.WriteOff;
+                    var mType = diff.Difference > 0 ? StockMovementType.Surplus : StockMovementType.WriteOff;
 
                     db.StockMovements.Add(new StockMovement
                     {

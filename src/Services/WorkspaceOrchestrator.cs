@@ -4,14 +4,6 @@ using System.Threading.Tasks;
 
 namespace ElbeDor.Services;
 
-public enum WorkspaceState
-{
-    NotInitialized,
-    Initializing,
-    Ready,
-    DegradedOffline
-}
-
 /// <summary>
 /// Drives workspace startup and reacts to network changes. It subscribes to the network service in
 /// its constructor, so Dispose must run to detach the handler.

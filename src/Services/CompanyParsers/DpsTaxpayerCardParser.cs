@@ -46,7 +46,7 @@ public static class DpsTaxpayerCardParser
         // An 8-digit ID is taken as a legal entity; any other length, including an empty result,
         // is treated as a sole trader.
         var isLegalEntity = taxId.Length == 8;
-        result.Company.CompanyType = isLegalEntity ? CompanyType.LegalEntity : CompanyType.Person;
+        result.Company.CompanyType = isLegalEntity ? CompanyType.LegalEntity : CompanyType.Fop;
 
         if (isLegalEntity)
         {
@@ -135,7 +135,7 @@ public static class DpsTaxpayerCardParser
                 // covers values like "3%" or "3.0".
                 result.Company.TaxSystem = (rateVal == "3" || rateVal.Contains("3"))
                     ? TaxSystemType.SingleTaxGroup3_3Pct
-                    : TaxSystemType.SingleTaxGroup3;
+                    : TaxSystemType.SingleTaxGroup3_5Pct;
             }
         }
         else

@@ -601,7 +601,6 @@ public class SalaryCalculationService
         {
             CashRoundingType.RoundTo1Hryvnia => Math.Round(amount, 0, MidpointRounding.AwayFromZero),
             CashRoundingType.RoundTo50Kopecks => Math.Round(amount * 2, 0, MidpointRounding.AwayFromZero) / 2m,
-            CashRoundingType.NoRounding => amount,
             _ => amount
         };
     }

@@ -110,7 +110,7 @@ namespace ElbeDor.Services.Payroll
                 .FirstOrDefaultAsync().ConfigureAwait(false);
         }
 
-        public async Task<(int TotalAccrualDays, int TotalUsedDays, int BalanceDays)> GetVacationBalanceAsync(int employeeId)
+        public async Task<(int TotalAccrualDays, int TotalUsedDays, int Remaining)> GetVacationBalanceAsync(int employeeId)
         {
             await using var db = await _dbFactory.CreateDbContextAsync().ConfigureAwait(false);
             var employee = await db.Employees.AsNoTracking().FirstOrDefaultAsync(e => e.Id == employeeId).ConfigureAwait(false);
@@ -133,8 +133,8 @@ namespace ElbeDor.Services.Payroll
             // Періоди, що не враховуються до стажу для щорічної відпустки
             var nonAccruableVacations = await db.VacationSchedules
                 .Where(v => v.EmployeeId == employeeId && v.Status != VacationStatus.Cancelled && v.StartDate <= asOfDate &&
-                           (v.LeaveType == LeaveType.Unpaid ||
-                            v.LeaveType == LeaveType.Maternity ||
+                           (v.LeaveType == LeaveType.UnpaidAgreement ||
+                            v.LeaveType == LeaveType.UnpaidMandatory ||
                             v.LeaveType == LeaveType.Mobilization ||
                             v.LeaveType == LeaveType.SuspensionContract))
                 .Select(v => new { v.StartDate, v.EndDate, v.LeaveType, v.DaysCount })
@@ -182,7 +182,7 @@ namespace ElbeDor.Services.Payroll
             // Використані дні щорічних відпусток та компенсацій
             int usedDays = (await db.VacationSchedules
                 .Where(v => v.EmployeeId == employeeId && v.Status != VacationStatus.Cancelled &&
-                           (v.LeaveType == LeaveType.Annual || v.LeaveType == LeaveType.Additional ||
+                           (v.LeaveType == LeaveType.AnnualPaid || v.LeaveType == LeaveType.AnnualAdditional ||
                             v.LeaveType == LeaveType.Compensation))
                 .SumAsync(v => (int?)v.DaysCount)
                 .ConfigureAwait(false)) ?? 0;

@@ -37,7 +37,7 @@ public class NomenclatureForm : ComponentBase
         get
         {
             return allActiveUnits.Where(u => 
-                u.AppliesTo == UnitAppliesTo.Universal || 
+                u.AppliesTo == UnitAppliesTo.All || 
                 (Item.Type == NomenclatureType.Service && u.AppliesTo == UnitAppliesTo.Services) || 
                 (Item.Type == NomenclatureType.Product && u.AppliesTo == UnitAppliesTo.Goods)
             );
