@@ -2,6 +2,8 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 using Bunit;
+using ElbeDor.Domain;
+using ElbeDor.Domain.Enums;
 using ElbeDor.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Hosting;
@@ -90,6 +92,25 @@ public sealed class AppFixture : IAsyncLifetime
         await auth.VerifyEmailAsync(email, await CodeForAsync(email));
         await Get<WorkspaceOrchestrator>().InitializeAsync();
         return email;
+    }
+
+    /// <summary>Saves a company through CompanyService and makes it the current one, as the company form and switcher do.</summary>
+    public async Task<Company> CreateCompanyAsync(CompanyType type = CompanyType.LegalEntity, TaxSystemType tax = TaxSystemType.General)
+    {
+        var fop = type == CompanyType.Fop;
+        var company = new Company
+        {
+            CompanyType = type, TaxSystem = tax, Name = fop ? "ФОП Бондар Андрій Миколайович" : "ТОВ «Мрія»",
+            TaxId = fop ? "3012345678" : "41234567", DocumentPrefix = "MR", Address = "м. Київ, вул. Хрещатик, 1",
+            DirectorPosition = fop ? null : "Директор", RegistrationDate = new DateTime(2024, 1, 10),
+            Person = new Person { LastName = "Бондар", FirstName = "Андрій", Patronymic = "Миколайович", TaxId = fop ? "3012345678" : "2987654321" },
+        };
+        var companies = Get<CompanyService>();
+        await companies.SaveCompanyAsync(company, new List<CompanyKved>());
+        var context = Get<CompanyContextService>();
+        context.RefreshList(await companies.GetCompaniesAsync());
+        context.SetCompany(company.Id);
+        return context.CurrentCompany!;
     }
 
     /// <summary>A bunit context whose services are the program's own.</summary>
