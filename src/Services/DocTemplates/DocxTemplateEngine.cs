@@ -50,10 +50,11 @@ public class DocxTemplateEngine : IDisposable
 
     public DocxTemplateEngine ApplyContext(DocTemplateContext context)
     {
-        // The whole document goes through ReplaceInText as one string, then is parsed again, so
-        // that call must return well-formed XML.
+        // The whole document is replaced in as one string, then parsed again; values are escaped
+        // so an "&" or "<" in a name keeps the XML well-formed.
         string xmlText = _xDoc.ToString(SaveOptions.DisableFormatting);
-        xmlText = context.ReplaceInText(xmlText);
+        foreach (var (key, value) in context.Variables)
+            xmlText = xmlText.Replace("{{" + key + "}}", EscapeXml(value), StringComparison.OrdinalIgnoreCase);
         _xDoc = XDocument.Parse(xmlText);
         return this;
     }
@@ -217,6 +218,9 @@ public class DocxTemplateEngine : IDisposable
         return xml;
     }
 
+    /// <summary>
+    /// Escapes a value for the text of a w:t; a "\n" in it becomes a line break (w:br) in the same run.
+    /// </summary>
     private static string EscapeXml(string input)
     {
         if (string.IsNullOrEmpty(input)) return "";
@@ -224,7 +228,9 @@ public class DocxTemplateEngine : IDisposable
                     .Replace("<", "&lt;")
                     .Replace(">", "&gt;")
                     .Replace("\"", "&quot;")
-                    .Replace("'", "&apos;");
+                    .Replace("'", "&apos;")
+                    .Replace("\r", "")
+                    .Replace("\n", "</w:t><w:br/><w:t xml:space=\"preserve\">");
     }
 
     private static void CleanupOldTempFiles(string prefix)

@@ -58,6 +58,10 @@ namespace ElbeDor.Services.PdfTemplates
                     discountCell.Value = discountCell.Value.ToString().Replace("{{discount}}", $"-{totalDisc:N2}");
                 }
             }
+            // The {{total}} cell is taken before the tags are filled, as a range so it follows inserted
+            // rows; the discount row below is placed by it.
+            var totalTagRange = ws.Search("{{total}}").FirstOrDefault()?.AsRange();
+
             // "contract" is skipped here because it was either substituted above or its row no
             // longer exists.
             foreach (var (tag, val) in ctx.Variables)
@@ -177,7 +181,7 @@ namespace ElbeDor.Services.PdfTemplates
             //     "Знижка" безпосередньо перед рядком "Всього із ПДВ" (drop-in для порожнього блоку).
             if (discountCell == null && doc.DiscountAmount > 0)
             {
-                var totalCell = ws.Search("{{total}}").FirstOrDefault()
+                var totalCell = totalTagRange?.FirstCell()
                                 ?? ws.Search("Всього із ПДВ").FirstOrDefault();
 
                 if (totalCell != null)

@@ -98,9 +98,9 @@ public static class CashPaymentStatementDocxService
 
         // Заполняем таблицу итерируя по сотрудникам
         engine.ProcessTable(
-            placeHolder: "{{name}}",
+            rowMarkerTag: "{{name}}",
             items: cashPayrolls,
-            assignColumns: (row, p, idx) =>
+            rowMapper: (row, p, idx) =>
             {
                 decimal amountValue = isAdvance ? p.AdvanceAmount : p.NetSalary;
                 // Amounts use a space as the group separator and a dot before the decimals, e.g.
@@ -112,7 +112,7 @@ public static class CashPaymentStatementDocxService
                 row["name"] = p.Employee?.FullName ?? "Працівник";
                 row["sum"] = sumStr;
             },
-            footer: (total) =>
+            totalMapper: (total) =>
             {
                 // The footer uses the precomputed total rather than re-adding the rows.
                 string totalSumStr = totalSum.ToString("#,##0.00", MoneyFormat);

@@ -15,7 +15,7 @@ namespace ElbeDor.Services.PdfTemplates
             // third-group rates use the daily book. Company must not be null.
             return company.TaxSystem switch
             {
-                TaxSystemType.GeneralTax => await GeneralTaxBookExcelService.GenerateFileAsync(company, year, data),
+                TaxSystemType.General => await GeneralTaxBookExcelService.GenerateFileAsync(company, year, data),
                 TaxSystemType.SingleTaxGroup3_5Pct or TaxSystemType.SingleTaxGroup3_3Pct => await SingleTaxDailyBookExcelService.GenerateFileAsync(company, year, data),
                 TaxSystemType.SingleTaxGroup1 or TaxSystemType.SingleTaxGroup2 => await SingleTaxBookExcelService.GenerateFileAsync(company, year, data),
                 _ => await SingleTaxBookExcelService.GenerateFileAsync(company, year, data)
@@ -28,7 +28,7 @@ namespace ElbeDor.Services.PdfTemplates
             // when a tax system is added.
             switch (company.TaxSystem)
             {
-                case TaxSystemType.GeneralTax:
+                case TaxSystemType.General:
                     await GeneralTaxBookExcelService.GenerateAndOpenAsync(company, year, data);
                     break;
                 case TaxSystemType.SingleTaxGroup3_5Pct:

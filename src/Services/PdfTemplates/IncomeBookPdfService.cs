@@ -37,7 +37,7 @@ namespace ElbeDor.Services.PdfTemplates
             // 3. Визначаємо заголовок вікна попереднього перегляду
             string title = company.TaxSystem switch
             {
-                TaxSystemType.GeneralTax => $"Книга обліку доходів і витрат ФОП ({year})",
+                TaxSystemType.General => $"Книга обліку доходів і витрат ФОП ({year})",
                 TaxSystemType.SingleTaxGroup3_5Pct or TaxSystemType.SingleTaxGroup3_3Pct => $"Книга обліку доходів ФОП 3 група ({year})",
                 _ => $"Книга обліку доходів ФОП ({year})"
             };

@@ -5,6 +5,7 @@ using Syncfusion.DocIO.DLS;
 using ElbeDor.Data;
 using ElbeDor.Domain;
 using ElbeDor.Domain.Enums;
+using static ElbeDor.Services.PdfTemplates.DocIORowTags;
 
 namespace ElbeDor.Services.PdfTemplates;
 

@@ -10,6 +10,7 @@ using DocIOTable = Syncfusion.DocIO.DLS.WTable;
 using DocIORow = Syncfusion.DocIO.DLS.WTableRow;
 using ElbeDor.Data;
 using ElbeDor.Domain;
+using static ElbeDor.Services.PdfTemplates.DocIORowTags;
 
 namespace ElbeDor.Services.PdfTemplates
 {

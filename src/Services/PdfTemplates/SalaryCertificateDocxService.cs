@@ -8,6 +8,7 @@ using ElbeDor.Domain;
 using ElbeDor.Domain.Enums;
 using ElbeDor.Services.Helpers;
 using Microsoft.EntityFrameworkCore;
+using static ElbeDor.Services.PdfTemplates.DocIORowTags;
 
 namespace ElbeDor.Services.PdfTemplates;
 

@@ -1,7 +1,6 @@
 using ClosedXML.Excel;
 using Microsoft.Maui.Storage;
 using Microsoft.Maui.ApplicationModel;
-using ElbeDor.Services.Api;
 using ElbeDor.Services.Helpers;
 using ElbeDor.Domain;
 

@@ -33,15 +33,20 @@ namespace ElbeDor.Services.PdfTemplates;
 /// </summary>
 public static class WaybillExcelService
 {
-    public static async Task<string> GenerateAsync(PrimaryDocument doc)
+    public static Task<string> GenerateAsync(PrimaryDocument doc) => GenerateAsync(doc, "WaybillTemplate.xlsx", "Видаткова_накладна");
+
+    /// <summary>
+    /// Also fills the invoice (InvoiceExcelService), whose template follows the same contract.
+    /// </summary>
+    internal static async Task<string> GenerateAsync(PrimaryDocument doc, string templateFileName, string fileNamePrefix)
     {
         // Runs in the background without being awaited, so generation does not wait for the temp
         // directory scan.
-        CleanupOldTempFiles("Видаткова_накладна");
+        CleanupOldTempFiles(fileNamePrefix);
 
         var ctx = DocTemplateContext.CreateForPrimaryDocument(doc);
 
-        using var templateStream = await TemplateHelper.GetTemplateStreamAsync("WaybillTemplate.xlsx");
+        using var templateStream = await TemplateHelper.GetTemplateStreamAsync(templateFileName);
         using var workbook = new XLWorkbook(templateStream);
         IXLWorksheet ws = workbook.Worksheet(1);
 
@@ -78,6 +83,10 @@ public static class WaybillExcelService
                 discCell.Value = discCell.Value.ToString().Replace("{{discount}}", $"-{totalDiscount:N2}");
             }
         }
+
+        // The {{total}} cell is taken before step 3 fills it, as a range so it follows inserted rows;
+        // the discount row of step 8 is placed by it.
+        var totalTagRange = ws.Search("{{total}}", CompareOptions.Ordinal, false).FirstOrDefault()?.AsRange();
 
         // 3. Заміна стандартних тегів загального заголовка та підсумків (крім контрактів, які обробились вище)
         foreach (var (tag, val) in ctx.Variables)
@@ -180,9 +189,9 @@ public static class WaybillExcelService
         // 8. Додаємо рядок знижки, якщо його не було в шаблоні, але загальна знижка в документі > 0
         if (discCell == null && doc.DiscountAmount > 0)
         {
-            // If {{total}} was already replaced in step 3, the search falls back to the "Всього із
-            // ПДВ" label, and the discount row is inserted above that row.
-            var totalCell = ws.Search("{{total}}", CompareOptions.Ordinal, false).FirstOrDefault() ??
+            // Without a {{total}} cell the "Всього із ПДВ" label is used, and the discount row is
+            // inserted above that row.
+            var totalCell = totalTagRange?.FirstCell() ??
                             ws.Search("Всього із ПДВ", CompareOptions.Ordinal, false).FirstOrDefault();
             if (totalCell != null)
             {
@@ -218,7 +227,7 @@ public static class WaybillExcelService
         ws.PageSetup.PrintAreas.Clear(); // Прибираємо обмежуючий Print Area
 
         var safeNum = string.IsNullOrWhiteSpace(doc.DocNumber) ? "б_н" : FileNameHelper.ToSafeFileName(doc.DocNumber);
-        string outPath = Path.Combine(Path.GetTempPath(), $"Видаткова_накладна_{safeNum}_{DateTime.Now:yyyyMMddHHmmss}.xlsx");
+        string outPath = Path.Combine(Path.GetTempPath(), $"{fileNamePrefix}_{safeNum}_{DateTime.Now:yyyyMMddHHmmss}.xlsx");
 
         workbook.SaveAs(outPath);
 
