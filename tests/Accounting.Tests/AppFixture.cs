@@ -65,6 +65,8 @@ public sealed class AppFixture : IAsyncLifetime
             ["XDG_CACHE_HOME"] = Path.Combine(Work, "cache"),
         };
         foreach (var (k, v) in env) Environment.SetEnvironmentVariable(k, v);
+        // As the program's start (WinUI.App) does before anything else; the sidebar reads the version through it.
+        Velopack.VelopackApp.Build().Run();
         App = MauiProgram.CreateMauiApp();
     }
 
