@@ -155,7 +155,7 @@ public class CompanyService
                 {
                     // A new owner whose tax id already exists is merged into the stored person:
                     // the incoming fields overwrite it, and no duplicate person is created.
-                    if (company.Person != null && company.Person.Id == 0 && !string.IsNullOrWhiteSpace(company.Person.TaxId))
+                    if (company.Person != null && !string.IsNullOrWhiteSpace(company.Person.TaxId))
                     {
                         var existingPerson = await db.Persons.FirstOrDefaultAsync(p => p.TaxId == company.Person.TaxId);
                         if (existingPerson != null)

@@ -108,7 +108,7 @@ public class CounterpartyService
         if (counterparty.Id == 0)
         {
             // Перевірка на існуючу особу фізлиця (якщо є Person із TaxId)
-            if (counterparty.Type != CounterpartyType.LegalEntity && counterparty.Person != null && counterparty.Person.Id == 0 && !string.IsNullOrWhiteSpace(counterparty.Person.TaxId))
+            if (counterparty.Type != CounterpartyType.LegalEntity && counterparty.Person != null && !string.IsNullOrWhiteSpace(counterparty.Person.TaxId))
             {
                 // Reuses an existing Person with the same tax code instead of adding a second
                 // record for the same individual; the incoming data overwrites the stored fields

@@ -69,8 +69,7 @@ namespace ElbeDor.Components.Features.Settings
                 foreach (var unit in unitsList)
                 {
                     builder.OpenElement(20, "tr");
-                    // Inactive rows are shown faded. With showInactive false this normally won't
-                    // happen, since inactive units aren't loaded.
+                    // Inactive rows are shown faded.
                     builder.AddAttribute(21, "class", unit.IsActive ? "" : "opacity-50");
 
                     builder.OpenElement(22, "td");
@@ -389,10 +388,8 @@ namespace ElbeDor.Components.Features.Settings
 
         private async Task LoadUnits()
         {
-            // Only active units are fetched. A unit switched off in the table or saved with
-            // IsActive false drops out of the list on the next load, and can't be switched back on
-            // from this tab.
-            unitsList = await UnitService.GetAllAsync(activeOnly: true);
+            // Inactive units are fetched too, so a unit switched off here can be switched back on.
+            unitsList = await UnitService.GetAllAsync();
         }
 
         private async Task ToggleActive(int id)
