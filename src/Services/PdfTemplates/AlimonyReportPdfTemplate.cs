@@ -75,7 +75,7 @@ public static class AlimonyReportPdfTemplate
                         row.RelativeItem().Column(c =>
                         {
                             c.Item().Text($"Від кого: {compHeader}").FontSize(8.5f);
-                            c.Item().Text($"Адреса: {company.Address ?? "—"}").FontSize(8.5f);
+                            c.Item().Text($"Адреса: {(string.IsNullOrEmpty(company.DisplayAddress) ? "—" : company.DisplayAddress)}").FontSize(8.5f);
                         });
 
                         row.RelativeItem().AlignRight().Column(c =>
