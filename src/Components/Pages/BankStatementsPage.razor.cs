@@ -1028,7 +1028,7 @@ public class BankStatementsPage : ComponentBase, IDisposable
             {
                 await StatementService.HardDeleteTransactionsAsync(ids);
                 selectedIds.Clear();
-                CloseDeleteModal();
+                showDeleteModal = false;
                 await LoadData();
                 Toast.ShowSuccess("Операції остаточно видалено з бази.", "Успішно");
             }
@@ -1036,7 +1036,7 @@ public class BankStatementsPage : ComponentBase, IDisposable
             {
                 await StatementService.SoftDeleteTransactionsAsync(ids);
                 selectedIds.Clear();
-                CloseDeleteModal();
+                showDeleteModal = false;
                 await LoadData();
                 Toast.ShowWarning("Операції переміщено в корзину.", "Увага");
             }

@@ -1005,8 +1005,7 @@ namespace ElbeDor.Components.Pages
         }
 
         /// <summary>
-        /// The title is captured before the call, because CloseDeleteModal clears docToDelete
-        /// before the toast is shown.
+        /// The title is captured before the call, for the toast shown after the list reloads.
         /// </summary>
         private async Task ConfirmDeleteDocument()
         {
@@ -1020,8 +1019,7 @@ namespace ElbeDor.Components.Pages
                 if (isHardDelete)
                 {
                     await DocService.HardDeleteAsync(docToDelete.Id);
-                    // isActionBusy is still true here, so this call would return without closing.
-                    CloseDeleteModal();
+                    showDeleteModal = false;
                     await LoadData();
                     Toast.ShowSuccess($"Документ «{title}» остаточно видалено!", "Успішно");
                 }
@@ -1029,7 +1027,7 @@ namespace ElbeDor.Components.Pages
                 {
                     // Archiving keeps the document so it can be restored from the archive tab.
                     await DocService.ArchiveAsync(docToDelete.Id);
-                    CloseDeleteModal();
+                    showDeleteModal = false;
                     await LoadData();
                     Toast.ShowWarning($"Документ «{title}» переміщено в корзину.", "Увага");
                 }

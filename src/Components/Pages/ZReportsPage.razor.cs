@@ -669,8 +669,6 @@ namespace ElbeDor.Components.Pages
             try
             {
                 // The single-report path relies on the Ask methods having set reportToDelete.
-                // CloseDeleteModal nulls it, but only after the list has been built, so the id is
-                // captured first.
                 List<int> deleteList = isBatchDelete
                     ? selectedIds.ToList()
                     : new List<int> { reportToDelete!.Id };
@@ -679,12 +677,8 @@ namespace ElbeDor.Components.Pages
                 {
                     await ReportService.HardDeleteZReportsAsync(deleteList);
 
-                    // CloseDeleteModal returns early while isOperationBusy is true, and the flag
-                    // is still true here. This call therefore does not close the modal or reset
-                    // its flags. The modal stays open until it is closed again after the finally
-                    // block.
                     selectedIds.Clear();
-                    CloseDeleteModal();
+                    showDeleteModal = false;
                     await LoadData();
 
                     Toast.ShowSuccess("Z-звіти остаточно видалено з бази.", "Успішно");
@@ -694,7 +688,7 @@ namespace ElbeDor.Components.Pages
                     await ReportService.SoftDeleteZReportsAsync(deleteList);
 
                     selectedIds.Clear();
-                    CloseDeleteModal();
+                    showDeleteModal = false;
                     await LoadData();
 
                     // The soft-delete path shows a warning toast instead of a success toast. Both

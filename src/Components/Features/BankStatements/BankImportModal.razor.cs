@@ -432,8 +432,10 @@ public class BankImportModal : ComponentBase
         isNewCompany = result.IsNewCompanyDetected;
 
         // Reset before matching so a flag from an earlier file cannot carry over. An empty IBAN
-        // leaves it false and keeps the current target account.
+        // leaves it false and keeps the current target account. The list is reloaded because the
+        // import service has just added the statement's account to the detected company.
         isNewAccountDetected = false;
+        companyAccounts = await StatementService.GetCompanyBankAccountsAsync(CompanyId);
         if (!string.IsNullOrWhiteSpace(suggestedIban))
         {
             // Spaces and letter case are ignored on both sides. For example "ua21 3223..." and
