@@ -70,14 +70,14 @@ namespace ElbeDor.Services
                     // The schedule entry is matched by document id or by order number, and the
                     // first match is taken. An entry that shares the number with another order can
                     // therefore be picked. A null result is passed on to the generator.
-                    var vacOrder = await db.VacationSchedules.FirstOrDefaultAsync(v => v.OrderDocumentId == doc.Id || v.OrderNumber == doc.DocumentNumber);
+                    var vacOrder = await db.VacationSchedules.Include(v => v.ApplicationDocument).FirstOrDefaultAsync(v => v.OrderDocumentId == doc.Id || v.OrderNumber == doc.DocumentNumber);
                     filePath = await VacationOrderDocxService.GenerateAsync(comp, emp, doc, vacOrder);
                     break;
                 case DocumentType.UnpaidVacationApplication:
                     filePath = await VacationStatementDocxService.GenerateAsync(comp, emp, doc, db);
                     break;
                 case DocumentType.UnpaidVacationOrder:
-                    var unpaidVacOrder = await db.VacationSchedules.FirstOrDefaultAsync(v => v.OrderDocumentId == doc.Id || v.OrderNumber == doc.DocumentNumber);
+                    var unpaidVacOrder = await db.VacationSchedules.Include(v => v.ApplicationDocument).FirstOrDefaultAsync(v => v.OrderDocumentId == doc.Id || v.OrderNumber == doc.DocumentNumber);
                     filePath = await VacationOrderDocxService.GenerateAsync(comp, emp, doc, unpaidVacOrder);
                     break;
                 case DocumentType.MobilizationOrder:

@@ -44,7 +44,8 @@ public static class VacationOrderDocxService
         var daysCount = vacation?.DaysCount ?? 24;
         // The end date is inclusive: a start on 01.06 with 24 days gives 24.06, not 25.06.
         var vacationEnd = vacation?.EndDate ?? vacationStart.AddDays(daysCount - 1);
-        var statementDate = employee?.StatementDate ?? today;
+        // The basis is the leave application; the employee's StatementDate is the hire statement's.
+        var statementDate = vacation?.ApplicationDocument?.CreatedAt ?? employee?.StatementDate ?? today;
         var isFop = company?.CompanyType == CompanyType.Fop;
 
         // Either the schedule flag or the document type makes the order unpaid; that switches the

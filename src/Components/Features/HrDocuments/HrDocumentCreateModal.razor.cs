@@ -98,6 +98,7 @@ public partial class HrDocumentCreateModal : ComponentBase
             effectiveDate = EditingDocument.EffectiveDate.HasValue
                 ? DateTime.SpecifyKind(EditingDocument.EffectiveDate.Value.Date, DateTimeKind.Utc)
                 : docDate;
+            periodStartDate = effectiveDate;
 
             durationDaysValue = EditingDocument.DurationDays ?? 14;
             newSalaryValue = EditingDocument.SnapshotSalary ?? 0m;
@@ -170,7 +171,7 @@ public partial class HrDocumentCreateModal : ComponentBase
             }
             else
             {
-                effectiveDate = docDate;
+                effectiveDate = periodStartDate = docDate;
                 durationDaysValue = selectedType == DocumentType.VacationApplication ? 24 : 14;
 
                 if (selectedType == DocumentType.DismissalOrder && selectedEmployeeId.HasValue)
@@ -602,7 +603,8 @@ public partial class HrDocumentCreateModal : ComponentBase
         {
             await OnSave.InvokeAsync((
                 selectedCompanyId, selectedEmployeeId.Value, selectedType, docNumber, docNotes, docDate,
-                IsEffectiveDateNeeded ? effectiveDate : docDate,
+                // A vacation application starts on the date entered in its own field.
+                IsEffectiveDateNeeded ? effectiveDate : selectedType is DocumentType.VacationApplication or DocumentType.UnpaidVacationApplication ? periodStartDate : docDate,
                 (dReasonText, newSalaryValue, newPositionValue, newProfessionCodeValue, duration)
             ));
             // The dialog closes only if the save handler completes without throwing; on an
