@@ -496,7 +496,7 @@ namespace ElbeDor.Services;
                     Date = date,
                     BankAmount = bankTotal,
                     CashAmount = cashSales,
-                    ReturnedAmount = returnedFromTax,
+                    ReturnedAmount = returnedFromTax + zForDate.Sum(z => z.ReturnAmount),
                     GoodsExpenseAmount = goodsExpense
                 });
             }
