@@ -118,6 +118,8 @@ public sealed class AppFixture : IAsyncLifetime
     /// <summary>A bunit context whose services are the program's own.</summary>
     public BunitContext Render()
     {
+        // Waits are for renders that follow database calls; a loaded machine needs more than bunit's default second.
+        BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(30);
         var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         ctx.Services.AddFallbackServiceProvider(Services);

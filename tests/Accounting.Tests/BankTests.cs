@@ -51,7 +51,7 @@ public class BankTests(AppFixture app)
     }
 
     private static void Click(IRenderedComponent<BankStatementsPage> cut, string text, string scope = "") =>
-        cut.WaitForAssertion(() => cut.FindAll(scope + " button").First(b => b.TextContent.Contains(text)).Click(), TimeSpan.FromSeconds(10));
+        cut.WaitForAssertion(() => cut.FindAll(scope + " button").First(b => b.TextContent.Contains(text) && !b.HasAttribute("disabled")).Click(), TimeSpan.FromSeconds(10));
 
     /// <summary>Gives every review row still without a category the "other" category of its direction, then imports.</summary>
     private static void CategoriseAndImport(IRenderedComponent<BankStatementsPage> cut)

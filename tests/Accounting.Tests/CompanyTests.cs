@@ -25,7 +25,7 @@ public class CompanyTests(AppFixture app)
         var card = await File.ReadAllBytesAsync(Path.Combine(AppContext.BaseDirectory, "Data", "dps-card.xlsx"));
         cut.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(card, "card.xlsx"));
         cut.WaitForAssertion(() => Assert.Contains("Коваль", cut.Markup), TimeSpan.FromSeconds(10));
-        cut.FindAll("button").First(b => b.TextContent.Trim() == "Зберегти").Click();
+        await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Trim() == "Зберегти").ClickAsync(new()));
         await saved.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
         var company = Assert.Single(await companies.GetCompaniesAsync());

@@ -22,13 +22,13 @@ public class CounterpartyTests(AppFixture app)
         var cut = ctx.Render<CounterpartiesPage>();
         cut.WaitForAssertion(() => cut.FindAll("button").First(b => b.TextContent.Contains("Додати контрагента")).Click());
 
-        cut.Find("input[maxlength='10']").Change("3012345678");
-        cut.Find("button[title='Знайти людину за ІПН та підставити дані']").Click();
+        await cut.InvokeAsync(() => cut.Find("input[maxlength='10']").ChangeAsync("3012345678"));
+        await cut.InvokeAsync(() => cut.Find("button[title='Знайти людину за ІПН та підставити дані']").ClickAsync(new()));
         cut.WaitForAssertion(() => Assert.Equal("Бондар", cut.Find("input[placeholder='Шевченко']").GetAttribute("value")));
-        cut.FindAll("button").First(b => b.TextContent.Contains("3. Банківський рахунок")).Click();
-        cut.Find("input[placeholder='UA213052990000026001234567890']").Input("UA21 3052 9900 0002 6001 2345 6789 1");
+        await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Contains("3. Банківський рахунок")).ClickAsync(new()));
+        await cut.InvokeAsync(() => cut.Find("input[placeholder='UA213052990000026001234567890']").InputAsync("UA21 3052 9900 0002 6001 2345 6789 1"));
         cut.WaitForAssertion(() => Assert.Equal("305299", cut.Find("input[placeholder='305299']").GetAttribute("value")));
-        cut.FindAll("button").First(b => b.TextContent.Trim() == "Зберегти").Click();
+        await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Trim() == "Зберегти").ClickAsync(new()));
         cut.WaitForAssertion(() => Assert.Contains("ФОП Бондар Андрій Миколайович", cut.Find("table").TextContent), TimeSpan.FromSeconds(10));
 
         var saved = Assert.Single(await app.Get<CounterpartyService>().GetCounterpartiesAsync());
@@ -84,12 +84,12 @@ public class CounterpartyTests(AppFixture app)
 
         Assert.Equal(25, cut.FindAll("tbody tr").Count);
         Assert.Equal("Контрагент 04", FirstName());
-        cut.FindAll("th").First(th => th.TextContent.Contains("Тип / Назва")).Click();
+        await cut.InvokeAsync(() => cut.FindAll("th").First(th => th.TextContent.Contains("Тип / Назва")).ClickAsync(new()));
         Assert.Equal("Контрагент 01", FirstName());
-        cut.FindAll("th").First(th => th.TextContent.Contains("Тип / Назва")).Click();
+        await cut.InvokeAsync(() => cut.FindAll("th").First(th => th.TextContent.Contains("Тип / Назва")).ClickAsync(new()));
         Assert.Equal("Контрагент 30", FirstName());
 
-        cut.Find("button[title='Наступна сторінка']").Click();
+        await cut.InvokeAsync(() => cut.Find("button[title='Наступна сторінка']").ClickAsync(new()));
         Assert.Equal(5, cut.FindAll("tbody tr").Count);
         Assert.Equal("Контрагент 05", FirstName());
         Assert.Equal("2 з 2 сторінок (30 записів)", cut.Find(".e-pagerinfo").TextContent);

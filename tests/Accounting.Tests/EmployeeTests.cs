@@ -24,6 +24,8 @@ public class EmployeeTests(AppFixture app)
         await HrKit.SetAsync(cut, "select", "Female");
 
         await HrKit.ClickAsync(cut, "2. Посада та оклад");
+        // The selector searches the classifier its first render starts loading; typing waits for that, as a user would.
+        await app.Get<ProfessionService>().EnsureLoadedAsync();
         await HrKit.SetAsync(cut, "[placeholder^='Введіть перші літери посади']", "Бухгал");
         await HrKit.ClickAsync(cut, "Бухгалтер КП: 3433");
         await HrKit.SetAsync(cut, "[placeholder='8000.00']", "12000");

@@ -50,7 +50,13 @@ public class HrDocumentTests(AppFixture app)
         Assert.Contains(PayrollKit.Flat("12 000,00 грн"), pdf);
 
         await HrKit.RowClickAsync(cut, "1-К", "Редагувати документ");
-        await HrKit.SetAsync(cut, "[placeholder='1-К']", "1-К/26");
+        // The modal fills itself from the document asynchronously after it opens; the number is typed until it stays.
+        await PayrollKit.EventuallyAsync(async () =>
+        {
+            await HrKit.SetAsync(cut, "[placeholder='1-К']", "1-К/26");
+            await Task.Delay(200);
+            return cut.Find("[placeholder='1-К']").GetAttribute("value");
+        }, number => Assert.Equal("1-К/26", number));
         await HrKit.ClickAsync(cut, "Зберегти документ");
         cut.WaitForAssertion(() => Assert.Contains(HrKit.Sync(() => docs.GetDocumentsAsync(company.Id)), d => d.DocumentNumber == "1-К/26"), PayrollKit.Wait);
 
@@ -183,8 +189,7 @@ internal static class HrKit
         var flat = PayrollKit.Flat(button);
         AngleSharp.Dom.IElement? Find() => cut.FindAll(within + " button").FirstOrDefault(b => b.GetAttribute("title") == button || PayrollKit.Flat(b.TextContent) == flat)
             ?? cut.FindAll(within + " button").FirstOrDefault(b => PayrollKit.Flat(b.TextContent).StartsWith(flat));
-        cut.WaitForAssertion(() => Assert.NotNull(Find()), PayrollKit.Wait);
-        await cut.InvokeAsync(() => Find()!.Click());
+        await PayrollKit.ActAsync(cut, Find, b => b.Click());
     }
 
     /// <summary>Clicks the button titled <paramref name="title"/> in the table row that holds <paramref name="rowText"/>.</summary>
@@ -192,19 +197,16 @@ internal static class HrKit
     {
         AngleSharp.Dom.IElement? Find() => cut.FindAll("tr").Where(r => r.TextContent.Contains(rowText))
             .Select(r => r.QuerySelector($"button[title='{title}']")).FirstOrDefault(b => b != null);
-        cut.WaitForAssertion(() => Assert.NotNull(Find()), PayrollKit.Wait);
-        await cut.InvokeAsync(() => Find()!.Click());
+        await PayrollKit.ActAsync(cut, Find, b => b.Click());
     }
 
     /// <summary>Types into the element (input or change event, whichever it listens to); "selector >> n" takes the n-th match.</summary>
-    public static async Task SetAsync<T>(IRenderedComponent<T> cut, string selector, string value) where T : IComponent
+    public static Task SetAsync<T>(IRenderedComponent<T> cut, string selector, string value) where T : IComponent
     {
         var parts = selector.Split(" >> ");
         var n = parts.Length > 1 ? int.Parse(parts[1]) : 0;
-        cut.WaitForAssertion(() => Assert.True(cut.FindAll(parts[0]).Count > n), PayrollKit.Wait);
-        await cut.InvokeAsync(() =>
+        return PayrollKit.ActAsync(cut, () => cut.FindAll(parts[0]).ElementAtOrDefault(n), e =>
         {
-            var e = cut.FindAll(parts[0])[n];
             if (e.HasAttribute("blazor:oninput")) e.Input(value);
             else e.Change(value);
         });

@@ -67,9 +67,9 @@ public class NomenclatureTests(AppFixture app)
         // The guess takes "Код УКТЗЕД" for the unit; the user gives it and "Од. виміру" their roles.
         var roles = cut.FindAll("table select");
         Assert.Equal("Unit", roles[1].GetAttribute("value"));
-        roles[1].Change("ClassifierCode");
-        cut.FindAll("table select")[2].Change("Unit");
-        cut.FindAll("button").First(b => b.TextContent.Contains("Застосувати мапінг")).Click();
+        await cut.InvokeAsync(() => cut.FindAll("table select")[1].ChangeAsync("ClassifierCode"));
+        await cut.InvokeAsync(() => cut.FindAll("table select")[2].ChangeAsync("Unit"));
+        await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Contains("Застосувати мапінг")).ClickAsync(new()));
         cut.WaitForAssertion(() => cut.FindAll("button").First(b => b.TextContent.Contains("Імпортувати обрані")).Click());
         await imported.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
@@ -112,30 +112,30 @@ public class NomenclatureTests(AppFixture app)
         await using var ctx = app.Render();
         var cut = ctx.Render<UnitsSettingsTab>();
         AngleSharp.Dom.IElement Row() => cut.FindAll("tbody tr").Single(r => r.TextContent.Contains("Пара"));
-        void Save() => cut.FindAll("button").Last(b => b.TextContent.Trim() == "Зберегти").Click();
+        Task Save() => cut.InvokeAsync(() => cut.FindAll("button").Last(b => b.TextContent.Trim() == "Зберегти").ClickAsync(new()));
 
         cut.WaitForAssertion(() => Assert.Contains("Штука", cut.Markup));
-        cut.FindAll("button").First(b => b.TextContent.Contains("Додати одиницю")).Click();
-        cut.Find("input[placeholder='напр. шт, послуга, кг']").Change("пар");
-        cut.Find("input[placeholder='напр. 2009, 2454']").Change("2030");
-        cut.Find("input[placeholder='напр. Штука, Послуга, Кілограм']").Change("Пара");
-        Save();
+        await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Contains("Додати одиницю")).ClickAsync(new()));
+        await cut.InvokeAsync(() => cut.Find("input[placeholder='напр. шт, послуга, кг']").ChangeAsync("пар"));
+        await cut.InvokeAsync(() => cut.Find("input[placeholder='напр. 2009, 2454']").ChangeAsync("2030"));
+        await cut.InvokeAsync(() => cut.Find("input[placeholder='напр. Штука, Послуга, Кілограм']").ChangeAsync("Пара"));
+        await Save();
         cut.WaitForAssertion(() => Assert.Contains("2030", Row().TextContent));
 
-        Row().QuerySelector("[title='Редагувати']")!.Click();
-        cut.Find("input[placeholder='напр. Штука, Послуга, Кілограм']").Change("Пара взуття");
-        Save();
+        await cut.InvokeAsync(() => Row().QuerySelector("[title='Редагувати']")!.ClickAsync(new()));
+        await cut.InvokeAsync(() => cut.Find("input[placeholder='напр. Штука, Послуга, Кілограм']").ChangeAsync("Пара взуття"));
+        await Save();
         cut.WaitForAssertion(() => Assert.Contains("Пара взуття", Row().TextContent));
 
         // A unit switched off stays in the list, faded, and can be switched on again.
-        Row().QuerySelector("input[type=checkbox]")!.Change(false);
+        await cut.InvokeAsync(() => Row().QuerySelector("input[type=checkbox]")!.ChangeAsync(false));
         cut.WaitForAssertion(() => Assert.Equal("opacity-50", Row().GetAttribute("class")));
         Assert.DoesNotContain(await units.GetAllAsync(activeOnly: true), u => u.Symbol == "пар");
-        Row().QuerySelector("input[type=checkbox]")!.Change(true);
+        await cut.InvokeAsync(() => Row().QuerySelector("input[type=checkbox]")!.ChangeAsync(true));
         cut.WaitForAssertion(() => Assert.DoesNotContain("opacity-50", Row().GetAttribute("class") ?? ""));
 
-        Row().QuerySelector("[title='Видалити']")!.Click();
-        cut.FindAll("button").First(b => b.TextContent.Contains("Так, видалити")).Click();
+        await cut.InvokeAsync(() => Row().QuerySelector("[title='Видалити']")!.ClickAsync(new()));
+        await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Contains("Так, видалити")).ClickAsync(new()));
         cut.WaitForAssertion(() => Assert.DoesNotContain(cut.FindAll("tbody tr"), r => r.TextContent.Contains("Пара")));
         Assert.DoesNotContain(await units.GetAllAsync(), u => u.Symbol == "пар");
     }

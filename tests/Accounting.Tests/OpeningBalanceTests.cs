@@ -24,13 +24,16 @@ public class OpeningBalanceTests(AppFixture app)
         await PayrollKit.ClickAsync(cut, "Зберегти налаштування ФОП");
 
         await PayrollKit.ClickAsync(cut, "2. Залишки відпусток");
+        cut.WaitForAssertion(() => cut.Find("tbody input[type=number]"), PayrollKit.Wait);
         await cut.InvokeAsync(() => cut.Find("tbody input[type=number]").Change("6"));
         await PayrollKit.ClickAsync(cut, "Зберегти залишки відпусток");
 
         // History: the twelve months before the transition, filled from the salary, December corrected by hand.
         await PayrollKit.ClickAsync(cut, "3. Доходи для середньої ЗП (12 міс)");
         await cut.InvokeAsync(() => cut.Find("input[placeholder='Пошук працівника за ПІБ...']").Input("гнат"));
+        cut.WaitForAssertion(() => cut.Find("button.autocomplete-item"), PayrollKit.Wait);
         await cut.InvokeAsync(() => cut.Find("button.autocomplete-item").Click());
+        cut.WaitForAssertion(() => Assert.Equal(12, cut.FindAll("tbody input[step='0.01']").Count), PayrollKit.Wait);
         await PayrollKit.ClickAsync(cut, "Автозаповнити за окладом (12 міс)");
         await cut.InvokeAsync(() => cut.FindAll("tbody input[step='0.01']")[^1].Change("25000"));
         await PayrollKit.ClickAsync(cut, "Зберегти історію доходу");

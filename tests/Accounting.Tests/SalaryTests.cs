@@ -181,13 +181,23 @@ internal static class PayrollKit
         await timesheets.SaveTimesheetAsync(companyId, year, month, employees, await timesheets.GenerateAutoFilledNormAsync(companyId, year, month, employees));
     }
 
-    /// <summary>Waits for the enabled button whose title or text is <paramref name="button"/>, then finds and clicks it on the renderer's thread.</summary>
-    public static async Task ClickAsync<T>(IRenderedComponent<T> cut, string button) where T : IComponent
+    /// <summary>Looks on the renderer's thread until <paramref name="find"/> finds the element, then acts on it there. It polls:
+    /// a wait keyed to the renders of <paramref name="cut"/> misses what a child component renders by itself.</summary>
+    public static async Task ActAsync<T>(IRenderedComponent<T> cut, Func<AngleSharp.Dom.IElement?> find, Action<AngleSharp.Dom.IElement> act) where T : IComponent
     {
-        bool Match(AngleSharp.Dom.IElement b) => (b.GetAttribute("title") == button || b.TextContent.Trim() == button) && !b.HasAttribute("disabled");
-        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("button"), Match), Wait);
-        await cut.InvokeAsync(() => cut.FindAll("button").First(Match).Click());
+        for (var started = DateTime.UtcNow; ; await Task.Delay(50))
+        {
+            var done = false;
+            await cut.InvokeAsync(() => { if (find() is { } e) { act(e); done = true; } });
+            if (done) return;
+            if (DateTime.UtcNow - started > Wait) throw new TimeoutException("Not on the screen: " + cut.Markup[..Math.Min(cut.Markup.Length, 2000)]);
+        }
     }
+
+    /// <summary>Waits for the enabled button whose title or text is <paramref name="button"/>, then finds and clicks it on the renderer's thread.</summary>
+    public static Task ClickAsync<T>(IRenderedComponent<T> cut, string button) where T : IComponent =>
+        ActAsync(cut, () => cut.FindAll("button").FirstOrDefault(b => (b.GetAttribute("title") == button || b.TextContent.Trim() == button) && !b.HasAttribute("disabled")),
+            b => b.Click());
 
     public static Task<string> OpenedAsync<T>(IRenderedComponent<T> cut, string button) where T : IComponent => OpenedAsync(cut, () => ClickAsync(cut, button));
 
@@ -200,9 +210,8 @@ internal static class PayrollKit
         try
         {
             await act();
-            var path = "";
-            cut.WaitForAssertion(() => Assert.NotEqual("", path = Regex.Match(output.ToString(), @"\[Launcher\] open (.+)").Groups[1].Value.Trim()), Wait);
-            return path;
+            return await EventuallyAsync(() => Task.FromResult(Regex.Match(output.ToString(), @"\[Launcher\] open (.+)").Groups[1].Value.Trim()),
+                path => Assert.NotEqual("", path));
         }
         finally { Console.SetError(error); }
     }

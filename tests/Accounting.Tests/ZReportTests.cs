@@ -19,7 +19,7 @@ public class ZReportTests(AppFixture app)
         var cut = ctx.Render<ZReportsPage>();
         cut.WaitForAssertion(() => cut.FindAll("select").First(s => s.TextContent.Contains("Всі місяці")).Change("0"));
         cut.WaitForAssertion(() => cut.Find("input[placeholder='2026']").Change("2026"));
-        cut.WaitForAssertion(() => cut.FindAll("button").First(b => b.TextContent.Contains("Завантажити Z-звіти")).Click());
+        cut.WaitForAssertion(() => cut.FindAll("button").First(b => b.TextContent.Contains("Завантажити Z-звіти") && !b.HasAttribute("disabled")).Click());
         var file = await File.ReadAllBytesAsync(Path.Combine(AppContext.BaseDirectory, "Data", "z-reports.xlsx"));
         cut.WaitForAssertion(() => cut.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(file, "z-reports.xlsx")));
         cut.WaitForAssertion(() => cut.FindAll(".app-modal-backdrop button").First(b => b.TextContent.Contains("Імпортувати обрані")).Click(), TimeSpan.FromSeconds(10));
