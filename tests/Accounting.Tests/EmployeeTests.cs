@@ -16,6 +16,8 @@ public class EmployeeTests(AppFixture app)
         await app.CreateCompanyAsync();
         await using var ctx = app.Render();
         var cut = ctx.Render<EmployeesPage>();
+        // The form takes its fields from the page again whenever the page redraws, so typing starts once the list is loaded.
+        await PayrollKit.ActAsync(cut, () => cut.FindAll("input.search-input:not([disabled])").FirstOrDefault(), _ => { });
         await HrKit.ClickAsync(cut, "Додати працівника");
         await HrKit.SetAsync(cut, "[placeholder='Введіть 10 цифр ІПН']", "3123456789");
         await HrKit.SetAsync(cut, "[placeholder='Шевченко']", "Коваленко");
