@@ -45,7 +45,7 @@ public class HrDocumentTests(AppFixture app)
         cut.WaitForAssertion(() => Assert.Equal(("Працює", new DateTime(2026, 2, 2)), (Emp().StatusText, Emp().HireDate!.Value.Date)), PayrollKit.Wait);
 
         // The order converted to PDF holds the accusative name and the salary.
-        var pdf = string.Concat(PayrollKit.PdfPages(await PayrollKit.OpenedAsync(cut, () => HrKit.RowClickAsync(cut, "1-К", "Зберегти PDF"))));
+        var pdf = string.Concat(PayrollKit.PdfPages(await PayrollKit.OpenedAsync(() => HrKit.RowClickAsync(cut, "1-К", "Зберегти PDF"))));
         Assert.Contains(PayrollKit.Flat("ПРИЙНЯТИ КОВАЛЕНКО Ольгу Петрівну"), pdf);
         Assert.Contains(PayrollKit.Flat("12 000,00 грн"), pdf);
 
@@ -159,7 +159,7 @@ public class HrDocumentTests(AppFixture app)
         var failures = new List<string>();
         foreach (var doc in await docs.GetDocumentsAsync(company.Id))
         {
-            var path = await HrKit.OpenedAsync(() => print.PrintDocumentAsync(doc, company, emp));
+            var path = await PayrollKit.OpenedAsync(() => print.PrintDocumentAsync(doc, company, emp));
             var text = Regex.Replace(PayrollKit.DocxText(path), @"\s+", " ");
             failures.AddRange(expected[doc.Type].Where(s => !Regex.IsMatch(text, s.Replace("(", @"\(").Replace(")", @"\)"))).Select(s => $"{doc.Type}: {s}"));
             if (text.Contains("{{")) failures.Add($"{doc.Type}: {{{{");
@@ -218,15 +218,4 @@ internal static class HrKit
 
     /// <summary>A service read inside a wait: run off the renderer's thread, whose context the service's awaits would need.</summary>
     public static T Sync<T>(Func<Task<T>> read) => Task.Run(read).GetAwaiter().GetResult();
-
-    /// <summary>Acts through a service and returns the file the launcher stand-in was asked to open.</summary>
-    public static async Task<string> OpenedAsync(Func<Task> act)
-    {
-        var output = new StringWriter();
-        var error = Console.Error;
-        Console.SetError(TextWriter.Synchronized(output));
-        try { await act(); }
-        finally { Console.SetError(error); }
-        return Regex.Match(output.ToString(), @"\[Launcher\] open (.+)").Groups[1].Value.Trim();
-    }
 }

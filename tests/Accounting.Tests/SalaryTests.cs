@@ -51,14 +51,14 @@ public class SalaryTests(AppFixture app)
 
         Task RowButtonAsync(string name, string title) => cut.InvokeAsync(() =>
             cut.FindAll("tr").First(r => r.TextContent.Contains(name)).QuerySelector($"button[title^='{title}']")!.Click());
-        var slip = PayrollKit.PdfPages(await PayrollKit.OpenedAsync(cut, () => RowButtonAsync("Мельник", "Розрахунковий листок")));
+        var slip = PayrollKit.PdfPages(await PayrollKit.OpenedAsync(() => RowButtonAsync("Мельник", "Розрахунковий листок")));
         Assert.Single(slip);
         Assert.Contains(PayrollKit.Flat("Працівник (ПІБ): Мельник Олена Петрівна"), slip[0]);
         Assert.Contains(PayrollKit.Flat($"15 роб.дн. {10227.27m:N2}"), slip[0]);
-        var payout = PayrollKit.PdfPages(await PayrollKit.OpenedAsync(cut, () => RowButtonAsync("Мельник", "Окремий платіж")));
+        var payout = PayrollKit.PdfPages(await PayrollKit.OpenedAsync(() => RowButtonAsync("Мельник", "Окремий платіж")));
         Assert.Contains(PayrollKit.Flat($"№ Р-{melnyk.Id}"), payout[0]);
         Assert.Contains(PayrollKit.Flat("Мельник Олена Петрівна 2 625.00"), payout[0]);
-        var alimony = PayrollKit.PdfPages(await PayrollKit.OpenedAsync(cut, () => RowButtonAsync("Коваленко", "Звіт про відрахування аліментів")));
+        var alimony = PayrollKit.PdfPages(await PayrollKit.OpenedAsync(() => RowButtonAsync("Коваленко", "Звіт про відрахування аліментів")));
         Assert.Single(alimony);
         Assert.Contains(PayrollKit.Flat("Боржник (платник аліментів): Коваленко Олена Петрівна"), alimony[0]);
         Assert.Contains(PayrollKit.Flat($"Фактично утримана сума аліментів {3850m:N2} грн"), alimony[0]);
@@ -199,10 +199,10 @@ internal static class PayrollKit
         ActAsync(cut, () => cut.FindAll("button").FirstOrDefault(b => (b.GetAttribute("title") == button || b.TextContent.Trim() == button) && !b.HasAttribute("disabled")),
             b => b.Click());
 
-    public static Task<string> OpenedAsync<T>(IRenderedComponent<T> cut, string button) where T : IComponent => OpenedAsync(cut, () => ClickAsync(cut, button));
+    public static Task<string> OpenedAsync<T>(IRenderedComponent<T> cut, string button) where T : IComponent => OpenedAsync(() => ClickAsync(cut, button));
 
     /// <summary>Acts and returns the file the launcher stand-in was asked to open (it writes "[Launcher] open &lt;path&gt;" to stderr).</summary>
-    public static async Task<string> OpenedAsync<T>(IRenderedComponent<T> cut, Func<Task> act) where T : IComponent
+    public static async Task<string> OpenedAsync(Func<Task> act)
     {
         var output = new StringWriter();
         var error = Console.Error;
