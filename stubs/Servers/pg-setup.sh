@@ -12,5 +12,5 @@ if [ -z "$(pg_lsclusters -h)" ]; then
     $sudo pg_createcluster "$(ls /usr/lib/postgresql | sort -V | tail -1)" main
 fi
 read -r ver name port status _ < <(pg_lsclusters -h | head -1)
-[ "$status" = online ] || $sudo pg_ctlcluster "$ver" "$name" start
+[ "$status" = online ] || $sudo pg_ctlcluster "$ver" "$name" start -- -t 600
 cd / && $sudo runuser -u postgres -- psql -q -p "$port" -c "ALTER USER postgres PASSWORD 'postgres'"

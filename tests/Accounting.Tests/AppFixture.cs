@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using Bunit;
 using ElbeDor.Domain;
@@ -7,6 +8,7 @@ using ElbeDor.Domain.Enums;
 using ElbeDor.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Hosting;
+using Npgsql;
 
 namespace ElbeDor.Tests;
 
@@ -130,6 +132,26 @@ public sealed class AppFixture : IAsyncLifetime
     {
         App?.Dispose();
         if (_servers is { HasExited: false }) { _servers.Kill(true); await _servers.WaitForExitAsync(); }
+
+        // The run's tenant databases and roles (names the stand-in made from [0-9a-f]) go, so runs don't pile them up.
+        var store = Path.Combine(Work, "servers", "store.json");
+        if (File.Exists(store))
+        {
+            NpgsqlConnection.ClearAllPools();
+            await using var conn = new NpgsqlConnection("Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=postgres");
+            await conn.OpenAsync();
+            foreach (var tenant in JsonDocument.Parse(await File.ReadAllTextAsync(store)).RootElement.GetProperty("Tenants").EnumerateArray())
+            {
+                var name = tenant.GetProperty("DatabaseName").GetString();
+                if (string.IsNullOrEmpty(name)) continue;
+                foreach (var sql in new[] { $"DROP DATABASE IF EXISTS \"{name}\" WITH (FORCE)", $"DROP ROLE IF EXISTS \"{name}\"" })
+                {
+                    await using var cmd = new NpgsqlCommand(sql, conn);
+                    await cmd.ExecuteNonQueryAsync();
+                }
+            }
+        }
+        Directory.Delete(Work, true);
     }
 
     private static string FindRoot()
