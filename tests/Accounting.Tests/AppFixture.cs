@@ -72,13 +72,16 @@ public sealed class AppFixture : IAsyncLifetime
         App = MauiProgram.CreateMauiApp();
     }
 
-    /// <summary>The e-mail code the cloud API stand-in wrote for this address (the newest one).</summary>
+    private readonly ConcurrentDictionary<string, int> _codesTaken = new();
+
+    /// <summary>The next e-mail code the cloud API stand-in wrote for this address, waiting for its line to be read.</summary>
     public async Task<string> CodeForAsync(string email)
     {
+        var n = _codesTaken.AddOrUpdate(email, 1, (_, c) => c + 1);
         for (var i = 0; i < 100; i++)
         {
-            var code = _serverOutput.Reverse().Select(l => Regex.Match(l, $@"code for {Regex.Escape(email)}: (\d+)"))
-                .FirstOrDefault(m => m.Success)?.Groups[1].Value;
+            var code = _serverOutput.Select(l => Regex.Match(l, $@"code for {Regex.Escape(email)}: (\d+)"))
+                .Where(m => m.Success).Skip(n - 1).FirstOrDefault()?.Groups[1].Value;
             if (code != null) return code;
             await Task.Delay(100);
         }
