@@ -101,8 +101,8 @@ namespace ElbeDor.Services
             return await db.PrimaryDocuments
                 .IgnoreQueryFilters()
                 .AsNoTracking()
-                .Include(d => d.Company)
-                .Include(d => d.Counterparty)
+                .Include(d => d.Company).ThenInclude(c => c!.Person)
+                .Include(d => d.Counterparty).ThenInclude(c => c!.Person)
                 .Include(d => d.BankAccount)
                 .Include(d => d.ParentDocument)
                 .Include(d => d.Items)

@@ -41,6 +41,21 @@ public class CompanyTests(AppFixture app)
     }
 
     [Fact]
+    public async Task Company_form_drops_the_legal_form_only_as_a_whole_word()
+    {
+        await app.SignUpAsync();
+        var saved = new TaskCompletionSource();
+        await using var ctx = app.Render();
+        var cut = ctx.Render<CompanyForm>(p => p
+            .Add(f => f.Company, new Company { CompanyType = CompanyType.LegalEntity, TaxSystem = TaxSystemType.General, Name = "ТОВ «Атлант Трейд»", TaxId = "41234568", DocumentPrefix = "АТ" })
+            .Add(f => f.AllKveds, new List<Kved>())
+            .Add(f => f.OnSaved, () => saved.TrySetResult()));
+        await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Trim() == "Зберегти").ClickAsync(new()));
+        await saved.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("Атлант Трейд", Assert.Single(await app.Get<CompanyService>().GetCompaniesAsync()).Name);
+    }
+
+    [Fact]
     public async Task Company_keeps_tax_history_and_is_archived_restored_and_deleted_by_its_dependencies()
     {
         await app.SignUpAsync();

@@ -128,6 +128,7 @@ public class DocumentTests(AppFixture app)
             Assert.Contains("1800.00", Row(ws, "Розробка сайту"));
             Assert.Contains("451.50", Row(ws, "Хостинг"));
             Assert.Equal("2566.70", Row(ws, "Всього із ПДВ").Last());
+            Assert.Contains(ws.CellsUsed(), c => c.GetString().Contains("Бондар А. М.")); // the director signs, not the company
         }
 
         var catalog = app.Get<NomenclatureService>();

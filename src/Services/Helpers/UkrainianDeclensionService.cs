@@ -4,13 +4,13 @@ using ElbeDor.Domain.Enums;
 namespace ElbeDor.Services.Helpers;
 
 /// <summary>
-/// Відмінювання прізвищ, імен та по батькові у родовому, давальному та знахідному відмінках.
+/// Відмінювання прізвищ, імен та по батькові у родовому, давальному, знахідному та орудному відмінках.
 /// Other cases, and words no rule covers, come back unchanged. An all-capitals word gets its
 /// ending in capitals.
 /// </summary>
 public static class UkrainianDeclensionService
 {
-    private const UkrainianGrammarCase G = UkrainianGrammarCase.Genitive, D = UkrainianGrammarCase.Dative, A = UkrainianGrammarCase.Accusative;
+    private const UkrainianGrammarCase G = UkrainianGrammarCase.Genitive, D = UkrainianGrammarCase.Dative, A = UkrainianGrammarCase.Accusative, I = UkrainianGrammarCase.Instrumental;
 
     // -ар surnames decline soft (Бондар → Бондаря) except these (Гончар → Гончара).
     private static readonly string[] HardAr = { "гончар", "комар", "макар", "захар", "назар" };
@@ -48,7 +48,7 @@ public static class UkrainianDeclensionService
     /// </summary>
     private static string Apply(string? s, UkrainianGrammarCase c, Func<string, (int Cut, string Add)> rule)
     {
-        if (string.IsNullOrWhiteSpace(s) || c is not (G or D or A)) return s?.Trim() ?? "";
+        if (string.IsNullOrWhiteSpace(s) || c is not (G or D or A or I)) return s?.Trim() ?? "";
         return string.Join("-", s.Trim().Split('-').Select(w =>
         {
             var (cut, add) = rule(w.ToLowerInvariant());
@@ -60,15 +60,17 @@ public static class UkrainianDeclensionService
     {
         if (male)
         {
-            if (w.Length > 3 && w.EndsWith("ий")) return (2, c == D ? "ому" : "ого");   // Грушевський → Грушевського
-            if (w == "швець") return (4, c == D ? "евцю" : "евця");
+            if (w.Length > 3 && w.EndsWith("ий")) return (2, c == D ? "ому" : c == I ? "им" : "ого");   // Грушевський → Грушевського
+            // -ов/-ев/-ін surnames take -им in the instrumental: Пушкін → Пушкіним.
+            if (c == I && w.Length > 4 && new[] { "ов", "ев", "єв", "ин", "ін", "їн" }.Any(w.EndsWith)) return (0, "им");
+            if (w == "швець") return (4, c == D ? "евцю" : c == I ? "евцем" : "евця");
             // The е of -ець drops: Кравець → Кравця, Стрілець → Стрільця.
-            if (w.Length > 4 && w.EndsWith("ець") && IsConsonant(w[^4])) return (3, (w[^4] == 'л' ? "ь" : "") + (c == D ? "цю" : "ця"));
+            if (w.Length > 4 && w.EndsWith("ець") && IsConsonant(w[^4])) return (3, (w[^4] == 'л' ? "ь" : "") + (c == D ? "цю" : c == I ? "цем" : "ця"));
             return Noun(w, c, soft: w.EndsWith("ар") && !HardAr.Contains(w));
         }
         // Adjective-like female surnames: Коцюбинська → Коцюбинської, Соловйова → Соловйової.
         if (w.Length > 4 && new[] { "ська", "цька", "зька", "ова", "ева", "єва", "іна", "їна" }.Any(w.EndsWith))
-            return (1, c == G ? "ої" : c == D ? "ій" : "у");
+            return (1, c == G ? "ої" : c == D ? "ій" : c == I ? "ою" : "у");
         // Female surnames ending in a consonant or -о do not decline: Кравець, Шевченко.
         return w.EndsWith('а') || w.EndsWith('я') ? Noun(w, c) : (0, "");
     }
@@ -76,8 +78,8 @@ public static class UkrainianDeclensionService
     private static (int, string) FirstName(string w, bool male, UkrainianGrammarCase c)
     {
         if (male)
-            return Alternating.Contains(w) ? (2, "о" + w[^1] + (c == D ? "у" : "а")) : Noun(w, c, soft: w == "ігор");
-        if (w == "любов") return (0, c == A ? "" : "і");
+            return Alternating.Contains(w) ? (2, "о" + w[^1] + (c == D ? "у" : c == I ? "ом" : "а")) : Noun(w, c, soft: w == "ігор");
+        if (w == "любов") return (0, c == A ? "" : c == I ? "'ю" : "і");
         // Other female names ending in a consonant (Ірен, Кармен) do not decline.
         return w.EndsWith('а') || w.EndsWith('я') ? Noun(w, c) : (0, "");
     }
@@ -97,13 +99,15 @@ public static class UkrainianDeclensionService
                 G => (1, "жчшщ".Contains(prev) ? "і" : "и"),
                 // г, к, х turn to з, ц, с before -і: Ольга → Ользі, Українка → Українці.
                 D => "гкх".Contains(prev) ? (2, "зцс"["гкх".IndexOf(prev)] + "і") : (1, "і"),
+                I => (1, "жчшщ".Contains(prev) ? "ею" : "ою"),
                 _ => (1, "у")
             };
         // After a vowel or an apostrophe я stands for [йа]: Марія → Марії, Солом'я → Солом'ї.
-        if (last == 'я') return (1, c == A ? "ю" : "аеєиіїоуюя'’ʼ".Contains(prev) ? "ї" : "і");
-        if (last == 'о') return (1, c == D ? "у" : "а");
-        if (last is 'ь' or 'й') return (1, c == D ? "ю" : "я");
-        if (IsConsonant(last)) return (0, soft ? (c == D ? "ю" : "я") : (c == D ? "у" : "а"));
+        if (last == 'я') return (1, c == A ? "ю" : "аеєиіїоуюя'’ʼ".Contains(prev) ? (c == I ? "єю" : "ї") : c == I ? "ею" : "і");
+        if (last == 'о') return (1, c == D ? "у" : c == I ? "ом" : "а");
+        // The instrumental takes -ем after a soft or hushing ending (Василем, Ігорем, Петровичем), -єм after й (Андрієм).
+        if (last is 'ь' or 'й') return (1, c == D ? "ю" : c == I ? (last == 'й' ? "єм" : "ем") : "я");
+        if (IsConsonant(last)) return (0, c == I ? (soft || "жчшщ".Contains(last) ? "ем" : "ом") : soft ? (c == D ? "ю" : "я") : (c == D ? "у" : "а"));
         return (0, "");
     }
 

@@ -362,17 +362,12 @@ namespace ElbeDor.Components.Features.Companies
         }
 
         /// <summary>
-        /// The legal-form words are removed anywhere in the text, ignoring case, together with
-        /// straight and angled quotes. Surrounding spaces are trimmed from the result.
+        /// The legal-form words are removed where they stand as whole words, ignoring case, together
+        /// with straight and angled quotes. Surrounding spaces are trimmed from the result.
         /// </summary>
         private static string CleanOrgName(string raw)
         {
-            return raw.Replace("ТОВ", "", StringComparison.OrdinalIgnoreCase)
-                      .Replace("ПП", "", StringComparison.OrdinalIgnoreCase)
-                      .Replace("ФГ", "", StringComparison.OrdinalIgnoreCase)
-                      .Replace("АТ", "", StringComparison.OrdinalIgnoreCase)
-                      .Replace("ГО", "", StringComparison.OrdinalIgnoreCase)
-                      .Replace("БО", "", StringComparison.OrdinalIgnoreCase)
+            return Regex.Replace(raw, @"(?<![\p{L}\d])(ТОВ|ПП|ФГ|АТ|ГО|БО)(?![\p{L}\d])", "", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)
                       .Replace("\"", "").Replace("«", "").Replace("»", "")
                       .Trim();
         }
