@@ -262,9 +262,18 @@ public static class DpsTaxpayerCardParser
             .Replace("АКЦІОНЕРНЕ ТОВАРИСТВО", "", StringComparison.OrdinalIgnoreCase)
             .Replace("ГРОМАДСЬКА ОРГАНІЗАЦІЯ", "", StringComparison.OrdinalIgnoreCase)
             .Replace("БЛАГОДІЙНА ОРГАНІЗАЦІЯ", "", StringComparison.OrdinalIgnoreCase);
+        return RemoveLegalFormAbbreviations(withoutForms);
+    }
+
+    /// <summary>
+    /// Removes the abbreviations ТОВ/ПП/ФГ/АТ/ГО/БО and the straight and angled quotes. The company
+    /// form cleans the names it loads and saves with it too.
+    /// </summary>
+    internal static string RemoveLegalFormAbbreviations(string name)
+    {
         // The abbreviations are removed only as whole words. The lookarounds stop "ТОВ" from being
         // stripped out of a longer word.
-        return Regex.Replace(withoutForms, @"(?<![\p{L}\d])(ТОВ|ПП|ФГ|АТ|ГО|БО)(?![\p{L}\d])", "", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)
+        return Regex.Replace(name, @"(?<![\p{L}\d])(ТОВ|ПП|ФГ|АТ|ГО|БО)(?![\p{L}\d])", "", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)
             .Replace("\"", "")
             .Replace("«", "")
             .Replace("»", "")

@@ -367,9 +367,7 @@ namespace ElbeDor.Components.Features.Companies
         /// </summary>
         private static string CleanOrgName(string raw)
         {
-            return Regex.Replace(raw, @"(?<![\p{L}\d])(ТОВ|ПП|ФГ|АТ|ГО|БО)(?![\p{L}\d])", "", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)
-                      .Replace("\"", "").Replace("«", "").Replace("»", "")
-                      .Trim();
+            return DpsTaxpayerCardParser.RemoveLegalFormAbbreviations(raw);
         }
 
         #region DPS Card Parser Handlers
