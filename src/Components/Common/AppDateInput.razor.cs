@@ -85,7 +85,10 @@ public class AppDateInput : ComponentBase, IAsyncDisposable
     {
         if (Value.HasValue)
         {
-            displayString = Value.Value.ToString("dd.MM.yyyy");
+            if (TryNormalizeAndParseDate(displayString) != Value)
+            {
+                displayString = Value.Value.ToString("dd.MM.yyyy");
+            }
             isValid = true;
         }
         else
