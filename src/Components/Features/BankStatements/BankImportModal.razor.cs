@@ -642,6 +642,7 @@ public class BankImportModal : ComponentBase
     private void ResetState()
     {
         ResetFile();
+        selectedAccountId = 0;
         isLoading = false;
         isSavingToDb = false;
         showCpModal = false;
