@@ -38,6 +38,7 @@ namespace ElbeDor.Components.Features.BankStatements
         public string Iban { get; set; } = "";
 
         private bool isLoading;
+        private bool wasOpen;
         private string newCpName = "";
         private string selectedLegalPrefix = "ТОВ";
         private string customLegalPrefix = "";
@@ -266,7 +267,9 @@ namespace ElbeDor.Components.Features.BankStatements
 
         protected override void OnParametersSet()
         {
-            if (IsOpen)
+            bool opening = IsOpen && !wasOpen;
+            wasOpen = IsOpen;
+            if (opening)
             {
                 string cleanRaw = (InitialName?.Trim() ?? "");
                 
