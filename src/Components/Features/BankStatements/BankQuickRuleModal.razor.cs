@@ -248,10 +248,10 @@ public class BankQuickRuleModal : ComponentBase
 
             ruleType = hasValidCp ? CategoryRuleType.ByCounterparty : CategoryRuleType.ByKeyword;
 
-            // The directory is loaded only when the payment carries no counterparty data, and only
-            // once per component instance. Later openings reuse the cached list, so directory
+            // The directory is loaded only when the payment carries no counterparty name or tax id,
+            // and only once per component instance. Later openings reuse the cached list, so directory
             // changes made after the first load do not appear here.
-            if (!hasValidCp && !counterpartiesList.Any())
+            if (string.IsNullOrWhiteSpace(currentCpName) && string.IsNullOrWhiteSpace(currentCpTaxId) && !counterpartiesList.Any())
             {
                 var list = await CounterpartyService.GetAllAsync(false);
                 counterpartiesList = list ?? new();
