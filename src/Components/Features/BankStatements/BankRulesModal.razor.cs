@@ -223,11 +223,11 @@ public class BankRulesModal : ComponentBase
     /// <summary>
     /// Enter in the keyword input adds the rule, as the Add button does.
     /// </summary>
-    private void HandleKeyDown(KeyboardEventArgs e)
+    private async Task HandleKeyDown(KeyboardEventArgs e)
     {
         if (e.Key == "Enter")
         {
-            AddRule();
+            await AddRule();
         }
     }
 
@@ -340,7 +340,7 @@ public class BankRulesModal : ComponentBase
                 content.AddAttribute(37, "class", "form-control font-monospace");
                 content.AddAttribute(38, "style", "height: 38px;");
                 content.AddAttribute(39, "placeholder", "напр. оренда, комісія, єсв");
-                content.AddAttribute(40, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, new Action<KeyboardEventArgs>(HandleKeyDown)));
+                content.AddAttribute(40, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, new Func<KeyboardEventArgs, Task>(HandleKeyDown)));
                 // Two-way binding: value is pushed out on render, and oninput writes back on every
                 // keystroke rather than on change.
                 content.AddAttribute(41, "value", BindConverter.FormatValue(newKeyword));
