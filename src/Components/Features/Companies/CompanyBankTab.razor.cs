@@ -352,7 +352,7 @@ namespace ElbeDor.Components.Features.Companies
                 target.BankName = saved.BankName ?? "";
                 target.Mfo = saved.Mfo ?? "";
                 target.Currency = saved.Currency ?? "UAH";
-                target.IsPrimary = saved.IsPrimary;
+                target.IsPrimary = saved.IsPrimary || target.IsPrimary;
                 target.BankSyncType = saved.BankSyncType;
                 target.ApiToken = saved.ApiToken;
                 target.ExternalAccountId = saved.ExternalAccountId;
