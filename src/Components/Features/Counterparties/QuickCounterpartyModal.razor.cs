@@ -179,7 +179,7 @@ namespace ElbeDor.Components.Features.Counterparties
             builder.OpenElement(53, "div");
             builder.AddAttribute(54, "class", "col-12");
             builder.AddMarkupContent(55, RequiredIconLabel("bi-fingerprint", "Код ЄДРПОУ (8 цифр)"));
-            // The maxlength values 8, 10 and 29 here and in the other inputs mirror the exact
+            // The maxlength values 8 and 10 here and in the other inputs mirror the exact
             // lengths SaveCounterparty requires.
             RenderTextInput(builder, 56, "form-control font-monospace text-uppercase", "height: 38px;", "8",
                 "12345678", newCpTaxId, value => newCpTaxId = value);
@@ -305,7 +305,7 @@ namespace ElbeDor.Components.Features.Counterparties
             builder.OpenElement(2, "div");
             builder.AddAttribute(3, "class", "col-md-8");
             builder.AddMarkupContent(4, SectionLabelStart + "Рахунок IBAN (необов'язково)</label>");
-            RenderTextInput(builder, 5, "form-control form-control-sm font-monospace text-uppercase", "height: 36px;", "29",
+            RenderTextInput(builder, 5, "form-control form-control-sm font-monospace text-uppercase", "height: 36px;", null,
                 "UA213052990000026001234567890", newCpIban, value => newCpIban = value);
             builder.CloseElement();
 
