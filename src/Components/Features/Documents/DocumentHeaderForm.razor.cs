@@ -70,7 +70,7 @@ public partial class DocumentHeaderForm : ComponentBase
             Doc.CompanyId = CompanyContext.CurrentCompanyId.Value;
         }
 
-        SyncVatStatus();
+        if (Doc.Id <= 0) SyncVatStatus();
 
         // Only an empty or non-positive account is replaced, so an account already saved on the
         // document survives reopening.
