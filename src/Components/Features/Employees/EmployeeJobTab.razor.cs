@@ -281,11 +281,12 @@ namespace ElbeDor.Components.Features.Employees
         }
 
         /// <summary>
-        /// Called by ProfessionSelector with a position and code pair; both values are stored as
-        /// given, including null or empty ones.
+        /// Called by ProfessionSelector with a position and code pair; unless a hiring order locks
+        /// them, both values are stored as given, including null or empty ones.
         /// </summary>
         private void OnProfessionPicked((string position, string code) data)
         {
+            if (Employee.HasOrder) return;
             Employee.Position = data.position;
             Employee.ProfessionCode = data.code;
         }
