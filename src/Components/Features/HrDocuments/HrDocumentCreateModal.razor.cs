@@ -63,6 +63,7 @@ public partial class HrDocumentCreateModal : ComponentBase
 
     private int selectedCompanyId = 0;
     private int? selectedEmployeeId;
+    private object? openedFor;
 
     private Employee? CurrentEmployee => currentCompanyEmployees.FirstOrDefault(e => e.Id == selectedEmployeeId);
     private bool IsEffectiveDateNeeded =>
@@ -76,7 +77,12 @@ public partial class HrDocumentCreateModal : ComponentBase
     {
         // Nothing is reset while closed, so reopening always rebuilds state from the current
         // parameters.
-        if (!IsOpen) return;
+        if (!IsOpen) { openedFor = null; return; }
+        // State is built once per opening and set of inputs; re-renders with the same inputs (e.g.
+        // while OnSave runs) keep the user's input, while the list loaded after opening rebuilds it.
+        var openKey = (EditingDocument, InitialEmployeeId, InitialDocType, SourceBasedOnDocument, ExistingDocuments);
+        if (openKey.Equals(openedFor)) return;
+        openedFor = openKey;
 
         docTypeSearchQuery = "";
         isDocTypeDropdownOpen = false;
@@ -124,6 +130,11 @@ public partial class HrDocumentCreateModal : ComponentBase
             await LoadCompanyEmployeesAsync(selectedCompanyId);
             selectedEmployeeId = InitialEmployeeId;
             selectedType = InitialDocType ?? DocumentType.HireApplication;
+            var initialEmp = CurrentEmployee;
+            newSalaryValue = initialEmp?.BaseSalary ?? 0m;
+            newPositionValue = initialEmp?.Position ?? "";
+            newProfessionCodeValue = initialEmp?.ProfessionCode ?? "";
+            selectedDismissalReasonId = "Art38";
 
             empSearchQuery = "";
             isEmpDropdownOpen = false;
