@@ -520,9 +520,17 @@ public class NomenclatureForm : ComponentBase
             ParentId = (newCategoryParentId.HasValue && newCategoryParentId.Value > 0) ? newCategoryParentId : null
         };
 
-        // No try/catch here, unlike Save, so an exception from the service leaves the modal open
+        // As in Save, an exception from the service shows a toast and leaves the modal open
         // and its fields unchanged.
-        await NomenclatureService.SaveCategoryAsync(cat);
+        try
+        {
+            await NomenclatureService.SaveCategoryAsync(cat);
+        }
+        catch (Exception ex)
+        {
+            Toast.ShowError($"Помилка збереження: {ex.Message}", "Помилка");
+            return;
+        }
         Toast.ShowSuccess($"Папку «{cat.Name}» успішно створено!", "Успішно");
 
         // Перезавантажуємо категорії
