@@ -376,7 +376,14 @@ public class PayrollSalarySection : ComponentBase, IDisposable
         {
             if (salaryMode == PayrollSalaryMode.Yearly)
             {
-                await LoadYearlyDataAsync();
+                try
+                {
+                    await LoadYearlyDataAsync();
+                }
+                catch (Exception ex)
+                {
+                    Toast.ShowError($"Помилка завантаження зарплати: {ex.Message}", "Помилка");
+                }
             }
             else
             {
