@@ -36,6 +36,7 @@ public class PayrollStatementSection : ComponentBase, IDisposable
     
     private bool isCalculated = false;
     private bool isLoading = false;
+    private int loadVersion;
     /// <summary>
     /// Only the first payroll with a nonzero rate sets the percentage shown in the card and column
     /// headers. If employees were calculated at different rates, the label reflects that first one
@@ -645,7 +646,8 @@ public class PayrollStatementSection : ComponentBase, IDisposable
         if (companyId == 0) return;
 
         // isLoading drives the disabled inputs, the button spinner and the loading panel. The
-        // finally block always resets it, even when the service throws.
+        // finally block resets it for the latest load, even when the service throws.
+        var version = ++loadVersion;
         isLoading = true;
 
         try
@@ -653,7 +655,9 @@ public class PayrollStatementSection : ComponentBase, IDisposable
             // The flag is set before the fetch. If the fetch throws, the previous activePayrolls
             // stays assigned and the error is reported by toast.
             isCalculated = true;
-            activePayrolls = await SalaryService.GetPayrollsWithDetailsAsync(companyId, selectedYear, selectedMonth);
+            var payrolls = await SalaryService.GetPayrollsWithDetailsAsync(companyId, selectedYear, selectedMonth);
+            if (version != loadVersion) return;
+            activePayrolls = payrolls;
 
             // Success is announced only for a nonempty result. The empty case is shown by the "not
             // found" panel instead.
@@ -668,7 +672,7 @@ public class PayrollStatementSection : ComponentBase, IDisposable
         }
         finally
         {
-            isLoading = false;
+            if (version == loadVersion) isLoading = false;
         }
     }
 
