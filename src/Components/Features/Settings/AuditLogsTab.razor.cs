@@ -46,6 +46,7 @@ namespace ElbeDor.Components.Features.Settings
         private int MaxPage => Math.Max(1, (int)Math.Ceiling((double)totalCount / PageSize));
 
         private bool isLoading = true;
+        private int loadVersion = 0;
 
         // Модальне вікно деталізації diff
         private AuditLog? activeDiffLog = null;
@@ -613,6 +614,7 @@ namespace ElbeDor.Components.Features.Settings
         {
             // Set before the request so the refresh button is disabled and its icon spins for as
             // long as the request runs.
+            var version = ++loadVersion;
             isLoading = true;
             try
             {
@@ -630,6 +632,7 @@ namespace ElbeDor.Components.Features.Settings
                 );
 
                 var result = await AuditService.GetLogsAsync(parameters);
+                if (version != loadVersion) return;
                 // The list and total are replaced only after a successful response. If the request
                 // fails, the rows and the count from the previous load stay on screen and a toast
                 // reports the error.
@@ -644,7 +647,7 @@ namespace ElbeDor.Components.Features.Settings
             {
                 // Cleared in finally so a failed request cannot leave the spinner and the disabled
                 // refresh button stuck.
-                isLoading = false;
+                if (version == loadVersion) isLoading = false;
             }
         }
 
