@@ -735,8 +735,15 @@ public class OpeningBalancesTab : ComponentBase
         empSalarySearchQuery = "";
         isEmpSalaryDropdownOpen = false;
 
-        salaryHistory = await OpeningBalanceService.GetEmployeeSalaryHistoryAsync(
-            selectedCompanyId, selectedSalaryEmployeeId, companyBalance.TransitionDate);
+        try
+        {
+            salaryHistory = await OpeningBalanceService.GetEmployeeSalaryHistoryAsync(
+                selectedCompanyId, selectedSalaryEmployeeId, companyBalance.TransitionDate);
+        }
+        catch (Exception ex)
+        {
+            Toast.ShowError($"Помилка завантаження даних: {ex.Message}", "Помилка");
+        }
     }
 
     private void ClearSelectedSalaryEmployee()
