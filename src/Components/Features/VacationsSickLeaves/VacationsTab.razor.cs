@@ -111,6 +111,13 @@ namespace ElbeDor.Components.Features.VacationsSickLeaves
                 // dismissal date.
                 var effDate = app.EffectiveDate ?? app.CreatedAt;
 
+                // Links and status from a previously selected document are cleared first.
+                currentVacation.ApplicationDocumentId = null;
+                currentVacation.OrderDocumentId = null;
+                currentVacation.OrderNumber = null;
+                currentVacation.OrderDate = default;
+                currentVacation.Status = ElbeDor.Domain.Enums.VacationStatus.Calculated;
+
                 if (isCompensationMode)
                 {
                     // РЕЖИМ КОМПЕНСАЦІЇ ПРИ ЗВІЛЬНЕННІ (Наказ про звільнення)
