@@ -30,6 +30,7 @@ namespace ElbeDor.Components.Features.Warehouse
         private DateTime auditDate = DateTime.SpecifyKind(DateTime.Today, DateTimeKind.Utc);
         private string comment = string.Empty;
         private bool isLoading;
+        private int loadVersion;
         private bool isSaving;
         private string? errorMessage;
         private string filterMode = "all";
@@ -474,23 +475,34 @@ namespace ElbeDor.Components.Features.Warehouse
 
         private async Task LoadDraftAsync()
         {
+            var version = ++loadVersion;
             isLoading = true;
             errorMessage = null;
 
             try
             {
                 var list = await StockService.GetInventoryDraftAsync(CompanyId);
+                if (version != loadVersion)
+                {
+                    return;
+                }
                 // A null result is treated as no items, which shows the empty state. On an
                 // exception the previous list is kept and the message is shown under the table.
                 items = list ?? new List<InventoryAuditItemDto>();
             }
             catch (Exception ex)
             {
-                errorMessage = "Помилка завантаження залишків: " + ex.Message;
+                if (version == loadVersion)
+                {
+                    errorMessage = "Помилка завантаження залишків: " + ex.Message;
+                }
             }
             finally
             {
-                isLoading = false;
+                if (version == loadVersion)
+                {
+                    isLoading = false;
+                }
             }
         }
 
@@ -544,6 +556,8 @@ namespace ElbeDor.Components.Features.Warehouse
             // IsOpen true triggers a fresh load. If this were removed, stale counts from the last
             // session would reappear. The audit date is left as is, so a reopened dialog keeps the
             // date the user last picked.
+            loadVersion++;
+            isLoading = false;
             items.Clear();
             comment = string.Empty;
             errorMessage = null;
