@@ -26,6 +26,7 @@ public class StockHistoryModal : ComponentBase
 
     private List<StockMovement> movements = new();
     private bool isLoading = false;
+    private string loadError = string.Empty;
 
     /// <summary>
     /// Runs on every parameter update while the modal is open, not only when it opens, so any
@@ -45,6 +46,7 @@ public class StockHistoryModal : ComponentBase
         // Set before the await so the first render during loading shows the spinner instead of
         // stale rows or the empty state.
         isLoading = true;
+        loadError = string.Empty;
         try
         {
             // A null result is treated as an empty history, so the empty-state block is shown
@@ -55,11 +57,12 @@ public class StockHistoryModal : ComponentBase
         catch (Exception)
         {
             // В разі помилки список не змінюється
+            loadError = "Не вдалося завантажити історію руху товару.";
         }
         finally
         {
             // Always reset, even after an exception, so the spinner cannot stay on screen. After a
-            // failure the previously loaded rows stay visible.
+            // failure an error message is shown instead of the previously loaded rows.
             isLoading = false;
         }
     }
@@ -133,6 +136,15 @@ public class StockHistoryModal : ComponentBase
                 "<div class=\"page-state-container py-5\">" +
                 "<div class=\"spinner-border text-primary mb-3\" style=\"width: 2.2rem; height: 2.2rem;\" role=\"status\"></div>" +
                 "<div class=\"text-muted fw-medium small\">Завантаження історії руху товару...</div></div>");
+            return;
+        }
+
+        if (!string.IsNullOrEmpty(loadError))
+        {
+            builder.OpenElement(119, "div");
+            builder.AddAttribute(120, "class", "alert alert-danger");
+            builder.AddContent(121, loadError);
+            builder.CloseElement();
             return;
         }
 
