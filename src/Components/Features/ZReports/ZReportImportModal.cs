@@ -644,8 +644,8 @@ public class ZReportImportModal : ComponentBase
     private async Task ForceCloseAsync()
     {
         // ResetFile runs before OnClose so the next open starts at the drop zone. It is a no-op
-        // while isSaving is set, which is the case when called from ConfirmImport, so the preview
-        // stays in place until the finally block there clears the flag.
+        // while isSaving is set, so the flag is cleared first when called from ConfirmImport.
+        isSaving = false;
         ResetFile();
         await OnClose.InvokeAsync();
     }
