@@ -531,10 +531,16 @@ public class HrDocumentsPage : ComponentBase, IDisposable
     private void OnFromDateChange(ChangeEventArgs e)
     {
         // A cleared input sends an empty string, which fails to parse. So clearing the field in
-        // the browser does not remove the bound.
+        // the browser removes the bound instead.
         if (DateTime.TryParse(e.Value?.ToString(), out var dt))
         {
             fromDate = DateTime.SpecifyKind(dt.Date, DateTimeKind.Utc);
+            selectedPeriodPreset = DatePeriodPreset.Custom;
+            ApplyFilters();
+        }
+        else if (string.IsNullOrEmpty(e.Value?.ToString()))
+        {
+            fromDate = null;
             selectedPeriodPreset = DatePeriodPreset.Custom;
             ApplyFilters();
         }
@@ -545,6 +551,12 @@ public class HrDocumentsPage : ComponentBase, IDisposable
         if (DateTime.TryParse(e.Value?.ToString(), out var dt))
         {
             toDate = DateTime.SpecifyKind(dt.Date, DateTimeKind.Utc);
+            selectedPeriodPreset = DatePeriodPreset.Custom;
+            ApplyFilters();
+        }
+        else if (string.IsNullOrEmpty(e.Value?.ToString()))
+        {
+            toDate = null;
             selectedPeriodPreset = DatePeriodPreset.Custom;
             ApplyFilters();
         }
