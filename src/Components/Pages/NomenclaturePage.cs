@@ -462,13 +462,19 @@ namespace ElbeDor.Components.Pages
             itemsList = await NomenclatureService.GetNomenclatureAsync(
                 currentCompId, searchQuery, selectedTypeFilter, selectedFolderId, isUncategorizedSelected, includeSubfolders, false);
 
-            // The scope total is refreshed only when no type filter is applied, so with a filter
-            // set the table keeps the unfiltered count from the last load of the same scope and
-            // the filtered list can be shown against it. Example: a folder holding 12 items, 4 of
-            // them services, shows 4 rows with a total of 12 when filtered to services.
+            // The scope total is the unfiltered count of the current scope; with a type filter set
+            // it is fetched separately without the filter, so the filtered list can be shown
+            // against it. Example: a folder holding 12 items, 4 of them services, shows 4 rows
+            // with a total of 12 when filtered to services.
             if (selectedTypeFilter is null)
             {
                 totalCurrentScopeCount = itemsList.Count;
+            }
+            else
+            {
+                var unfilteredItems = await NomenclatureService.GetNomenclatureAsync(
+                    currentCompId, searchQuery, null, selectedFolderId, isUncategorizedSelected, includeSubfolders, false);
+                totalCurrentScopeCount = unfilteredItems.Count;
             }
         }
 
