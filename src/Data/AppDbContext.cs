@@ -735,15 +735,15 @@ public class AppDbContext : DbContext
             {
                 case PrimaryDocument doc:
                     companyId = doc.CompanyId;
-                    entityDate = doc.DocDate;
+                    entityDate = EarlierOfOriginalDate(entry, nameof(PrimaryDocument.DocDate), doc.DocDate);
                     break;
                 case BankTransaction trx:
                     companyId = trx.CompanyId;
-                    entityDate = trx.TransactionDate;
+                    entityDate = EarlierOfOriginalDate(entry, nameof(BankTransaction.TransactionDate), trx.TransactionDate);
                     break;
                 case ZReport zr:
                     companyId = zr.CompanyId;
-                    entityDate = zr.ReportDate;
+                    entityDate = EarlierOfOriginalDate(entry, nameof(ZReport.ReportDate), zr.ReportDate);
                     break;
                 case StockMovement sm:
                     companyId = sm.CompanyId;
@@ -782,6 +782,13 @@ public class AppDbContext : DbContext
                 }
             }
         }
+    }
+
+    private static DateTime? EarlierOfOriginalDate(EntityEntry entry, string propertyName, DateTime? current)
+    {
+        if (entry.State == EntityState.Added) return current;
+        var original = entry.Property(propertyName).OriginalValue;
+        return original is DateTime o && (current == null || o < current.Value) ? o : current;
     }
 
     protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
