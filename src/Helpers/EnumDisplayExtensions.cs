@@ -353,12 +353,13 @@ public static class EnumDisplayExtensions
     public static LegalEntityForm ParseLegalEntityForm(this string raw)
     {
         if (string.IsNullOrWhiteSpace(raw)) return LegalEntityForm.Tov;
-        // The first matching form wins in this order: ПП, ФГ, АТ, ГО, БО. If none match, the
-        // result is Tov, which is also the empty-input default.
+        // The first matching form wins in this order: ПП, ФГ, АТ, БО (full word), ГО, БО. If none
+        // match, the result is Tov, which is also the empty-input default.
         var upper = raw.Trim().ToUpperInvariant();
         if (upper.Contains("ПП") || upper.Contains("PE")) return LegalEntityForm.Pp;
         if (upper.Contains("ФГ")) return LegalEntityForm.Fg;
         if (upper.Contains("АТ") || upper.Contains("JSC")) return LegalEntityForm.At;
+        if (upper.Contains("БЛАГОДІЙН")) return LegalEntityForm.Bo;
         if (upper.Contains("ГО") || upper.Contains("NGO")) return LegalEntityForm.Go;
         if (upper.Contains("БО")) return LegalEntityForm.Bo;
         return LegalEntityForm.Tov;
@@ -409,7 +410,7 @@ public static class EnumDisplayExtensions
         if (lower.Contains("2") && lower.Contains("груп")) return TaxSystemType.SingleTaxGroup2;
         // The 3% rate is detected before the generic group-3 check. So "3 група 3%" or "з ПДВ"
         // gives 3Pct, while "3 група без ПДВ" falls through to 5Pct.
-        if (lower.Contains("3%") || lower.Contains("3 %") || (lower.Contains("пдв") && !lower.Contains("без пдв"))) return TaxSystemType.SingleTaxGroup3_3Pct;
+        if (lower.Contains("3%") || lower.Contains("3 %") || (lower.Contains("пдв") && !lower.Contains("без пдв") && !lower.Contains("загальн"))) return TaxSystemType.SingleTaxGroup3_3Pct;
         if (lower.Contains("3") && lower.Contains("груп")) return TaxSystemType.SingleTaxGroup3_5Pct;
         if (lower.Contains("загальн")) return TaxSystemType.General;
         return null;
