@@ -204,12 +204,12 @@ public static class CustomStatementParser
                 break;
 
             case BankOperationTypeMode.TextDebitCredit:
-                // These are substring checks, so any text containing "in" or "cr" anywhere counts
-                // as income, and income is tested before expense.
-                if (opNorm.Contains("кредит") || opNorm.Contains("прихід") || opNorm.Contains("cr") || opNorm.Contains("in"))
-                    return TransactionDirection.Income;
+                // These are substring checks, and expense is tested before income, so text
+                // containing "in" or "cr" counts as income only when no expense label matches.
                 if (opNorm.Contains("дебет") || opNorm.Contains("розхід") || opNorm.Contains("dr") || opNorm.Contains("out"))
                     return TransactionDirection.Expense;
+                if (opNorm.Contains("кредит") || opNorm.Contains("прихід") || opNorm.Contains("cr") || opNorm.Contains("in"))
+                    return TransactionDirection.Income;
                 break;
 
             case BankOperationTypeMode.Custom:
@@ -286,6 +286,11 @@ public static class CustomStatementParser
             .Replace("₴", "")
             .Replace("UAH", "")
             .Trim();
+
+        // Остання крапка - десятковий роздільник, решта - роздільники тисяч
+        int sep = clean.LastIndexOf('.');
+        if (sep >= 0)
+            clean = clean.Substring(0, sep).Replace(".", "") + clean.Substring(sep);
 
         // Any text that still does not parse counts as 0, which the empty-row check then treats as
         // no amount.
