@@ -99,8 +99,8 @@ namespace ElbeDor.Services.BankParsers
                             else if (val == "сума" || val.StartsWith("сумаввалюті")) candAmount = i;
                             else if (val.StartsWith("призначе") || val.Contains("призначення")) candPurpose = i;
                             else if (val.Contains("єдрпоу") || val.Contains("рнокпп") || val.StartsWith("кодконтр")) candCpId = i;
-                            else if (val.StartsWith("назвакон") || val.Contains("найменуванняконтр") || (val.Contains("контрагент") && candCpName == -1)) candCpName = i;
                             else if (val.StartsWith("рахунокк") || (val.Contains("рахунокконтр") && candCpIban == -1)) candCpIban = i;
+                            else if (val.StartsWith("назвакон") || val.Contains("найменуванняконтр") || (val.Contains("контрагент") && candCpName == -1)) candCpName = i;
                         }
 
                         // Date, amount and purpose are all required; time and counterparty columns
@@ -182,13 +182,20 @@ namespace ElbeDor.Services.BankParsers
         }
 
         /// <summary>
-        /// Reads the bytes as UTF-8 text with NUL characters removed, so UTF-16 exports decode to
-        /// readable characters. Only the first 30 lines are searched for the header.
+        /// Reads the bytes as text, honouring a byte order mark, else as UTF-8, falling back to the
+        /// Cyrillic single-byte code page when UTF-8 is invalid; NUL characters are removed. Only
+        /// the first 30 lines are searched for the header.
         /// </summary>
         private ParseStatementResult ParseTextFallback(byte[] fileBytes)
         {
             var result = new ParseStatementResult();
-            var rawText = Encoding.UTF8.GetString(fileBytes).Replace("\0", "");
+            string rawText;
+            using (var sr = new StreamReader(new MemoryStream(fileBytes), new UTF8Encoding(false, true), true))
+            {
+                try { rawText = sr.ReadToEnd(); }
+                catch (DecoderFallbackException) { rawText = Encoding.GetEncoding(1251).GetString(fileBytes); }
+            }
+            rawText = rawText.Replace("\0", "");
             var lines = rawText.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
 
             if (lines.Length < 2) return result;
@@ -225,6 +232,7 @@ namespace ElbeDor.Services.BankParsers
                 var parts = line.Split(separator).Select(c => c.Trim('"', ' ', '\t')).ToArray();
 
                 int candDate = -1, candAmount = -1, candPurpose = -1;
+                idxCpId = -1; idxCpName = -1; idxCpIban = -1;
                 for (int i = 0; i < parts.Length; i++)
                 {
                     var val = CleanHeader(parts[i]);
