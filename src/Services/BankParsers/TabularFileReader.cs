@@ -99,7 +99,7 @@ public static class TabularFileReader
         foreach (var line in lines)
         {
             // Quotes, spaces and tabs are stripped only at the ends of each cell.
-            var parts = line.Split(delimiter).Select(c => c.Trim('"', ' ', '\t')).ToList();
+            var parts = SplitRespectingQuotes(line, delimiter).Select(c => c.Trim('"', ' ', '\t')).ToList();
             if (parts.Any(c => !string.IsNullOrWhiteSpace(c)))
             {
                 result.Rows.Add(parts);
@@ -107,6 +107,33 @@ public static class TabularFileReader
         }
 
         return NormalizeMatrix(result);
+    }
+
+    private static List<string> SplitRespectingQuotes(string line, char delimiter)
+    {
+        // A delimiter inside a quoted cell stays part of that cell; quote characters are kept.
+        var cells = new List<string>();
+        var current = new StringBuilder();
+        bool inQuotes = false;
+        for (int i = 0; i < line.Length; i++)
+        {
+            char ch = line[i];
+            if (ch == '"' && (inQuotes || string.IsNullOrWhiteSpace(current.ToString()) || (line[i - 1] == '"' && current.ToString().TrimStart().StartsWith('"'))))
+            {
+                inQuotes = !inQuotes;
+            }
+            if (ch == delimiter && !inQuotes)
+            {
+                cells.Add(current.ToString());
+                current.Clear();
+            }
+            else
+            {
+                current.Append(ch);
+            }
+        }
+        cells.Add(current.ToString());
+        return cells;
     }
 
     private static RawTableMatrix NormalizeMatrix(RawTableMatrix matrix)
