@@ -577,11 +577,11 @@ namespace ElbeDor.Services
                 // --- 3. Резолв закриття документів реалізації/зарплатних відомостей по призначенню платежу ---
                 if (tx.PrimaryDocumentId == null && !string.IsNullOrWhiteSpace(tx.Purpose))
                 {
-                    // A document matches when its number appears in the purpose, or when
-                    // counterparty and total are equal; the first open document in load order
-                    // wins.
+                    // A document matches when its number appears in the purpose as a separate
+                    // token (not part of a longer number, date or word), or when counterparty
+                    // and total are equal; the first open document in load order wins.
                     var matchedDoc = openDocs.FirstOrDefault(doc => 
-                        tx.Purpose.Contains(doc.DocNumber, StringComparison.OrdinalIgnoreCase) || 
+                        ContainsDocNumber(tx.Purpose, doc.DocNumber) || 
                         (tx.CounterpartyId.HasValue && doc.CounterpartyId == tx.CounterpartyId.Value && doc.TotalAmount == tx.Amount));
 
                     if (matchedDoc != null)
@@ -592,6 +592,30 @@ namespace ElbeDor.Services
                 }
             }
         }
+
+        private static bool ContainsDocNumber(string text, string? docNumber)
+        {
+            if (string.IsNullOrWhiteSpace(docNumber)) return false;
+            var number = docNumber.Trim();
+            int idx = text.IndexOf(number, StringComparison.OrdinalIgnoreCase);
+            while (idx >= 0)
+            {
+                if (!IsNumberPart(text, idx - 1, -1) && !IsNumberPart(text, idx + number.Length, 1)) return true;
+                idx = text.IndexOf(number, idx + 1, StringComparison.OrdinalIgnoreCase);
+            }
+            return false;
+        }
+
+        private static bool IsNumberPart(string text, int pos, int step)
+        {
+            if (pos < 0 || pos >= text.Length) return false;
+            char c = text[pos];
+            if (char.IsLetterOrDigit(c)) return true;
+            int next = pos + step;
+            return (c == '.' || c == ',' || c == '/' || c == '-' || c == ':') &&
+                   next >= 0 && next < text.Length && char.IsDigit(text[next]);
+        }
+
         public async Task<List<CashFlowCategory>> GetCategoriesAsync()
         {
             await using var db = await _dbFactory.CreateDbContextAsync();
