@@ -159,10 +159,10 @@ namespace ElbeDor.Services.BankSync
                 
                 if (!string.IsNullOrEmpty(dateStr))
                 {
-                    var formats = new[] { "dd-MM-yyyy", "dd.MM.yyyy", "yyyy-MM-dd" };
+                    var formats = new[] { "dd-MM-yyyy", "dd.MM.yyyy", "yyyy-MM-dd", "dd-MM-yyyy HH:mm:ss", "dd.MM.yyyy HH:mm:ss", "dd-MM-yyyy HH:mm", "dd.MM.yyyy HH:mm" };
                     if (DateTime.TryParseExact(dateStr, formats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var dt))
                     {
-                        return DateTime.SpecifyKind(dt.Date, DateTimeKind.Utc);
+                        return DateTime.SpecifyKind(dt, DateTimeKind.Utc);
                     }
                 }
             }
