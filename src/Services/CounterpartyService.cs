@@ -122,6 +122,11 @@ public class CounterpartyService
                 }
             }
 
+            if (counterparty.Person != null && counterparty.Person.Id != 0)
+            {
+                db.Persons.Attach(counterparty.Person);
+            }
+
             db.Counterparties.Add(counterparty);
             await db.SaveChangesAsync();
         }
@@ -147,9 +152,11 @@ public class CounterpartyService
                 }
                 else
                 {
-                    // Unlike the insert path, this lookup runs even when the Person tax code is
-                    // empty or null.
-                    var existingPerson = await db.Persons.FirstOrDefaultAsync(p => p.TaxId == counterparty.Person.TaxId);
+                    // As on the insert path, this lookup runs only when the Person tax code is
+                    // not empty.
+                    var existingPerson = string.IsNullOrWhiteSpace(counterparty.Person.TaxId)
+                        ? null
+                        : await db.Persons.FirstOrDefaultAsync(p => p.TaxId == counterparty.Person.TaxId);
                     if (existingPerson != null)
                     {
                         UpdatePersonFields(existingPerson, counterparty.Person);
