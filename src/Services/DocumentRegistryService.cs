@@ -465,7 +465,7 @@ public class DocumentRegistryService
                 // for the same employee, which also catches ones linked only by number. They drop
                 // back to the Calculated status rather than being removed.
                 var vacations = await db.VacationSchedules
-                    .Where(v => v.OrderDocumentId == doc.Id || (v.EmployeeId == doc.EmployeeId && v.OrderNumber == doc.DocumentNumber))
+                    .Where(v => v.OrderDocumentId == doc.Id || (v.EmployeeId == doc.EmployeeId && v.OrderDocumentId == null && v.OrderNumber == doc.DocumentNumber))
                     .ToListAsync().ConfigureAwait(false);
                 foreach (var v in vacations)
                 {
