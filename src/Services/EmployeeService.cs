@@ -112,13 +112,17 @@ namespace ElbeDor.Services;
         public async Task<int> SaveEmployeeWithPersonAsync(Employee employee, Person personData)
         {
             await using var db = await _dbFactory.CreateDbContextAsync().ConfigureAwait(false);
-            // A null or blank tax number becomes the empty string, so every person saved without
-            // one is matched to, and overwrites, the same stored person whose TaxId is empty.
+            // A null or blank tax number becomes the empty string; such a person is not matched by
+            // tax number but keeps the employee's current person, or gets a new one.
             string cleanTaxId = personData.TaxId?.Trim() ?? string.Empty;
 
             // The person is looked up by tax number and loaded tracked, so an existing record with
             // that number is updated in place and relinked rather than duplicated.
-            var person = await db.Persons.FirstOrDefaultAsync(p => p.TaxId == cleanTaxId).ConfigureAwait(false);
+            var person = cleanTaxId.Length > 0
+                ? await db.Persons.FirstOrDefaultAsync(p => p.TaxId == cleanTaxId).ConfigureAwait(false)
+                : employee.Id != 0
+                    ? await db.Employees.Where(e => e.Id == employee.Id).Select(e => e.Person).FirstOrDefaultAsync().ConfigureAwait(false)
+                    : null;
             if (person == null)
             {
                 person = new Person();
