@@ -171,7 +171,7 @@ public static class CryptoHelper
         byte[] fullCipher = Convert.FromBase64String(base64Cipher);
         
         // Перші 16 байтів — це вектор ініціалізації (IV)
-        if (fullCipher.Length < 16) return string.Empty;
+        if (fullCipher.Length < 16) throw new CryptographicException();
 
         byte[] iv = new byte[16];
         byte[] cipher = new byte[fullCipher.Length - 16];
