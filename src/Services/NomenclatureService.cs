@@ -397,7 +397,7 @@ public class NomenclatureService
             // the article, code or type checks below if it was not claimed here first. Order of
             // these checks decides ties: each column goes to the first rule it matches, and
             // "continue" stops it filling a second field.
-            if (profile.ColUnit == -1 && (h.Contains("од") || h.Contains("unit") || h.Contains("вимір")))
+            if (profile.ColUnit == -1 && ((h.Contains("од") && !h.Contains("код")) || h.Contains("unit") || h.Contains("вимір")))
             {
                 profile.ColUnit = col;
                 continue;

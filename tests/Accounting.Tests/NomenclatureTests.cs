@@ -64,9 +64,9 @@ public class NomenclatureTests(AppFixture app)
         var file = await File.ReadAllBytesAsync(Path.Combine(AppContext.BaseDirectory, "Data", "price-list.xlsx"));
         cut.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(file, "price-list.xlsx"));
         cut.WaitForAssertion(() => cut.FindAll("button").First(b => b.TextContent.Contains("Змінити колонки")).Click(), TimeSpan.FromSeconds(10));
-        // The guess takes "Код УКТЗЕД" for the unit; the user gives it and "Од. виміру" their roles.
+        // The guess takes "Код УКТЗЕД" for the classifier code and "Од. виміру" for the unit; the user sets them again.
         var roles = cut.FindAll("table select");
-        Assert.Equal("Unit", roles[1].GetAttribute("value"));
+        Assert.Equal(("ClassifierCode", "Unit"), (roles[1].GetAttribute("value"), roles[2].GetAttribute("value")));
         await cut.InvokeAsync(() => cut.FindAll("table select")[1].ChangeAsync("ClassifierCode"));
         await cut.InvokeAsync(() => cut.FindAll("table select")[2].ChangeAsync("Unit"));
         await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Contains("Застосувати мапінг")).ClickAsync(new()));
