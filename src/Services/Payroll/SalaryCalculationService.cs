@@ -220,6 +220,10 @@ public class SalaryCalculationService
                         existing.EsvDiff = item.EsvDiff;
                         existing.AppliedIndexationPercent = item.AppliedIndexationPercent;
                         existing.AppliedLivingWage = item.AppliedLivingWage;
+                        existing.AppliedPdfoRate = item.AppliedPdfoRate;
+                        existing.AppliedVzRate = item.AppliedVzRate;
+                        existing.AppliedEsvRate = item.AppliedEsvRate;
+                        existing.AppliedMinWage = item.AppliedMinWage;
                         // Зареєстровані фактичні статуси перезаписуються, лише якщо вони реально передані
                         if (!string.IsNullOrEmpty(item.DailyStatuses))
                         {
