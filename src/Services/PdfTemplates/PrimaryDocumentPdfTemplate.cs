@@ -229,10 +229,11 @@ namespace ElbeDor.Services.PdfTemplates
             });
               
             // --- РЕНДЕР ---
-            string tempPath = Path.Combine(Path.GetTempPath(), $"Invoice_{doc.DocNumber}_{DateTime.Now:yyyyMMddHHmmss}.pdf");
+            string safeDocNumber = FileNameHelper.ToSafeFileName(doc.DocNumber);
+            string tempPath = Path.Combine(Path.GetTempPath(), $"Invoice_{safeDocNumber}_{DateTime.Now:yyyyMMddHHmmss}.pdf");
             // The file name carries a timestamp to the second, so printing the same number twice
-            // gives separate files unless both happen within the same second; a DocNumber with
-            // characters invalid in file names makes this path fail.
+            // gives separate files unless both happen within the same second; characters of
+            // DocNumber invalid in file names are dropped (FileNameHelper).
             document.GeneratePdf(tempPath);
             
             var startInfo = new ProcessStartInfo(tempPath) { UseShellExecute = true };
