@@ -191,6 +191,16 @@ namespace ElbeDor.Services
             // Gaps are never refilled: with existing sequences 1, 2 and 7, the next number is 8
             // and not 3.
             int nextSeq = maxSeq + 1;
+            // Numbers are unique across years (IX_PrimaryDocuments_DocNumber_Unique), so a number
+            // already issued in an earlier year is skipped.
+            var takenNumbers = await db.PrimaryDocuments
+                .IgnoreQueryFilters()
+                .AsNoTracking()
+                .Where(d => d.CompanyId == companyId && d.DocType == docType && d.DocNumber.StartsWith(patternPrefix))
+                .Select(d => d.DocNumber)
+                .ToListAsync();
+            while (takenNumbers.Contains($"{prefix}-{typePrefix}-{nextSeq:D4}"))
+                nextSeq++;
             // The sequence is padded to four digits, so sequence 8 becomes "0008". Sequences above
             // 9999 simply get longer.
             return $"{prefix}-{typePrefix}-{nextSeq:D4}";
@@ -571,6 +581,7 @@ namespace ElbeDor.Services
 
                     // Перераховуємо статус оплати (на випадок зміни суми документу)
                     await RecalculatePaymentStatusAsync(savedDoc.Id, db);
+                    await db.SaveChangesAsync();
 
                     await transaction.CommitAsync();
 
@@ -805,6 +816,7 @@ namespace ElbeDor.Services
 
                         // Перераховуємо статус оплати за відновленими транзакціями
                         await RecalculatePaymentStatusAsync(doc.Id, db);
+                        await db.SaveChangesAsync();
                     }
                     
                     await transaction.CommitAsync();
