@@ -579,7 +579,14 @@ namespace ElbeDor.Components.Pages
             // reloaded before the documents, matching the order in OnInitializedAsync.
             await InvokeAsync(async () =>
             {
-                await LoadCounterpartiesAndNomenclature();
+                try
+                {
+                    await LoadCounterpartiesAndNomenclature();
+                }
+                catch (Exception ex)
+                {
+                    Toast.ShowError($"Помилка завантаження довідників: {ex.Message}", "Помилка");
+                }
                 await LoadData();
                 StateHasChanged();
             });
@@ -722,11 +729,17 @@ namespace ElbeDor.Components.Pages
         private void OnFromDateChange(ChangeEventArgs e)
         {
             // Editing either date switches the preset to Custom, so the preset selector no longer
-            // claims a range that no longer holds. A cleared or unparseable input leaves the old
-            // date in place.
+            // claims a range that no longer holds. A cleared input removes the bound; an
+            // unparseable one leaves the old date in place.
             if (DateTime.TryParse(e.Value?.ToString(), out DateTime d))
             {
                 fromDate = DateTime.SpecifyKind(d.Date, DateTimeKind.Utc);
+                selectedPeriodPreset = DatePeriodPreset.Custom;
+                ApplyFilters();
+            }
+            else if (string.IsNullOrEmpty(e.Value?.ToString()))
+            {
+                fromDate = null;
                 selectedPeriodPreset = DatePeriodPreset.Custom;
                 ApplyFilters();
             }
@@ -737,6 +750,12 @@ namespace ElbeDor.Components.Pages
             if (DateTime.TryParse(e.Value?.ToString(), out DateTime d))
             {
                 toDate = DateTime.SpecifyKind(d.Date, DateTimeKind.Utc);
+                selectedPeriodPreset = DatePeriodPreset.Custom;
+                ApplyFilters();
+            }
+            else if (string.IsNullOrEmpty(e.Value?.ToString()))
+            {
+                toDate = null;
                 selectedPeriodPreset = DatePeriodPreset.Custom;
                 ApplyFilters();
             }
