@@ -549,8 +549,8 @@ public class PayrollSalarySection : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// This method has no version check and no catch. An older call can therefore overwrite a newer
-    /// one, and an exception is passed on to the caller. It also does not call StateHasChanged
+    /// Like LoadSalaryDataAsync, only the newest load applies its results and resets isLoading. It
+    /// has no catch, so an exception is passed on to the caller. It also does not call StateHasChanged
     /// itself, so callers that run outside an event handler must request the re-render.
     /// </summary>
     private async Task LoadYearlyDataAsync()
@@ -558,18 +558,22 @@ public class PayrollSalarySection : ComponentBase, IDisposable
         int currentCompId = CompanyContext.CurrentCompanyId ?? 0;
         if (currentCompId <= 0) { return; }
 
+        int version = ++_currentLoadVersion;
         isLoading = true;
 
         try
         {
             // The yearly mode loads all company employees rather than only those eligible for the
             // month, so the employee filter lists everyone.
-            companyEmployees = await SalaryService.GetCompanyEmployeesAsync(currentCompId);
-            yearlyPayrolls = await SalaryService.GetYearlyPayrollsAsync(currentCompId, selectedYear);
+            var employees = await SalaryService.GetCompanyEmployeesAsync(currentCompId);
+            var payrolls = await SalaryService.GetYearlyPayrollsAsync(currentCompId, selectedYear);
+            if (version != _currentLoadVersion) return;
+            companyEmployees = employees;
+            yearlyPayrolls = payrolls;
         }
         finally
         {
-            isLoading = false;
+            if (version == _currentLoadVersion) isLoading = false;
         }
     }
     
