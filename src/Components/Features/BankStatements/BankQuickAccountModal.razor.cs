@@ -29,10 +29,13 @@ public partial class BankQuickAccountModal : ComponentBase
     private string currency = "UAH";
     private bool isPrimary = true;
     private bool isLoading = false;
+    private bool wasOpen;
 
     protected override async Task OnParametersSetAsync()
     {
-        if (IsOpen)
+        bool opening = IsOpen && !wasOpen;
+        wasOpen = IsOpen;
+        if (opening)
         {
             // Normalised once per parameter set, so typed spacing or lower case like "ua 21 3052"
             // becomes "UA213052" before lookup and the duplicate check.

@@ -36,6 +36,7 @@ public class BankQuickRuleModal : ComponentBase
     private string currentCpTaxId = string.Empty;
     private int selectedCpFromListId;
     private List<Counterparty> counterpartiesList = new();
+    private bool wasOpen;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -229,9 +230,11 @@ public class BankQuickRuleModal : ComponentBase
 
     protected override async Task OnParametersSetAsync()
     {
-        // State is reset from parameters on every parameter set while open, so any parent
-        // re-render discards edits the user has typed so far.
-        if (IsOpen)
+        // State is reset from parameters only when the dialog opens, so a parent re-render while
+        // open keeps the edits the user has typed so far.
+        bool opening = IsOpen && !wasOpen;
+        wasOpen = IsOpen;
+        if (opening)
         {
             selectedCategoryId = InitialCategoryId;
             keyword = ExtractSuggestedKeyword(FullPurpose);

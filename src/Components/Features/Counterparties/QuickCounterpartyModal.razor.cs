@@ -34,6 +34,7 @@ namespace ElbeDor.Components.Features.Counterparties
         private bool isVatLocked;
 
         private bool isLoading;
+        private bool wasOpen;
 
         /// <summary>
         /// Used to detect a form typed inside the name. It is wider than the dropdown, so ПАТ and
@@ -405,13 +406,14 @@ namespace ElbeDor.Components.Features.Counterparties
         }
 
         /// <summary>
-        /// Runs on every parameter update while IsOpen is true, not only when the dialog opens.
-        /// Each such pass resets all fields to their defaults, takes the role from InitialRole and
-        /// recomputes the VAT lock.
+        /// Runs when the dialog opens: resets all fields to their defaults, takes the role from
+        /// InitialRole and recomputes the VAT lock. Later parameter updates keep the user's input.
         /// </summary>
         protected override void OnParametersSet()
         {
-            if (IsOpen)
+            bool opening = IsOpen && !wasOpen;
+            wasOpen = IsOpen;
+            if (opening)
             {
                 newCpType = ElbeDor.Domain.Enums.CounterpartyType.LegalEntity;
                 selectedLegalPrefix = "ТОВ";

@@ -23,6 +23,7 @@ namespace ElbeDor.Components.Features.Nomenclature
 
         private string categoryName = "";
         private int targetParentId;
+        private bool wasOpen;
         [Parameter] public EventCallback OnClose { get; set; }
         [Parameter] public EventCallback<(int? Id, string Name, int? ParentId)> OnSave { get; set; }
 
@@ -117,12 +118,14 @@ namespace ElbeDor.Components.Features.Nomenclature
         }
 
         /// <summary>
-        /// Local fields are reset from the Initial* parameters on every parameter set while open,
-        /// so a parent re-render during editing discards what the user typed or picked.
+        /// Local fields are reset from the Initial* parameters when the dialog opens, so a parent
+        /// re-render during editing keeps what the user typed or picked.
         /// </summary>
         protected override void OnParametersSet()
         {
-            if (IsOpen)
+            bool opening = IsOpen && !wasOpen;
+            wasOpen = IsOpen;
+            if (opening)
             {
                 categoryName = InitialName;
                 targetParentId = InitialParentId;
