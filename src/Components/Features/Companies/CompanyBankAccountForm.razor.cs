@@ -213,7 +213,6 @@ namespace ElbeDor.Components.Features.Companies
             builder.AddAttribute(104, "value", Account.Iban);
             builder.AddAttribute(105, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, OnIbanInput));
             builder.AddAttribute(106, "placeholder", "UA213052990000026001234567890");
-            builder.AddAttribute(107, "maxlength", "29");
             builder.CloseElement();
             builder.OpenElement(108, "div");
             builder.AddAttribute(109, "class", "d-flex justify-content-between mt-1");
@@ -221,8 +220,8 @@ namespace ElbeDor.Components.Features.Companies
             builder.OpenElement(111, "small");
             builder.AddAttribute(112, "class", "text-muted font-monospace");
             builder.AddAttribute(113, "style", "font-size: 0.78rem;");
-            // The counter uses 29 as its maximum, the same limit enforced by maxlength,
-            // OnIbanInput and HandleSave.
+            // The counter uses 29 as its maximum, the same limit enforced by OnIbanInput and
+            // HandleSave.
             builder.AddContent(114, $"{Account.Iban?.Length ?? 0}/29");
             builder.CloseElement();
             builder.CloseElement();

@@ -75,7 +75,6 @@ public class CounterpartyBankTab : ComponentBase
         builder.AddAttribute(21, "value", Counterparty.Iban);
         builder.AddAttribute(22, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, OnIbanInput));
         builder.AddAttribute(23, "placeholder", "UA213052990000026001234567890");
-        builder.AddAttribute(24, "maxlength", "29");
         builder.CloseElement();
         builder.OpenElement(25, "div");
         builder.AddAttribute(26, "class", "d-flex justify-content-between mt-1");

@@ -233,7 +233,6 @@ public class EmployeeAlimonyTab : ComponentBase
             // cleaned text rather than the raw keystrokes.
             builder.AddAttribute(123, "value", Employee.AlimonyRecipientIban);
             builder.AddAttribute(124, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, OnIbanInput));
-            builder.AddAttribute(125, "maxlength", "29");
             builder.AddAttribute(126, "class", "form-control font-monospace text-uppercase");
             builder.AddAttribute(127, "placeholder", "UA213052990000026001234567890");
             builder.CloseElement();
@@ -269,9 +268,8 @@ public class EmployeeAlimonyTab : ComponentBase
         // Whitespace is removed before the length cut, so grouped input with spaces still keeps
         // all 29 real characters. ToUpper follows the current culture.
         string iban = Regex.Replace(e.Value?.ToString() ?? "", "\\s+", "").ToUpper();
-        // Input longer than 29 characters after cleaning is cut at the end, not rejected. The
-        // maxlength attribute alone is not enough, because it counts the spaces a pasted value may
-        // contain.
+        // Input longer than 29 characters after cleaning is cut at the end, not rejected. The input
+        // has no maxlength attribute, because it would count the spaces a pasted value may contain.
         if (iban.Length > IbanLength)
         {
             iban = iban.Substring(0, IbanLength);
