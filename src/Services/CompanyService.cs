@@ -165,6 +165,11 @@ public class CompanyService
                         }
                     }
 
+                    if (company.Person != null && company.Person.Id != 0)
+                    {
+                        db.Persons.Attach(company.Person);
+                    }
+
                     db.Companies.Add(company);
                     // The first save assigns company.Id, which the history row below needs.
                     await db.SaveChangesAsync();
