@@ -188,6 +188,9 @@ public class StockService
                 // becomes PREFIX-ІНВ-0012. Two audits saved at the same time can both read the
                 // same count and get the same number.
                 var docNumber = $"{prefix}-ІНВ-{(yearCount + 1):D4}";
+                // Numbers are unique across years, so one already issued in an earlier year is skipped.
+                while (await db.PrimaryDocuments.IgnoreQueryFilters().AnyAsync(d => d.CompanyId == companyId && d.DocType == "Акт інвентаризації" && d.DocNumber == docNumber))
+                    docNumber = $"{prefix}-ІНВ-{(++yearCount + 1):D4}";
 
                 // 2. Головний склад
                 var warehouse = await db.Warehouses
