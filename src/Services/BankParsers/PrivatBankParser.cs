@@ -227,9 +227,8 @@ namespace ElbeDor.Services.BankParsers
                 if (ibanM.Success && string.IsNullOrEmpty(result.Owner.AccountIban))
                     result.Owner.AccountIban = ibanM.Groups[1].Value.Trim();
 
-                // Cells are split naively on the separator, so a quoted field containing the
-                // separator shifts every later column.
-                var parts = line.Split(separator).Select(c => c.Trim('"', ' ', '\t')).ToArray();
+                // A separator inside a quoted cell stays part of that cell.
+                var parts = TabularFileReader.SplitRespectingQuotes(line, separator).Select(c => c.Trim('"', ' ', '\t')).ToArray();
 
                 int candDate = -1, candAmount = -1, candPurpose = -1;
                 idxCpId = -1; idxCpName = -1; idxCpIban = -1;
@@ -240,8 +239,8 @@ namespace ElbeDor.Services.BankParsers
                     else if (val == "сума" || val.StartsWith("сумаввалюті")) candAmount = i;
                     else if (val.StartsWith("призначе") || val.Contains("призначення")) candPurpose = i;
                     else if (val.Contains("єдрпоу") || val.Contains("рнокпп")) idxCpId = i;
-                    else if (val.StartsWith("назвакон") || (val.Contains("контрагент") && idxCpName == -1)) idxCpName = i;
                     else if (val.StartsWith("рахунокк") || (val.Contains("рахунок") && idxCpIban == -1)) idxCpIban = i;
+                    else if (val.StartsWith("назвакон") || (val.Contains("контрагент") && idxCpName == -1)) idxCpName = i;
                 }
 
                 if (candDate != -1 && candAmount != -1 && candPurpose != -1)
@@ -258,7 +257,7 @@ namespace ElbeDor.Services.BankParsers
 
             for (int i = headerLineIdx + 1; i < lines.Length; i++)
             {
-                var parts = lines[i].Split(separator).Select(c => c.Trim('"', ' ', '\t')).ToArray();
+                var parts = TabularFileReader.SplitRespectingQuotes(lines[i], separator).Select(c => c.Trim('"', ' ', '\t')).ToArray();
                 // Rows too short to hold both purpose and amount are skipped entirely.
                 if (parts.Length <= Math.Max(idxPurpose, idxAmount)) continue;
 
@@ -333,6 +332,9 @@ namespace ElbeDor.Services.BankParsers
                 .Replace("'", "")
                 .Replace(" ", "")
                 .Replace(",", ".") ?? "";
+            int sep = normalized.LastIndexOf('.');
+            if (sep >= 0)
+                normalized = normalized.Substring(0, sep).Replace(".", "") + normalized.Substring(sep);
 
             return decimal.TryParse(normalized, System.Globalization.NumberStyles.Any,
                 System.Globalization.CultureInfo.InvariantCulture, out var parsed) ? parsed : 0;

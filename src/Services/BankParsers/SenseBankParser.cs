@@ -147,7 +147,13 @@ namespace ElbeDor.Services.BankParsers
         private ParseStatementResult ParseTextFallback(byte[] bytes)
         {
             var result = new ParseStatementResult();
-            var lines = Encoding.UTF8.GetString(bytes).Replace("\0", "").Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+            string text;
+            using (var sr = new StreamReader(new MemoryStream(bytes), new UTF8Encoding(false, true), true))
+            {
+                try { text = sr.ReadToEnd(); }
+                catch (DecoderFallbackException) { text = Encoding.GetEncoding(1251).GetString(bytes); }
+            }
+            var lines = text.Replace("\0", "").Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
             if (lines.Length < 2) return result;
 
             char sep = lines[0].Contains('\t') ? '\t' : (lines[0].Contains(';') ? ';' : ',');
@@ -157,7 +163,7 @@ namespace ElbeDor.Services.BankParsers
 
             for (int lineIdx = 0; lineIdx < Math.Min(15, lines.Length); lineIdx++)
             {
-                var parts = lines[lineIdx].Split(sep).Select(c => c.Trim('"', ' ', '\t')).ToArray();
+                var parts = TabularFileReader.SplitRespectingQuotes(lines[lineIdx], sep).Select(c => c.Trim('"', ' ', '\t')).ToArray();
                 for (int i = 0; i < parts.Length; i++)
                 {
                     var val = CleanHeader(parts[i]);
@@ -183,7 +189,7 @@ namespace ElbeDor.Services.BankParsers
 
             for (int i = headerLineIdx + 1; i < lines.Length; i++)
             {
-                var parts = lines[i].Split(sep).Select(c => c.Trim('"', ' ', '\t')).ToArray();
+                var parts = TabularFileReader.SplitRespectingQuotes(lines[i], sep).Select(c => c.Trim('"', ' ', '\t')).ToArray();
                 // Rows too short to hold both purpose and amount are skipped.
                 if (parts.Length <= Math.Max(colPurpose, colAmount)) continue;
 
@@ -251,6 +257,9 @@ namespace ElbeDor.Services.BankParsers
                 .Replace("'", "")
                 .Replace(" ", "")
                 .Replace(",", ".") ?? "";
+            int sep = normalized.LastIndexOf('.');
+            if (sep >= 0)
+                normalized = normalized.Substring(0, sep).Replace(".", "") + normalized.Substring(sep);
 
             return decimal.TryParse(normalized, System.Globalization.NumberStyles.Any,
                 System.Globalization.CultureInfo.InvariantCulture, out var parsed) ? parsed : 0;

@@ -109,7 +109,7 @@ public static class TabularFileReader
         return NormalizeMatrix(result);
     }
 
-    private static List<string> SplitRespectingQuotes(string line, char delimiter)
+    internal static List<string> SplitRespectingQuotes(string line, char delimiter)
     {
         // A delimiter inside a quoted cell stays part of that cell; quote characters are kept.
         var cells = new List<string>();
