@@ -97,6 +97,12 @@ public class BankTests(AppFixture app)
         cut.WaitForAssertion(() => cut.FindAll(".app-modal-footer button").Last().Click());
         cut.WaitForAssertion(() => Assert.Empty(cut.FindAll("div.app-modal-backdrop")));
         Assert.Equal((2, 1), await statements.GetCountsAsync(company.Id));
+
+        // A Windows-1251 text export with an account line above the table header.
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+        var text = System.Text.Encoding.GetEncoding(1251).GetBytes($"Рахунок {PrivatIban}\r\nДата операції;Сума;Призначення платежу\r\n03.11.2026;-150,00;Комісія банку\r\n");
+        var fee = Assert.Single((await new PrivatBankParser().ParseAsync(text)).Transactions);
+        Assert.Equal((TransactionDirection.Expense, 150m, ""), (fee.Direction, fee.Amount, fee.CounterpartyIban));
     }
 
     [Fact]
@@ -130,6 +136,12 @@ public class BankTests(AppFixture app)
         cut.WaitForAssertion(() => Assert.Equal(2, Regex.Matches(cut.Find(".app-modal-backdrop tbody").TextContent, "Дублікат").Count), TimeSpan.FromSeconds(10));
         await app.Get<BankImportService>().DeleteMappingProfileAsync(profile.Id);
         Assert.Empty(await app.Get<BankImportService>().GetMappingProfilesAsync(company.Id));
+
+        // An English debit label and an amount with thousands and decimal separators.
+        var matrix = new RawTableMatrix { Rows = { new() { "Дата", "Сума", "Тип", "Призначення" }, new() { "12.11.2026", "1.234,56", "Outgoing", "Оренда" } } };
+        var tx = Assert.Single(CustomStatementParser.Parse(matrix, new BankStatementMappingProfile
+            { ColDate = 0, ColAmount = 1, ColOperationType = 2, ColPurpose = 3, OperationTypeMode = BankOperationTypeMode.TextDebitCredit }).Transactions);
+        Assert.Equal((TransactionDirection.Expense, 1234.56m), (tx.Direction, tx.Amount));
     }
 
     [Theory]
@@ -194,6 +206,18 @@ public class BankTests(AppFixture app)
         Assert.Equal(PrimaryDocStatus.Paid, await InvoiceStatus());
         await statements.HardDeleteTransactionsAsync(new() { rows[3].Id });
         Assert.Equal((3, 0), await statements.GetCountsAsync(company.Id));
+
+        // Raising the invoice's total leaves it partly paid.
+        var docs = app.Get<PrimaryDocumentService>();
+        var raised = (await docs.GetByIdAsync(invoice.Id))!;
+        raised.Items.First().Price = 2000;
+        await docs.SaveAsync(raised);
+        Assert.Equal(PrimaryDocStatus.PartiallyPaid, await InvoiceStatus());
+
+        // A short number names a document only standing alone, not inside another number or a date.
+        await docs.SaveAsync(new PrimaryDocument { CompanyId = company.Id, CounterpartyId = buyer.Id, DocNumber = "12", DocDate = DateTime.Today, Items = { new() { Name = "Консультація", Price = 300 } } });
+        await statements.ImportTransactionsPreviewAsync(company.Id, new() { Row(TransactionDirection.Income, 300, "Оплата за рахунком MR-РХ-0125 від 01.12.2026") });
+        Assert.Null((await statements.GetTransactionsAsync(company.Id)).Single(t => t.Amount == 300).PrimaryDocumentId);
     }
 
     [Fact]

@@ -100,6 +100,11 @@ public class DocumentTests(AppFixture app)
         }
         Assert.Equal("MR-АКТ-0008", await docs.GenerateNextDocNumberAsync(company.Id, PrimaryDocumentTypes.Act));
         Assert.Equal("MR-РХ-0001", await docs.GenerateNextDocNumberAsync(company.Id, PrimaryDocumentTypes.Invoice));
+        // A number already issued in an earlier year is skipped.
+        var lastYear = NewDocument(company.Id, buyer.Id, PrimaryDocumentTypes.Act);
+        (lastYear.DocNumber, lastYear.DocDate) = ("MR-АКТ-0008", DateTime.Today.AddYears(-1));
+        await docs.SaveAsync(lastYear);
+        Assert.Equal("MR-АКТ-0009", await docs.GenerateNextDocNumberAsync(company.Id, PrimaryDocumentTypes.Act));
 
         var taken = NewDocument(company.Id, buyer.Id, PrimaryDocumentTypes.Act);
         taken.DocNumber = "MR-АКТ-0007";

@@ -85,6 +85,9 @@ public class PeriodClosingTests(AppFixture app)
         await Assert.ThrowsAsync<InvalidOperationException>(() => zreports.SoftDeleteZReportsAsync(new() { march.Id }));
         await Assert.ThrowsAsync<InvalidOperationException>(() => sheets.SaveTimesheetAsync(company.Id, 2025, 3, staff,
             staff.ToDictionary(e => e.Id, _ => Enumerable.Repeat("", 31).ToList())));
+        // So is moving a locked report out of the period.
+        march.ReportDate = new DateTime(2025, 4, 2);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => zreports.SaveZReportsAsync(new() { march }));
         // The day after is open.
         await SaveZAsync(company.Id, new DateTime(2025, 4, 1));
         await sheets.SaveTimesheetAsync(company.Id, 2025, 4, staff, await sheets.GenerateAutoFilledNormAsync(company.Id, 2025, 4, staff));

@@ -63,6 +63,11 @@ public class VacationTests(AppFixture app)
         Assert.Equal((VacationStatus.Approved, order.Id, "1-В"), (Saved()!.Status, Saved()!.OrderDocumentId, Saved()!.OrderNumber));
         await docs.DeleteDocumentAsync(order.Id);
         Assert.Equal((VacationStatus.Calculated, null, null), (Saved()!.Status, Saved()!.OrderDocumentId, Saved()!.OrderNumber));
+        // It leaves another order's interval under the same number alone.
+        var mobilization = await docs.SaveOrUpdateDocumentAsync(company.Id, emp.Id, DocumentType.MobilizationOrder, "Наказ", "1-В", docDate: new(2025, 12, 19));
+        await docs.DeleteDocumentAsync((await docs.SaveOrUpdateDocumentAsync(company.Id, emp.Id, DocumentType.VacationOrder, "Наказ", "1-В", docDate: new(2025, 12, 19))).Id);
+        Assert.Equal((VacationStatus.Approved, mobilization.Id), HrKit.Sync(() => vacations.GetVacationsAsync(company.Id)).Where(v => v.LeaveType == LeaveType.Mobilization).Select(v => (v.Status, v.OrderDocumentId)).Single());
+        await docs.DeleteDocumentAsync(mobilization.Id);
 
         cut = ctx.Render<VacationsSickLeavesPage>();
         await HrKit.ClickAsync(cut, "Видалити розрахунок");
