@@ -141,9 +141,9 @@ public class TaxService
         else if (isMainJob && isFullMonthEmployed && grossSalary < minWage)
         {
             esvEmployee = Math.Round(grossSalary * rEsv, 2, MidpointRounding.AwayFromZero);
-            var diff22 = Math.Round(minWage * rEsv, 2, MidpointRounding.AwayFromZero);
+            var esvOnMinWage = Math.Round(minWage * rEsv, 2, MidpointRounding.AwayFromZero);
             // esvEmployer holds only this top-up and stays zero in the other branches.
-            esvEmployer = Math.Max(0m, diff22 - esvEmployee);
+            esvEmployer = Math.Max(0m, esvOnMinWage - esvEmployee);
         }
         else
         {

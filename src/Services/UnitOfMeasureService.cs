@@ -125,14 +125,14 @@ public class UnitOfMeasureService
         else
         {
             // Міграційна синхронізація: якщо основна одиниця 'шт' має неправильний порядок - виправляємо його.
-            var psh = await db.UnitsOfMeasure.FirstOrDefaultAsync(u => u.Symbol == "шт");
+            var pieceUnit = await db.UnitsOfMeasure.FirstOrDefaultAsync(u => u.Symbol == "шт");
             // Forces the unit with symbol "шт" to the first position. If "послуга" also held
             // position 1, it moves to 2 so the two do not share the slot.
-            if (psh != null)
+            if (pieceUnit != null)
             {
-                if (psh.SortOrder != 1)
+                if (pieceUnit.SortOrder != 1)
                 {
-                    psh.SortOrder = 1;
+                    pieceUnit.SortOrder = 1;
                     var srv = await db.UnitsOfMeasure.FirstOrDefaultAsync(u => u.Symbol == "послуга");
                     if (srv != null && srv.SortOrder == 1)
                     {

@@ -35,7 +35,7 @@ public static class AmountToUkrainianWords
 
         long hryvniasCount = (long)Math.Truncate(Math.Abs(amount));
         // Feminine forms agree with "гривня": 2 becomes "дві гривні", not "два".
-        string numberWords = GetNumberInWordsInternal(amount, numberMaskedForHryvniasFeminine: true); 
+        string numberWords = GetNumberInWordsInternal(amount, feminineUnits: true); 
         
         // Only the last two digits decide the ending: 1021 gives "гривня", 1011 gives "гривень".
         string ending = GetDeclension((int)(hryvniasCount % 100), "гривня", "гривні", "гривень");
@@ -44,10 +44,10 @@ public static class AmountToUkrainianWords
 
     public static string GetNumberInWords(decimal amount)
     {
-        return GetNumberInWordsInternal(amount, numberMaskedForHryvniasFeminine: false);
+        return GetNumberInWordsInternal(amount, feminineUnits: false);
     }
 
-    private static string GetNumberInWordsInternal(decimal amount, bool numberMaskedForHryvniasFeminine)
+    private static string GetNumberInWordsInternal(decimal amount, bool feminineUnits)
     {
         amount = decimal.Round(amount, 2, MidpointRounding.AwayFromZero);
         if (amount == 0) return "Нуль";
@@ -91,7 +91,7 @@ public static class AmountToUkrainianWords
             long units = absValue % 1000;
             if (units > 0)
             {
-                sb.Append(TripleToWords((int)units, isFeminine: numberMaskedForHryvniasFeminine));
+                sb.Append(TripleToWords((int)units, isFeminine: feminineUnits));
             }
         }
 

@@ -311,19 +311,19 @@ namespace ElbeDor.Services.Payroll
                     {
                         // Daily statuses are a comma-separated list; each code is trimmed and
                         // compared case-insensitively.
-                        var stts = payroll.DailyStatuses.Split(',');
-                        int leaveDays = stts.Count(s => 
+                        var statuses = payroll.DailyStatuses.Split(',');
+                        int leaveDays = statuses.Count(s => 
                                s.Trim().Equals("НА", StringComparison.OrdinalIgnoreCase) ||
                                s.Trim().Equals("ДБ", StringComparison.OrdinalIgnoreCase) ||
                                s.Trim().Equals("ІН", StringComparison.OrdinalIgnoreCase) ||
                                s.Trim().Equals("ПП", StringComparison.OrdinalIgnoreCase));
                             
                         // Дні з позначкою «0» у табелі також виключаються з розрахункового періоду.
-                        int vynaDays = stts.Count(s => s.Trim().Equals("0", StringComparison.OrdinalIgnoreCase));
+                        int zeroStatusDays = statuses.Count(s => s.Trim().Equals("0", StringComparison.OrdinalIgnoreCase));
                             
                         // Leave codes and "0" days are added together, and the sum is capped at
                         // the month length when stored.
-                        excludedDays = leaveDays + vynaDays;
+                        excludedDays = leaveDays + zeroStatusDays;
                         
                         if (leaveDays > 0) notes.Add($"Без збереження/увільнення: {leaveDays} дн.");
                     }

@@ -27,18 +27,18 @@ namespace ElbeDor.Services.PdfTemplates
             var ws = wb.Worksheet(1);
 
             // --- 1. Замена базових тегов из единого шаблонизатора (row-aware для {{name}}) ---
-            var c = ctx.Variables.TryGetValue("contract", out var _cval) ? _cval : "";
+            var contractText = ctx.Variables.TryGetValue("contract", out var contractValue) ? contractValue : "";
             var contractCell = ws.Search("{{contract}}").FirstOrDefault();
             if (contractCell != null)
             {
-                if (string.IsNullOrWhiteSpace(c))
+                if (string.IsNullOrWhiteSpace(contractText))
                 {
                     // Если основания договора нет, удаляем всю строку (как в ТТН)
                     ws.Row(contractCell.Address.RowNumber).Delete();
                 }
                 else
                 {
-                    contractCell.Value = contractCell.Value.ToString().Replace("{{contract}}", c);
+                    contractCell.Value = contractCell.Value.ToString().Replace("{{contract}}", contractText);
                 }
             }
             // Знижка по рядку(ам): показується лише якщо є знижка, як і загальна.

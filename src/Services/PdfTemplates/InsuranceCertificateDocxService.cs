@@ -64,13 +64,13 @@ namespace ElbeDor.Services.PdfTemplates
             int printDay = DateTime.DaysInMonth(endDate.Year, endDate.Month);
 
             // Готуємо словник замін (1:1 з маркерами)
-            var datNum = string.IsNullOrWhiteSpace(docNumber) ? "1" : docNumber;
-            var dvUa = docDate.ToString("dd.MM.yyyy");
+            var certificateNumber = string.IsNullOrWhiteSpace(docNumber) ? "1" : docNumber;
+            var issueDateText = docDate.ToString("dd.MM.yyyy");
 
             var replacements = new Dictionary<string, string>
             {
-                { "{{Номер_Довідки}}", datNum },
-                { "{{Дата_Видачі}}", dvUa },
+                { "{{Номер_Довідки}}", certificateNumber },
+                { "{{Дата_Видачі}}", issueDateText },
                 { "{{Працівник_ПІБ}}", empFullName },
                 { "{{Підприємство_Повна_Назва}}", certInsuredName },
                 { "{{Працівник_ІПН}}", innString },

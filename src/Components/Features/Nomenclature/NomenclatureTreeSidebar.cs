@@ -30,25 +30,15 @@ public class NomenclatureTreeSidebar : Microsoft.AspNetCore.Components.Component
         __builder.OpenElement(15, "div");
         __builder.AddAttribute(16, "class", "nom-tree-scroll flex-grow-1 overflow-y-auto pe-1");
         __builder.OpenElement(17, "div");
-        Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2 = __builder;
-        int seq = 18;
-        string name = "class";
-        string str = "nom-tree-node ";
         int? selectedFolderId = this.SelectedFolderId;
         // "All items" is active only when neither a folder nor "no folder" is selected. The same
         // test is repeated for its badge below, so the two always change together.
-        string str2 = !selectedFolderId.HasValue && !this.IsUncategorizedSelected ? "active" : "";
-        __builder2.AddAttribute(seq, name, str + str2);
+        __builder.AddAttribute(18, "class", "nom-tree-node " + (!selectedFolderId.HasValue && !this.IsUncategorizedSelected ? "active" : ""));
         __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(19, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => this.OnSelectAll.InvokeAsync()));
         __builder.AddMarkupContent(20, "<div class=\"d-flex align-items-center gap-2 overflow-hidden flex-grow-1\"><i class=\"bi bi-grid-fill nom-node-icon\" style=\"color: var(--primary-accent, var(--primary));\"></i>\r\n                    <span class=\"nom-node-title text-truncate\">Усі позиції</span></div>\r\n                ");
         __builder.OpenElement(21, "span");
-        Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3 = __builder;
-        int seq2 = 22;
-        string str3 = "class";
-        string str4 = "nom-count-badge ";
         selectedFolderId = this.SelectedFolderId;
-        string str5 = !selectedFolderId.HasValue && !this.IsUncategorizedSelected ? "active" : "";
-        __builder3.AddAttribute(seq2, str3, str4 + str5);
+        __builder.AddAttribute(22, "class", "nom-count-badge " + (!selectedFolderId.HasValue && !this.IsUncategorizedSelected ? "active" : ""));
         __builder.AddContent(23, this.TotalCatalogItems);
         __builder.CloseElement();
         __builder.CloseElement();
@@ -75,23 +65,22 @@ public class NomenclatureTreeSidebar : Microsoft.AspNetCore.Components.Component
         }
         else
         {
-            foreach (NomenclatureTreeSidebar.TreeItemModel treeItemModel in this.visibleTreeNodes)
+            foreach (NomenclatureTreeSidebar.TreeItemModel item in this.visibleTreeNodes)
             {
-                NomenclatureTreeSidebar.TreeItemModel item = treeItemModel;
                 var node = item.Node;
                 selectedFolderId = this.SelectedFolderId;
                 // A folder row is active only when its Id equals SelectedFolderId,
                 // SelectedFolderId has a value, and "no folder" is not selected. So
                 // IsUncategorizedSelected wins even if a folder Id is still set.
-                bool flag = selectedFolderId.GetValueOrDefault() == node.Id & selectedFolderId.HasValue && !this.IsUncategorizedSelected;
+                bool isSelected = selectedFolderId.GetValueOrDefault() == node.Id & selectedFolderId.HasValue && !this.IsUncategorizedSelected;
                 // 14 px of indent per level, for example Level 2 gives padding-left: 28px. This
                 // matches the 14 px spacer used for leaf rows, so names stay aligned whether or
                 // not a row has a toggle.
-                int num = item.Level * 14;
+                int indentPx = item.Level * 14;
                 __builder.OpenElement(33, "div");
-                __builder.AddAttribute(34, "style", "padding-left: " + num + "px;");
+                __builder.AddAttribute(34, "style", "padding-left: " + indentPx + "px;");
                 __builder.OpenElement(35, "div");
-                __builder.AddAttribute(36, "class", "nom-tree-node " + (flag ? "active" : ""));
+                __builder.AddAttribute(36, "class", "nom-tree-node " + (isSelected ? "active" : ""));
                 // The lambda captures node, which is a fresh variable on each pass of the loop.
                 // Each row therefore reports its own Id and not the last one.
                 __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(37, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => this.OnSelectFolder.InvokeAsync((node.Id))));
@@ -133,7 +122,7 @@ public class NomenclatureTreeSidebar : Microsoft.AspNetCore.Components.Component
                 __builder.OpenElement(56, "div");
                 __builder.AddAttribute(57, "class", "d-flex align-items-center gap-1");
                 __builder.OpenElement(58, "span");
-                __builder.AddAttribute(59, "class", "nom-count-badge " + (flag ? "active" : ""));
+                __builder.AddAttribute(59, "class", "nom-count-badge " + (isSelected ? "active" : ""));
                 // The count badge shows the node's TotalItemsCount whatever the state of the
                 // "include subfolders" switch.
                 __builder.AddContent(60, node.TotalItemsCount);
@@ -185,10 +174,9 @@ public class NomenclatureTreeSidebar : Microsoft.AspNetCore.Components.Component
         __builder.AddAttribute(88, "checked", this.IncludeSubfolders);
         __builder.AddAttribute<Microsoft.AspNetCore.Components.ChangeEventArgs>(89, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, delegate (Microsoft.AspNetCore.Components.ChangeEventArgs e)
         {
-            Microsoft.AspNetCore.Components.EventCallback<bool> onIncludeSubfoldersChanged = this.OnIncludeSubfoldersChanged;
             // A null value is read as false. A non-null value is unboxed straight to bool, which
             // assumes the checkbox always reports a boolean.
-            return onIncludeSubfoldersChanged.InvokeAsync((e.Value != null && (bool)e.Value));
+            return this.OnIncludeSubfoldersChanged.InvokeAsync((e.Value != null && (bool)e.Value));
         }));
         __builder.AddAttribute(90, "style", "cursor: pointer;");
         __builder.CloseElement();
