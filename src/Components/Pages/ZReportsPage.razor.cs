@@ -473,8 +473,8 @@ namespace ElbeDor.Components.Pages
                 deletedCount = countsDeleted;
 
                 // 2. Отримуємо дані з бази даних
-                int? filterMonth = selectedMonth > 0 ? (int?)selectedMonth : null;
-                var loadedReports = await ReportService.GetZReportsAsync(currentCompId, (int?)selectedYear, filterMonth, showDeleted);
+                int? filterMonth = selectedMonth > 0 ? selectedMonth : null;
+                var loadedReports = await ReportService.GetZReportsAsync(currentCompId, selectedYear, filterMonth, showDeleted);
 
                 // A null result from the service is replaced with an empty list, so later Any and
                 // Count calls never see null.

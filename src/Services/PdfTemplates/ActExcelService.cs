@@ -205,9 +205,9 @@ namespace ElbeDor.Services.PdfTemplates
                     newDiscRow.Cell(colLabel).Style.Font.Bold = true;
                     newDiscRow.Cell(colLabel).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
 
-                    // The cast keeps the value as text, so the leading minus and the N2 formatting
-                    // stay exactly as written.
-                    newDiscRow.Cell(colSum).Value = (string)$"-{doc.DiscountAmount:N2}";
+                    // The value is written as text, so the leading minus and the N2 formatting stay
+                    // exactly as written.
+                    newDiscRow.Cell(colSum).Value = $"-{doc.DiscountAmount:N2}";
                     newDiscRow.Cell(colSum).Style.Font.Bold = true;
                     newDiscRow.Cell(colSum).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
                 }

@@ -143,8 +143,7 @@ public static class DismissalOrderDocxService
         {
             // A non-sole-proprietor company uses its full legal name, falling back to the short
             // name, in upper case.
-            string fullLegal = comp?.FullLegalName?.ToUpper() ?? comp?.Name?.ToUpper() ?? "";
-            return fullLegal;
+            return comp?.FullLegalName?.ToUpper() ?? comp?.Name?.ToUpper() ?? "";
         }
     }
 

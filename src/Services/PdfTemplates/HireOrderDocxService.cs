@@ -21,44 +21,42 @@ namespace ElbeDor.Services.PdfTemplates
     {
         public static async Task<string> GenerateAsync(Company company, Employee employee, GeneratedDocument doc, AppDbContext db)
         {
-            var comp = company;
-            var emp = employee;
-            var pers = emp?.Person;
-            var dir = comp?.Person;
+            var pers = employee?.Person;
+            var dir = company?.Person;
 
             // Each date falls back in order: the saved document, then the employee record, then
             // today, so a template field is never left without a date.
-            DateTime orderDate = doc?.CreatedAt ?? emp?.OrderDate ?? DateTime.Today;
-            DateTime effectiveDate = doc?.EffectiveDate ?? emp?.HireDate ?? orderDate;
-            DateTime statementDate = emp?.StatementDate ?? orderDate;
+            DateTime orderDate = doc?.CreatedAt ?? employee?.OrderDate ?? DateTime.Today;
+            DateTime effectiveDate = doc?.EffectiveDate ?? employee?.HireDate ?? orderDate;
+            DateTime statementDate = employee?.StatementDate ?? orderDate;
 
-            bool isFop = comp?.CompanyType == CompanyType.Fop;
+            bool isFop = company?.CompanyType == CompanyType.Fop;
 
             // Order number example: employee Id 42 with no saved number gives "42-К"; an unsaved
             // employee (Id 0) gives "1-К".
-            string orderNum = !string.IsNullOrWhiteSpace(doc?.DocumentNumber) ? doc.DocumentNumber : (emp?.Id > 0 ? $"{emp.Id}-К" : "1-К");
-            string pos = doc?.SnapshotPosition ?? emp?.Position ?? "";
-            decimal sal = doc?.SnapshotSalary ?? emp?.BaseSalary ?? 0;
+            string orderNum = !string.IsNullOrWhiteSpace(doc?.DocumentNumber) ? doc.DocumentNumber : (employee?.Id > 0 ? $"{employee.Id}-К" : "1-К");
+            string pos = doc?.SnapshotPosition ?? employee?.Position ?? "";
+            decimal sal = doc?.SnapshotSalary ?? employee?.BaseSalary ?? 0;
 
             // Пошук відповідної заяви працівника
             GeneratedDocument appDoc = null;
             // Without a context (the overload below) no application is looked up, and the order's
             // basis uses the statement date and "1-К"-style default "1-ЗВ".
-            if (db != null && emp != null)
+            if (db != null && employee != null)
             {
                 // Takes the newest non-cancelled hire application for this employee; read-only, so
                 // nothing is tracked by the context.
                 appDoc = await db.GeneratedDocuments.AsNoTracking()
-                    .Where(d => d.EmployeeId == emp.Id && d.Type == DocumentType.HireApplication && !d.IsCancelled)
+                    .Where(d => d.EmployeeId == employee.Id && d.Type == DocumentType.HireApplication && !d.IsCancelled)
                     .OrderByDescending(d => d.CreatedAt)
                     .FirstOrDefaultAsync();
             }
 
             var replacements = new Dictionary<string, string>
             {
-                { "{{Підприємство_Шапка_Повна}}", BuildCompanyFullHeader(comp, dir, isFop) },
-                { "{{Підприємство_Шапка_Скорочена}}", BuildCompanyShortHeader(comp, dir, isFop) },
-                { "{{Код_ЄДРПОУ}}", comp?.TaxId ?? "" },
+                { "{{Підприємство_Шапка_Повна}}", BuildCompanyFullHeader(company, dir, isFop) },
+                { "{{Підприємство_Шапка_Скорочена}}", BuildCompanyShortHeader(company, dir, isFop) },
+                { "{{Код_ЄДРПОУ}}", company?.TaxId ?? "" },
                 { "{{ДатаНаказу}}", orderDate.ToString("dd.MM.yyyy") },
                 { "{{НомерНаказу}}", orderNum },
                 { "{{Працівник_ПІБ_Родовий_Ініціали}}", BuildGenitiveWithInitials(pers) },
@@ -67,8 +65,8 @@ namespace ElbeDor.Services.PdfTemplates
                 { "{{ДатаПочаткуРоботи}}", effectiveDate.ToString("dd.MM.yyyy") },
                 { "{{Оклад}}", sal > 0 ? sal.ToString("N2") : "0.00" },
                 { "{{Підстава}}", BuildOrderReason(pers, statementDate, appDoc, doc?.Notes) },
-                { "{{Керівник_Посада}}", isFop ? "Фізична особа-підприємець" : (comp?.DirectorPosition ?? "Директор") },
-                { "{{Керівник_Підпис}}", BuildDirectorSignatureName(dir, comp) },
+                { "{{Керівник_Посада}}", isFop ? "Фізична особа-підприємець" : (company?.DirectorPosition ?? "Директор") },
+                { "{{Керівник_Підпис}}", BuildDirectorSignatureName(dir, company) },
                 { "{{Працівник_Підпис}}", BuildEmployeeSignatureName(pers) }
             };
 

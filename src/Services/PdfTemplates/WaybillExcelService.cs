@@ -208,7 +208,7 @@ public static class WaybillExcelService
                 newDiscRow.Cell(labelColIdx).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
                 
                 // This branch shows only the document discount, not the item discounts.
-                newDiscRow.Cell(sumColIdx).Value = (string)$"-{doc.DiscountAmount:N2}";
+                newDiscRow.Cell(sumColIdx).Value = $"-{doc.DiscountAmount:N2}";
                 newDiscRow.Cell(sumColIdx).Style.Font.Bold = true;
                 newDiscRow.Cell(sumColIdx).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
             }
