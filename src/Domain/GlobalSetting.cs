@@ -8,30 +8,30 @@ namespace ElbeDor.Domain
     public class GlobalSetting
     {
         public int Id { get; set; }
-        public int Year { get; set; } = 2026;
+        public int Year { get; set; } = TaxConstants.CurrentYear;
 
         [Column(TypeName = "decimal(18,2)")]
-        public decimal MinWage { get; set; } = 8647.00m;
+        public decimal MinWage { get; set; } = TaxConstants.MinWage;
 
         [Column(TypeName = "decimal(18,2)")]
-        public decimal LivingWage { get; set; } = 3209.00m;
+        public decimal LivingWage { get; set; } = TaxConstants.LivingWage;
 
         /// <summary>
         /// Rates are percentages, 18.0 meaning 18%, kept to four decimal places.
         /// </summary>
         [Column(TypeName = "decimal(18,4)")]
-        public decimal PdfoRate { get; set; } = 18.0m;
+        public decimal PdfoRate { get; set; } = TaxConstants.PdfoRate;
 
         [Column(TypeName = "decimal(18,4)")]
-        public decimal VzRate { get; set; } = 5.0m;
+        public decimal VzRate { get; set; } = TaxConstants.MilitaryTaxRate;
 
         [Column(TypeName = "decimal(18,4)")]
-        public decimal EsvRate { get; set; } = 22.0m;
+        public decimal EsvRate { get; set; } = TaxConstants.EsvRate;
 
         /// <summary>
         /// Percentage of pay, 60 by default.
         /// </summary>
         [Column(TypeName = "decimal(18,2)")]
-        public decimal AdvancePercentage { get; set; } = 60.0m;
+        public decimal AdvancePercentage { get; set; } = TaxConstants.DefaultAdvancePercent;
     }
 }

@@ -10,28 +10,28 @@ namespace ElbeDor.Domain
     public class YearTaxConfig
     {
         [JsonPropertyName("minWage")]
-        public decimal MinWage { get; set; } = 8647.00m;
+        public decimal MinWage { get; set; } = TaxConstants.MinWage;
         
         [JsonPropertyName("livingWage")]
-        public decimal LivingWage { get; set; } = 3209.00m;
+        public decimal LivingWage { get; set; } = TaxConstants.LivingWage;
         
         [JsonPropertyName("pdfoRate")]
-        public decimal PdfoRate { get; set; } = 18.0m;
+        public decimal PdfoRate { get; set; } = TaxConstants.PdfoRate;
         
         [JsonPropertyName("militaryTaxRate")]
-        public decimal MilitaryTaxRate { get; set; } = 5.0m;
+        public decimal MilitaryTaxRate { get; set; } = TaxConstants.MilitaryTaxRate;
         
         [JsonPropertyName("esvRate")]
-        public decimal EsvRate { get; set; } = 22.0m;
+        public decimal EsvRate { get; set; } = TaxConstants.EsvRate;
         
         [JsonPropertyName("esvDisabledRate")]
-        public decimal EsvDisabledRate { get; set; } = 8.41m;
+        public decimal EsvDisabledRate { get; set; } = TaxConstants.EsvDisabledRate;
         
         [JsonPropertyName("vatRate")]
-        public decimal VatRate { get; set; } = 20.0m;
+        public decimal VatRate { get; set; } = TaxConstants.VatRate;
         
         [JsonPropertyName("corporateProfitTaxRate")]
-        public decimal CorporateProfitTaxRate { get; set; } = 18.0m;
+        public decimal CorporateProfitTaxRate { get; set; } = TaxConstants.CorporateProfitTaxRate;
         
         [JsonPropertyName("vatMandatoryLimit")]
         public decimal VatMandatoryLimit { get; set; } = 1000000.00m;

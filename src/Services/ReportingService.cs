@@ -117,8 +117,8 @@ namespace ElbeDor.Services
             decimal salaryWorked = payrolls.Sum(p => p.SalaryForWorkedDays);
             // Takes the rate from the first row with a positive rate, falling back to 18 and 5.
             // Only that one rate appears in the labels; rows with other rates are summed under it.
-            decimal pdfoRate = payrolls.FirstOrDefault(p => p.AppliedPdfoRate > 0)?.AppliedPdfoRate ?? 18.0m;
-            decimal vzRate = payrolls.FirstOrDefault(p => p.AppliedVzRate > 0)?.AppliedVzRate ?? 5.0m;
+            decimal pdfoRate = payrolls.FirstOrDefault(p => p.AppliedPdfoRate > 0)?.AppliedPdfoRate ?? TaxConstants.PdfoRate;
+            decimal vzRate = payrolls.FirstOrDefault(p => p.AppliedVzRate > 0)?.AppliedVzRate ?? TaxConstants.MilitaryTaxRate;
             decimal suppl = payrolls.Sum(p => p.MinWageSupplement + p.IndexationAmount);
             decimal vacTotal = payrolls.Sum(p => p.VacationPay + p.VacationCompensation);
             decimal sickTotal = payrolls.Sum(p => p.SickPayEmployer + p.SickPayPfu);

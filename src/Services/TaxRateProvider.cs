@@ -88,12 +88,12 @@ public class TaxRateProvider
     {
         return new YearTaxConfig
         {
-            MinWage = 8647.00m,
-            LivingWage = 3209.00m,
-            PdfoRate = 18.0m,
-            MilitaryTaxRate = 5.0m,
-            EsvRate = 22.0m,
-            EsvDisabledRate = 8.41m,
+            MinWage = TaxConstants.MinWage,
+            LivingWage = TaxConstants.LivingWage,
+            PdfoRate = TaxConstants.PdfoRate,
+            MilitaryTaxRate = TaxConstants.MilitaryTaxRate,
+            EsvRate = TaxConstants.EsvRate,
+            EsvDisabledRate = TaxConstants.EsvDisabledRate,
             FopLimitGroup1 = 1444049.00m,
             FopLimitGroup2 = 7211598.00m,
             FopLimitGroup3 = 10091049.00m,

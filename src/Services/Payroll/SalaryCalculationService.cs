@@ -494,7 +494,7 @@ public class SalaryCalculationService
             payroll.AppliedIndexationPercent = indexPercent;
             // The advance percentage stored is always 60, whatever percentage was used for the
             // advance.
-            payroll.AppliedAdvancePercent = 60m;
+            payroll.AppliedAdvancePercent = TaxConstants.DefaultAdvancePercent;
 
             results.Add(payroll);
         }

@@ -164,7 +164,7 @@ namespace ElbeDor.Services.Payroll
                 {
                     // Default tax rates, minimum wage and advance percent are set only when the
                     // record is created. Updating an existing record never overwrites them.
-                    db.MonthlyPayrolls.Add(new MonthlyPayroll { CompanyId = companyId, EmployeeId = emp.Id, Year = year, Month = month, NormDays = monthNormDays, WorkedDays = totalWorkedDays, NormDaysFirstHalf = firstHalfNormDays, WorkedDaysFirstHalf = workedFirstHalf, DailyStatuses = statusString, AppliedPdfoRate = 18.0m, AppliedVzRate = 5.0m, AppliedEsvRate = emp.IsDisabled ? 8.41m : 22.0m, AppliedMinWage = 8647.00m, AppliedAdvancePercent = 60.0m });
+                    db.MonthlyPayrolls.Add(new MonthlyPayroll { CompanyId = companyId, EmployeeId = emp.Id, Year = year, Month = month, NormDays = monthNormDays, WorkedDays = totalWorkedDays, NormDaysFirstHalf = firstHalfNormDays, WorkedDaysFirstHalf = workedFirstHalf, DailyStatuses = statusString, AppliedPdfoRate = TaxConstants.PdfoRate, AppliedVzRate = TaxConstants.MilitaryTaxRate, AppliedEsvRate = emp.IsDisabled ? TaxConstants.EsvDisabledRate : TaxConstants.EsvRate, AppliedMinWage = TaxConstants.MinWage, AppliedAdvancePercent = TaxConstants.DefaultAdvancePercent });
                 }
                 else
                 {

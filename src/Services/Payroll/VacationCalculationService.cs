@@ -162,7 +162,7 @@ namespace ElbeDor.Services.Payroll
             }
 
             // Тривалість основної відпустки (24 чи 26 к.д.)
-            int annualRate = employee.IsDisabled ? 26 : 24;
+            int annualRate = employee.IsDisabled ? 26 : TaxConstants.YearlyVacationDays;
 
             // Monthly accrual is annualRate/12 per full month. Example: 45 months at 24 days gives
             // 90.0 days.

@@ -29,8 +29,8 @@ namespace ElbeDor.Services.PdfTemplates
 
             // Takes the first positive rate found, falling back to 18 and 5, as in the Excel
             // report, so the labels match between the two formats.
-            decimal appliedPdfo = payrolls.FirstOrDefault(p => p.AppliedPdfoRate > 0)?.AppliedPdfoRate ?? 18.0m;
-            decimal appliedVz = payrolls.FirstOrDefault(p => p.AppliedVzRate > 0)?.AppliedVzRate ?? 5.0m;
+            decimal appliedPdfo = payrolls.FirstOrDefault(p => p.AppliedPdfoRate > 0)?.AppliedPdfoRate ?? TaxConstants.PdfoRate;
+            decimal appliedVz = payrolls.FirstOrDefault(p => p.AppliedVzRate > 0)?.AppliedVzRate ?? TaxConstants.MilitaryTaxRate;
 
             decimal totalGross = payrolls.Sum(p => p.GrossSalary);
             decimal totalSalaryForWorkedDays = payrolls.Sum(p => p.SalaryForWorkedDays);

@@ -145,7 +145,7 @@ namespace ElbeDor.Services.PdfTemplates
                         // employee's disability flag and applies even to empty months.
                         decimal rateVal = pr != null && pr.AppliedEsvRate > 0
                             ? TaxConstants.ToPercentage(pr.AppliedEsvRate)
-                            : (employee.IsDisabled ? 8.41m : 22.0m);
+                            : (employee.IsDisabled ? TaxConstants.EsvDisabledRate : TaxConstants.EsvRate);
 
                         // These totals sum every generated row, including the zero-pay months.
                         totalDaysSum += daysInCurrentMonth;

@@ -24,8 +24,8 @@ public static class StatementPdfTemplate
             $"Відомість_нарахувань_{FileNameHelper.ToSafeFileName(company.Name)}_{month:D2}_{year}.pdf");
 
         // The rate labels follow the section: the first positive rate, otherwise 18 and 5.
-        decimal pdfoRate = payrolls.FirstOrDefault(p => p.AppliedPdfoRate > 0)?.AppliedPdfoRate ?? 18.0m;
-        decimal vzRate = payrolls.FirstOrDefault(p => p.AppliedVzRate > 0)?.AppliedVzRate ?? 5.0m;
+        decimal pdfoRate = payrolls.FirstOrDefault(p => p.AppliedPdfoRate > 0)?.AppliedPdfoRate ?? TaxConstants.PdfoRate;
+        decimal vzRate = payrolls.FirstOrDefault(p => p.AppliedVzRate > 0)?.AppliedVzRate ?? TaxConstants.MilitaryTaxRate;
 
         Document.Create(container =>
         {

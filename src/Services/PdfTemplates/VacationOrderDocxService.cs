@@ -41,7 +41,7 @@ public static class VacationOrderDocxService
         // today.
         var today = doc?.CreatedAt ?? vacation?.OrderDate ?? DateTime.Today;
         var vacationStart = vacation?.StartDate ?? today.AddDays(14);
-        var daysCount = vacation?.DaysCount ?? 24;
+        var daysCount = vacation?.DaysCount ?? TaxConstants.YearlyVacationDays;
         // The end date is inclusive: a start on 01.06 with 24 days gives 24.06, not 25.06.
         var vacationEnd = vacation?.EndDate ?? vacationStart.AddDays(daysCount - 1);
         // The basis is the leave application; the employee's StatementDate is the hire statement's.

@@ -562,7 +562,7 @@ namespace ElbeDor.Components.Features.Companies
             // The hint depends on both the tax system and the company type. For that reason,
             // OnCompanyTypeChanged calls this method as well, even when the tax system stays the
             // same.
-            taxSystemHint = TaxService.GetTaxSystemHint(Company.TaxSystem, 2026, Company.CompanyType == CompanyType.Fop);
+            taxSystemHint = TaxService.GetTaxSystemHint(Company.TaxSystem, TaxConstants.CurrentYear, Company.CompanyType == CompanyType.Fop);
         }
 
         private async Task Save()

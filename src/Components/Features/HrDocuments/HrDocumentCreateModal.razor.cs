@@ -183,7 +183,7 @@ public partial class HrDocumentCreateModal : ComponentBase
             else
             {
                 effectiveDate = periodStartDate = docDate;
-                durationDaysValue = selectedType == DocumentType.VacationApplication ? 24 : 14;
+                durationDaysValue = selectedType == DocumentType.VacationApplication ? TaxConstants.YearlyVacationDays : 14;
 
                 if (selectedType == DocumentType.DismissalOrder && selectedEmployeeId.HasValue)
                 {
@@ -370,7 +370,7 @@ public partial class HrDocumentCreateModal : ComponentBase
         // Changing type clears the notes so basis text from the previous type is not carried over.
         docNotes = "";
 
-        durationDaysValue = selectedType == DocumentType.VacationApplication ? 24 : 14;
+        durationDaysValue = selectedType == DocumentType.VacationApplication ? TaxConstants.YearlyVacationDays : 14;
         if (selectedType == DocumentType.DismissalOrder && selectedEmployeeId.HasValue)
         {
             var balance = await VacationService.GetVacationBalanceAsync(selectedEmployeeId.Value);

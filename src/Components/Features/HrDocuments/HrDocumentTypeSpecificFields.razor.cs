@@ -29,7 +29,7 @@ public partial class HrDocumentTypeSpecificFields : ComponentBase
     /// Shared by vacation length and dismissal compensation days; the default 24 fits the vacation
     /// form, so a dismissal order starts with 24 compensation days unless changed.
     /// </summary>
-    [Parameter] public int DurationDays { get; set; } = 24;
+    [Parameter] public int DurationDays { get; set; } = ElbeDor.Domain.TaxConstants.YearlyVacationDays;
     [Parameter] public EventCallback<int> DurationDaysChanged { get; set; }
 
     // Dismissal

@@ -513,11 +513,11 @@ public class PayrollSalarySection : ComponentBase, IDisposable
                             Employee = emp,
                             Year = selectedYear,
                             Month = selectedMonth,
-                            AppliedPdfoRate = 18.0m,
-                            AppliedVzRate = 5.0m,
-                            AppliedEsvRate = emp.IsDisabled ? 8.41m : 22.0m,
-                            AppliedMinWage = 8647.00m,
-                            AppliedAdvancePercent = 60.0m
+                            AppliedPdfoRate = TaxConstants.PdfoRate,
+                            AppliedVzRate = TaxConstants.MilitaryTaxRate,
+                            AppliedEsvRate = emp.IsDisabled ? TaxConstants.EsvDisabledRate : TaxConstants.EsvRate,
+                            AppliedMinWage = TaxConstants.MinWage,
+                            AppliedAdvancePercent = TaxConstants.DefaultAdvancePercent
                         };
                     }
                     else

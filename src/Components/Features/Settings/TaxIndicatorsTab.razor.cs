@@ -337,7 +337,7 @@ public class TaxIndicatorsTab : ComponentBase
     /// Starting year before any input; UpdateConfigForYear and LoadYearData read it during
     /// initialisation.
     /// </summary>
-    private int selectedYear = 2026;
+    private int selectedYear = TaxConstants.CurrentYear;
     private YearTaxConfig currentConfig = new();
     /// <summary>
     /// One entry per run of months sharing the same minimum wage, built by CalculateMinWagePeriods.
