@@ -161,7 +161,7 @@ namespace ElbeDor.Services
             // Шукаємо останній номер цього типу в поточному році (включно з архівними)
             var patternPrefix = $"{prefix}-{typePrefix}-";
             
-            // The filter on the year uses DocDate, not the creation time, so a document dated in
+            // The sequence counts by DocDate's year, not the creation time, so a document dated in
             // another year does not count toward this year's sequence. Archived documents are
             // included so that their numbers are never issued again.
             var existingNumbers = await db.PrimaryDocuments
@@ -169,13 +169,12 @@ namespace ElbeDor.Services
                 .AsNoTracking()
                 .Where(d => d.CompanyId == companyId 
                          && d.DocType == docType 
-                         && d.DocDate.Year == currentYear
                          && d.DocNumber.StartsWith(patternPrefix))
-                .Select(d => d.DocNumber)
+                .Select(d => new { d.DocNumber, d.DocDate.Year })
                 .ToListAsync();
 
             int maxSeq = 0;
-            foreach (var num in existingNumbers)
+            foreach (var num in existingNumbers.Where(d => d.Year == currentYear).Select(d => d.DocNumber))
             {
                 // Виділяємо порядковий номер після префікса
                 var match = Regex.Match(num, Regex.Escape(patternPrefix) + @"(\d+)");
@@ -193,13 +192,7 @@ namespace ElbeDor.Services
             int nextSeq = maxSeq + 1;
             // Numbers are unique across years (IX_PrimaryDocuments_DocNumber_Unique), so a number
             // already issued in an earlier year is skipped.
-            var takenNumbers = await db.PrimaryDocuments
-                .IgnoreQueryFilters()
-                .AsNoTracking()
-                .Where(d => d.CompanyId == companyId && d.DocType == docType && d.DocNumber.StartsWith(patternPrefix))
-                .Select(d => d.DocNumber)
-                .ToListAsync();
-            while (takenNumbers.Contains($"{prefix}-{typePrefix}-{nextSeq:D4}"))
+            while (existingNumbers.Any(d => d.DocNumber == $"{prefix}-{typePrefix}-{nextSeq:D4}"))
                 nextSeq++;
             // The sequence is padded to four digits, so sequence 8 becomes "0008". Sequences above
             // 9999 simply get longer.

@@ -189,13 +189,7 @@ namespace ElbeDor.Services.BankParsers
         private ParseStatementResult ParseTextFallback(byte[] fileBytes)
         {
             var result = new ParseStatementResult();
-            string rawText;
-            using (var sr = new StreamReader(new MemoryStream(fileBytes), new UTF8Encoding(false, true), true))
-            {
-                try { rawText = sr.ReadToEnd(); }
-                catch (DecoderFallbackException) { rawText = Encoding.GetEncoding(1251).GetString(fileBytes); }
-            }
-            rawText = rawText.Replace("\0", "");
+            var rawText = TabularFileReader.DecodeText(fileBytes);
             var lines = rawText.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
 
             if (lines.Length < 2) return result;

@@ -147,13 +147,7 @@ namespace ElbeDor.Services.BankParsers
         private ParseStatementResult ParseTextFallback(byte[] bytes)
         {
             var result = new ParseStatementResult();
-            string text;
-            using (var sr = new StreamReader(new MemoryStream(bytes), new UTF8Encoding(false, true), true))
-            {
-                try { text = sr.ReadToEnd(); }
-                catch (DecoderFallbackException) { text = Encoding.GetEncoding(1251).GetString(bytes); }
-            }
-            var lines = text.Replace("\0", "").Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+            var lines = TabularFileReader.DecodeText(bytes).Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
             if (lines.Length < 2) return result;
 
             char sep = lines[0].Contains('\t') ? '\t' : (lines[0].Contains(';') ? ';' : ',');

@@ -109,6 +109,18 @@ public static class TabularFileReader
         return NormalizeMatrix(result);
     }
 
+    /// <summary>
+    /// Text of a bank's own text export: UTF-8 or UTF-16 by their byte order mark, else strict
+    /// UTF-8, else code page 1251 (the caller registers the code-pages provider); NUL characters
+    /// are removed.
+    /// </summary>
+    internal static string DecodeText(byte[] bytes)
+    {
+        using var reader = new StreamReader(new MemoryStream(bytes), new UTF8Encoding(false, true), true);
+        try { return reader.ReadToEnd().Replace("\0", ""); }
+        catch (DecoderFallbackException) { return Encoding.GetEncoding(1251).GetString(bytes).Replace("\0", ""); }
+    }
+
     internal static List<string> SplitRespectingQuotes(string line, char delimiter)
     {
         // A delimiter inside a quoted cell stays part of that cell; quote characters are kept.
