@@ -27,6 +27,13 @@ public class NomenclatureTests(AppFixture app)
         var root = Assert.Single(await catalog.GetCategoryTreeAsync(company.Id));
         Assert.Equal(("Напої", 0, 1, "Кава"), (root.Name, root.DirectItemsCount, root.TotalItemsCount, Assert.Single(root.Children).Name));
         Assert.Equal("Напої / Кава", (await catalog.GetFlatCategoriesAsync(company.Id)).Last().FullPath);
+        // Renaming "Напої" offers neither the folder itself nor its sub-folder as the new parent.
+        await using (var ctx = app.Render())
+        {
+            var flat = await catalog.GetFlatCategoriesAsync(company.Id);
+            var modal = ctx.Render<NomenclatureCategoryModal>(p => p.Add(m => m.IsOpen, true).Add(m => m.EditingCategoryId, drinks.Id).Add(m => m.FlatCategories, flat));
+            Assert.Equal(new[] { "0" }, modal.FindAll("option").Select(o => o.GetAttribute("value")));
+        }
         async Task<string[]> Names(string? search = null, NomenclatureType? type = null, int? folder = null, bool uncategorized = false, bool recursive = false) =>
             (await catalog.GetNomenclatureAsync(company.Id, search!, type, folder, uncategorized, recursive)).Select(n => n.Name).ToArray();
         Assert.Equal(new[] { "Кава в зернах 1 кг" }, await Names(folder: drinks.Id, recursive: true));

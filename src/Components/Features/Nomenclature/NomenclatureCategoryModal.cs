@@ -47,10 +47,14 @@ namespace ElbeDor.Components.Features.Nomenclature
 
         private void RenderBody(RenderTreeBuilder body)
         {
-            // The folder being edited is left out of its own parent list so it cannot be placed
-            // inside itself; when creating, every folder is listed.
-            var selectableCategories = FlatCategories
-                .Where(f => !EditingCategoryId.HasValue || f.Id != EditingCategoryId.Value);
+            // The folder being edited and its sub-folders are left out of its parent list so it
+            // cannot be placed inside itself; when creating, every folder is listed. The flat list
+            // puts each folder after its parent, so one pass collects the sub-folders.
+            var excludedIds = new HashSet<int>();
+            if (EditingCategoryId.HasValue) excludedIds.Add(EditingCategoryId.Value);
+            foreach (var f in FlatCategories)
+                if (f.ParentId.HasValue && excludedIds.Contains(f.ParentId.Value)) excludedIds.Add(f.Id);
+            var selectableCategories = FlatCategories.Where(f => !excludedIds.Contains(f.Id));
 
             body.OpenElement(8, "div");
             body.AddAttribute(9, "class", "mb-3");
