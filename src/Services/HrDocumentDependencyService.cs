@@ -138,7 +138,9 @@ namespace ElbeDor.Services
             }
             else if (doc.Type == DocumentType.VacationApplication || doc.Type == DocumentType.UnpaidVacationApplication)
             {
-                bool hasSuccessor = activeDocs.Any(d => d.EmployeeId == doc.EmployeeId && d.Id != doc.Id &&
+                // An order follows an application only once its vacation is registered, so only an
+                // order registered after this application can stand on it.
+                bool hasSuccessor = activeDocs.Any(d => d.EmployeeId == doc.EmployeeId && d.Id > doc.Id &&
                     (d.Type == DocumentType.VacationOrder || d.Type == DocumentType.UnpaidVacationOrder) && !d.IsCancelled);
 
                 if (hasSuccessor) return (false, "Редагування заборонено: на підставі цієї заяви вже видано Наказ про надання відпустки.");
@@ -170,7 +172,8 @@ namespace ElbeDor.Services
             }
             else if (doc.Type == DocumentType.VacationApplication || doc.Type == DocumentType.UnpaidVacationApplication)
             {
-                var dependentOrder = empDocs.FirstOrDefault(d => d.Type == DocumentType.VacationOrder || d.Type == DocumentType.UnpaidVacationOrder);
+                // As in CanEdit, an order registered before this application belongs to an earlier one.
+                var dependentOrder = empDocs.FirstOrDefault(d => d.Id > doc.Id && (d.Type == DocumentType.VacationOrder || d.Type == DocumentType.UnpaidVacationOrder));
                 if (dependentOrder != null)
                     return (false, $"Неможливо видалити Заяву № {doc.DocumentNumber}: на її основі вже створено «{dependentOrder.DocumentName} № {dependentOrder.DocumentNumber}». Спочатку видаліть Наказ.");
 

@@ -131,6 +131,10 @@ public class HrDocumentTests(AppFixture app)
             StartDate = new(2026, 4, 6), EndDate = new(2026, 4, 15), DaysCount = 10, Year = 2026, Status = VacationStatus.Calculated,
         });
         await SaveAsync(DocumentType.VacationOrder, "1-В", new(2026, 4, 1));
+        // A later application is not bound by the earlier vacation's order: it can be edited and deleted.
+        var later = await SaveAsync(DocumentType.VacationApplication, "2-ЗВ", new(2026, 4, 20), days: 5);
+        await docs.SaveOrUpdateDocumentAsync(company.Id, emp.Id, DocumentType.VacationApplication, later.DocumentName, "2-ЗВ", documentId: later.Id, docDate: new(2026, 4, 21), durationDays: 6);
+        await docs.DeleteDocumentAsync(later.Id);
         await SaveAsync(DocumentType.MobilizationOrder, "3-К", new(2026, 5, 4), "Повістка ТЦК № 77");
         await SaveAsync(DocumentType.SalaryCertificate, "1-Д", new(2026, 6, 1), "Для банку за 01.01.2026 - 31.12.2026");
         await SaveAsync(DocumentType.IncomeCertificateSubsidy, "2-Д", new(2026, 6, 1), "за 01.01.2026 - 31.12.2026");
