@@ -135,12 +135,11 @@ namespace ElbeDor.Services
                 var matches = System.Text.RegularExpressions.Regex.Matches(notes, @"\d{2}\.\d{2}\.\d{4}");
                 if (matches.Count >= 2)
                 {
-                    // The text is parsed with the current culture, so the day/month order depends
-                    // on the machine's settings. A failed parse keeps the fallback for that end
-                    // only.
-                    if (DateTime.TryParse(matches[0].Value, out DateTime p1Start))
+                    // The text is read as day.month.year whatever the culture. A failed parse keeps
+                    // the fallback for that end only.
+                    if (DateTime.TryParseExact(matches[0].Value, "dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime p1Start))
                         periodStart = p1Start;
-                    if (DateTime.TryParse(matches[1].Value, out DateTime p1End))
+                    if (DateTime.TryParseExact(matches[1].Value, "dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime p1End))
                         periodEnd = p1End;
                 }
             }
