@@ -81,14 +81,16 @@ public class NetworkStatusService : IDisposable
             }
             catch
             {
-                // Ігноруємо помилки мережі, DNS та таймаути
+                // Помилки мережі, DNS та таймаути означають, що шлюз недоступний
             }
+
+            // Шлюз не відповів або відповів помилкою — хмара недоступна, хоч мережа пристрою є
+            UpdateStatus(false);
+            return false;
         }
 
-        // Шлюз не відповів або не налаштований — покладаємося на стан мережі пристрою
+        // Шлюз не налаштований — покладаємося на стан мережі пристрою
         UpdateStatus(hasNet);
-        // A failed or unconfigured gateway still reports available whenever the device has
-        // internet, so this reflects device reachability as much as gateway health.
         return hasNet;
     }
 

@@ -216,6 +216,15 @@ public class ShellTests(AppFixture app)
         finally { Environment.SetEnvironmentVariable("MAUISTUB_NETWORK", "internet"); }
         await On(bar, () => bar.Find("button").Click());
         bar.WaitForAssertion(() => Assert.Empty(bar.Markup.Trim()), Wait);
+
+        // With the device online, a cloud gateway that does not answer is offline too.
+        var config = app.Get<Microsoft.Extensions.Configuration.IConfiguration>();
+        config["Api:BaseUrl"] = "http://127.0.0.1:1/";
+        try { Assert.False(await network.CheckConnectivityAsync()); }
+        finally { config["Api:BaseUrl"] = app.ServersUrl + "/"; }
+        bar.WaitForAssertion(() => Assert.Contains("Немає зв'язку з хмарною базою даних", bar.Markup), Wait);
+        await On(bar, () => bar.Find("button").Click());
+        bar.WaitForAssertion(() => Assert.Empty(bar.Markup.Trim()), Wait);
     }
 
     [Fact]
