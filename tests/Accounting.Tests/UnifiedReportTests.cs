@@ -105,7 +105,9 @@ public class UnifiedReportTests(AppFixture app)
                 return XDocument.Load(reader);
             }
             var main = Read("F0500109_Головна.xml").Root!;
-            Assert.Equal(("F05", "001", "3012345678"), (main.Element("DECLARHEAD")!.Element("C_DOC")!.Value, main.Element("DECLARHEAD")!.Element("C_DOC_SUB")!.Value, main.Element("DECLARHEAD")!.Element("TIN")!.Value));
+            // The first quarter is declared by its last month.
+            Assert.Equal(("F05", "001", "3012345678", "3"), (main.Element("DECLARHEAD")!.Element("C_DOC")!.Value, main.Element("DECLARHEAD")!.Element("C_DOC_SUB")!.Value,
+                main.Element("DECLARHEAD")!.Element("TIN")!.Value, main.Element("DECLARHEAD")!.Element("PERIOD_MONTH")!.Value));
             Assert.Equal(f.TotalEsvToPay.ToString("F2", System.Globalization.CultureInfo.InvariantCulture), main.Element("DECLARBODY")!.Element("R03G1")!.Value);
             var march = Read("F0510409_4ДФ_Місяць_3.xml").Root!.Element("DECLARBODY")!;
             Assert.Equal(new[] { "101", "101", "128" }, march.Elements("T1RXXXXG6").Select(e => e.Value).Order());

@@ -252,7 +252,8 @@ namespace ElbeDor.Services.XmlTemplates
                     new XElement("C_DOC_CNT", docCount),
                     new XElement("C_REG", regCode),
                     new XElement("C_RAJ", rajCode),
-                    new XElement("PERIOD_MONTH", quarter),
+                    // A quarter is declared by its last month (3, 6, 9 or 12).
+                    new XElement("PERIOD_MONTH", quarter * 3),
                     new XElement("PERIOD_TYPE", "2"),
                     new XElement("PERIOD_YEAR", year),
                     new XElement("C_STI_ORIG", taxOfficeCode),
