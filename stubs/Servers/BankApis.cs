@@ -3,7 +3,7 @@
 // transactions come from the JSON file named by Banks:DataFile, read on every request:
 // { "monobank":   [ { "token", "clientId", "name", "accounts": [ { "id", "iban", ..., "statement": [ <Monobank item> ] } ] } ],
 //   "privatbank": [ { "id", "token", "accounts": [ { "acc": "<IBAN>", "transactions": [ <PrivatBank item> ] } ] } ] }
-// The stand-in checks the token and filters by account and date range.
+// The stand-in checks the token and filters by account and date range; PrivatBank's answer comes in pages.
 using System.Globalization;
 using System.Text.Json.Nodes;
 
@@ -48,7 +48,7 @@ public static class BankApis
             return Results.Json(new JsonArray(items.ToArray()));
         });
 
-        app.MapGet("/api/proxy/transactions", (string? acc, string? startDate, string? endDate, HttpContext ctx, IConfiguration config) =>
+        app.MapGet("/api/proxy/transactions", (string? acc, string? startDate, string? endDate, string? followId, HttpContext ctx, IConfiguration config) =>
         {
             var client = Find(Clients(config, "privatbank"), "id", ctx.Request.Headers["id"].FirstOrDefault());
             if (client == null || (string?)client["token"] != ctx.Request.Headers["token"].FirstOrDefault())
@@ -60,11 +60,15 @@ public static class BankApis
                 return Results.Json(new { status = "ERROR", message = "Account not found" }, statusCode: 400);
             var items = (account["transactions"]?.AsArray() ?? new JsonArray()).Where(t =>
                 DateTime.TryParseExact((string?)t!["DATE_TIME_DAT_OD_TIM_P"], PrivatDateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
-                && d >= start && d <= end).Select(t => t!.DeepClone());
+                && d >= start && d <= end).Select(t => t!.DeepClone()).ToList();
+            // Pages of Banks:PrivatPageSize items; next_page_id is the position the next page (followId) starts at.
+            var size = config.GetValue("Banks:PrivatPageSize", 20);
+            var from = int.TryParse(followId, out var f) ? f : 0;
+            var more = from + size < items.Count;
             return Results.Json(new JsonObject
             {
-                ["status"] = "SUCCESS", ["type"] = "transactions", ["exist_next_page"] = false, ["next_page_id"] = "",
-                ["transactions"] = new JsonArray(items.ToArray())
+                ["status"] = "SUCCESS", ["type"] = "transactions", ["exist_next_page"] = more, ["next_page_id"] = more ? (from + size).ToString() : "",
+                ["transactions"] = new JsonArray(items.Skip(from).Take(size).ToArray())
             });
         });
     }

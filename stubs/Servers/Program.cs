@@ -3,7 +3,7 @@
 // the tax-data host (TaxData.cs) and Gemini (Gemini.cs). The program reaches the outside hosts through the host
 // stand-in's MauiStub:Redirect:<host> setting and the cloud API through Api:BaseUrl.
 // Settings: Servers:Port (0 = a free port), Servers:DataDir, Servers:PostgresAdmin, Billing:AllowTestPayments,
-// Banks:DataFile, Gemini:ApiKey.
+// Banks:DataFile, Banks:PrivatPageSize, Gemini:ApiKey.
 using System.Net;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;

@@ -34,7 +34,7 @@ public sealed class AppFixture : IAsyncLifetime
         var dll = Path.Combine(Root, "stubs", "Servers", "bin", cfg, "net10.0", "Servers.Stub.dll");
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var a in new[] { dll, "--Servers:Port=0", $"--Servers:DataDir={Work}/servers", "--Billing:AllowTestPayments=true",
-                     $"--Banks:DataFile={Path.Combine(Root, "stubs", "Servers", "data", "banks.sample.json")}", "--Gemini:ApiKey=test-key" })
+                     $"--Banks:DataFile={Path.Combine(Root, "stubs", "Servers", "data", "banks.sample.json")}", "--Gemini:ApiKey=test-key", "--Banks:PrivatPageSize=2" })
             psi.ArgumentList.Add(a);
         _servers = Process.Start(psi)!;
         var ready = new TaskCompletionSource<string>();

@@ -77,62 +77,69 @@ namespace ElbeDor.Services.BankSync
             // query.
             var acc = string.IsNullOrWhiteSpace(accountId) ? string.Empty : accountId.Trim();
 
-            var requestUrl = $"{BaseUrl}/proxy/transactions?acc={acc}&startDate={startDate}&endDate={endDate}";
-
-            using var request = new HttpRequestMessage(HttpMethod.Get, requestUrl);
-            request.Headers.Add("id", credentials.ClientId);
-            request.Headers.Add("token", credentials.Token);
-
-            // Only the first page is read; ExistNextPage and NextPageId are deserialized but not
-            // followed.
-            var response = await _httpClient.SendAsync(request, cancellationToken);
-
-            if (!response.IsSuccessStatusCode)
-            {
-                // The error body goes into the exception message so the bank's explanation reaches
-                // the user.
-                var errorBody = await response.Content.ReadAsStringAsync(cancellationToken);
-                throw new InvalidOperationException($"PrivatBank API помилка: {response.StatusCode} - {errorBody}");
-            }
-
-            var jsonStr = await response.Content.ReadAsStringAsync(cancellationToken);
-            
-            // Case-insensitive matching is on, though every property also carries an explicit
-            // JsonPropertyName.
-            var result = JsonSerializer.Deserialize<PrivatTransactionsResponse>(
-                jsonStr, 
-                new JsonSerializerOptions { PropertyNameCaseInsensitive = true }
-            );
-
             var list = new List<ExternalTransactionDto>();
-
-            if (result?.Transactions != null)
+            // The statement comes in pages: while the bank reports a next page, it is asked for
+            // by its id (followId).
+            string? followId = null;
+            do
             {
-                foreach (var t in result.Transactions)
-                {
-                    var rawAmount = t.Sum;
-                    // The sign is dropped here because direction is carried separately; Amount is
-                    // always non-negative.
-                    var absAmount = Math.Abs(rawAmount);
-                    // An explicit "C" sum type marks income, and so does any non-negative amount,
-                    // so a zero or positive SUM is treated as income whatever SUM_TYPE says.
-                    var dir = (t.SumType == "C" || rawAmount >= 0) 
-                        ? TransactionDirection.Income 
-                        : TransactionDirection.Expense;
+                var requestUrl = $"{BaseUrl}/proxy/transactions?acc={acc}&startDate={startDate}&endDate={endDate}"
+                    + (followId != null ? "&followId=" + Uri.EscapeDataString(followId) : string.Empty);
 
-                    list.Add(new ExternalTransactionDto
-                    {
-                        Id = t.Id ?? Guid.NewGuid().ToString(),
-                        Time = ParsePrivatDate(t.Date, t.Time),
-                        Direction = dir,
-                        Amount = absAmount,
-                        Description = t.Osnd ?? "Банківська операція",
-                        CounterpartyIban = t.OkkpoAccount ?? string.Empty,
-                        CounterpartyTaxId = t.Okkpo ?? string.Empty,
-                        CounterpartyName = t.Namer ?? (dir == TransactionDirection.Income ? "Вхідний платіж" : "Вихідний платіж")
-                    });
+                using var request = new HttpRequestMessage(HttpMethod.Get, requestUrl);
+                request.Headers.Add("id", credentials.ClientId);
+                request.Headers.Add("token", credentials.Token);
+
+                var response = await _httpClient.SendAsync(request, cancellationToken);
+
+                if (!response.IsSuccessStatusCode)
+                {
+                    // The error body goes into the exception message so the bank's explanation reaches
+                    // the user.
+                    var errorBody = await response.Content.ReadAsStringAsync(cancellationToken);
+                    throw new InvalidOperationException($"PrivatBank API помилка: {response.StatusCode} - {errorBody}");
                 }
+
+                var jsonStr = await response.Content.ReadAsStringAsync(cancellationToken);
+            
+                // Case-insensitive matching is on, though every property also carries an explicit
+                // JsonPropertyName.
+                var result = JsonSerializer.Deserialize<PrivatTransactionsResponse>(
+                    jsonStr, 
+                    new JsonSerializerOptions { PropertyNameCaseInsensitive = true }
+                );
+
+                if (result?.Transactions != null)
+                {
+                    foreach (var t in result.Transactions)
+                    {
+                        var rawAmount = t.Sum;
+                        // The sign is dropped here because direction is carried separately; Amount is
+                        // always non-negative.
+                        var absAmount = Math.Abs(rawAmount);
+                        // An explicit "C" sum type marks income, and so does any non-negative amount,
+                        // so a zero or positive SUM is treated as income whatever SUM_TYPE says.
+                        var dir = (t.SumType == "C" || rawAmount >= 0) 
+                            ? TransactionDirection.Income 
+                            : TransactionDirection.Expense;
+
+                        list.Add(new ExternalTransactionDto
+                        {
+                            Id = t.Id ?? Guid.NewGuid().ToString(),
+                            Time = ParsePrivatDate(t.Date, t.Time),
+                            Direction = dir,
+                            Amount = absAmount,
+                            Description = t.Osnd ?? "Банківська операція",
+                            CounterpartyIban = t.OkkpoAccount ?? string.Empty,
+                            CounterpartyTaxId = t.Okkpo ?? string.Empty,
+                            CounterpartyName = t.Namer ?? (dir == TransactionDirection.Income ? "Вхідний платіж" : "Вихідний платіж")
+                        });
+                    }
+                }
+
+                followId = result?.ExistNextPage == true && !string.IsNullOrEmpty(result.NextPageId) ? result.NextPageId : null;
             }
+            while (followId != null);
 
             return list;
         }
