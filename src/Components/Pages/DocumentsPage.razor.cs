@@ -852,7 +852,8 @@ namespace ElbeDor.Components.Pages
         {
             if (isActionBusy || isSavingDoc) return;
             // isActionBusy disables the toolbar and blocks other actions until the draft is built;
-            // the finally block clears it even when the service throws.
+            // the finally block clears it even when the service throws, whose error is shown as a
+            // toast.
             isActionBusy = true;
 
             try
@@ -869,6 +870,10 @@ namespace ElbeDor.Components.Pages
                 isFormVisible = true;
 
                 Toast.ShowInfo($"Сформовано чернетку «{args.TargetType}» на підставі рахунку № {args.Doc.DocNumber}.", "Інформація");
+            }
+            catch (Exception ex)
+            {
+                Toast.ShowError($"Помилка формування документа: {ex.Message}", "Помилка");
             }
             finally
             {
